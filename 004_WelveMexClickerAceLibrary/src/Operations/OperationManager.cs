@@ -1,0 +1,66 @@
+using WelveMex.Common;
+using WelveMex.ClickerAce.Library.Commons;
+using Reactive.Bindings;
+using Reactive.Bindings.Extensions;
+using System.Collections.Generic;
+using System.Reactive;
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
+
+namespace WelveMex.ClickerAce.Library.Operations
+{
+    #region OperationManagerクラス
+
+    /// <summary>
+    /// 操作処理管理クラス
+    /// </summary>
+    internal class OperationManager : SingletonModelBase<OperationManager>
+    {
+        /// <summary>
+        /// 操作データキャッシュ
+        /// </summary>
+        private Dictionary<OperateInfo, OperationData> DicOperation { get; } = new();
+        /// <summary>
+        /// Dictionary access is only partly locked: reads, Remove and the final indexer are outside
+        /// the lock.
+        /// </summary>
+        private readonly object lockObject = new();
+        private OperationManager()
+        {
+        }
+
+        /// <summary>
+        /// 操作処理管理クラスの取得
+        /// </summary>
+        /// <param name="op"></param>
+        /// <returns></returns>
+        public OperationData GetDataInstance(OperateInfo op)
+        {
+            if (op is null)
+            {
+                return null;
+            }
+
+            // The key is checked again inside the lock so two callers racing on the same op do not
+            // both Add.
+            if (!this.DicOperation.ContainsKey(op))
+            {
+                lock (lockObject)
+                {
+                    if (!this.DicOperation.ContainsKey(op))
+                    {
+                        this.DicOperation.Add(op, new OperationData(op));
+                    }
+                }
+            }
+            return this.DicOperation[op];
+        }
+
+        public void ReleaseDataInstance(OperateInfo op)
+        {
+            this.DicOperation.Remove(op);
+        }
+    }
+
+    #endregion
+}

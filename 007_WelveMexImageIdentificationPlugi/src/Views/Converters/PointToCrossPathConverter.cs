@@ -1,0 +1,31 @@
+using System.Windows;
+using System.Windows.Data;
+
+namespace WelveMex.ImageIdentificationPlugin.Views.Converters
+{
+    /// <summary>
+    /// Builds WPF path markup for a cross centered on the point, with arms 10 units each side. A
+    /// non-Point value gives an empty path.
+    /// </summary>
+    public class PointToCrossPathConverter : IValueConverter
+    {
+        const int length = 10;
+
+        public object Convert(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            if (!(value is Point p)) return string.Empty;
+
+            var x = p.X;
+            var y = p.Y;
+
+            // The 10 here is written directly and does not use the length constant. A point
+            // (50,20) gives "M50,10 50,30 M40,20 60,20".
+            return $"M{x},{y - 10} {x},{y + 10} M{x - 10},{y} {x + 10},{y}";
+        }
+
+        public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            throw new System.NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using WelveMex.ClickerAce.Plugin;
+
+using Prism.Events;
+
+using System.Windows.Controls;
+
+namespace WelveMex.ImageIdentificationPlugin.Views
+{
+    /// <summary>
+    ///     EditView.xaml 的交互逻辑
+    /// </summary>
+    public partial class EditView : UserControl
+    {
+        /// <summary>
+        /// 构造函数，初始化EditView。
+        /// </summary>
+        public EditView()
+        {
+            // Named elements such as ImageCanvas and matrixTransform stay null until this returns.
+            InitializeComponent(); // 初始化XAML中定义的组件和控件
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace WelveMex.LogOutputPlugin.Views.Converters
+{
+    /// <summary>
+    /// Has no members and implements no converter interface.
+    /// </summary>
+    public class InverseBooleanToVisibilityConverter
+    {
+    }
+}

@@ -19,7 +19,7 @@ namespace WelveMex.Common
 
         public static TAttribute GetClassAttribute<TAttribute, TClass>(bool inherit = true) where TAttribute : Attribute where TClass : class => GetAttribute<TAttribute>(typeof(TClass).GetTypeInfo(), inherit);
 
-        public static TAttribute GetClassAttribute<TAttribute>(Type tClass, bool inherit = true) where TAttribute : Attribute => GetAttribute<TAttribute>(tClass.GetTypeInfo(), inherit);
+        public static TAttribute GetClassAttribute<TAttribute>(this Type tClass, bool inherit = true) where TAttribute : Attribute => GetAttribute<TAttribute>(tClass.GetTypeInfo(), inherit);
 
         public static TAttribute[] GetClassAttributes<TAttribute, TClass>(bool inherit = true) where TAttribute : Attribute where TClass : class => GetAttributes<TAttribute>(typeof(TClass).GetTypeInfo(), inherit);
 

@@ -203,7 +203,7 @@ namespace WelveMex.Common
     /// <param name="search">探したいオブジェクト</param>
     /// <param name="values">コレクション</param>
     /// <returns>判定</returns>
-    public static bool Exists(object search, IEnumerable values)
+    public static bool Exists(this object search, IEnumerable values)
     {
       if (search == null || values == null)
         return false;
@@ -216,6 +216,10 @@ namespace WelveMex.Common
       }
       return false;
     }
+    /// <summary>
+    /// 指定した値のいずれかに一致するかの判定を行います。
+    /// </summary>
+    public static bool Exists<T>(this T search, params T[] values) => Exists((object)search, values);
     /// <summary>
     /// 列挙型を分割し、単独文字（カンマ、タブ）で接続し文字列にします。
     /// </summary>
@@ -423,7 +427,7 @@ namespace WelveMex.Common
     /// </summary>
     /// <param name="value">オブジェクト</param>
     /// <returns>判定</returns>
-    public static bool IsNotEmpty(object value, bool trim = false)
+    public static bool IsNotEmpty(this object value, bool trim = false)
     {
       return !IsEmpty(value, trim);
     }
@@ -432,7 +436,7 @@ namespace WelveMex.Common
     /// </summary>
     /// <param name="value">オブジェクト</param>
     /// <returns>判定</returns>
-    public static bool IsEmpty(object value, bool trim = false)
+    public static bool IsEmpty(this object value, bool trim = false)
     {
       if (value == null)
       {
@@ -475,7 +479,7 @@ namespace WelveMex.Common
     /// </summary>
     /// <param name="value">オブジェクト</param>
     /// <returns>判定</returns>
-    public static bool IsTrue(object value)
+    public static bool IsTrue(this object value)
     {
       if (value is bool boolValue)
         return boolValue;
@@ -577,7 +581,7 @@ namespace WelveMex.Common
     /// <param name="serializeObject">直列化するオブジェクト</param>
     /// <param name="encoding">文字コード</param>
     /// <returns>直列化した文字列</returns>
-    public static string Serialize<T>(T serializeObject, Encoding encoding = null)
+    public static string Serialize<T>(this T serializeObject, Encoding encoding = null)
     {
       return Serialize(typeof(T), serializeObject, (XmlWriterSettings)null, encoding);
     }
@@ -639,7 +643,7 @@ namespace WelveMex.Common
     /// <typeparam name="T">直列化の型</typeparam>
     /// <param name="serializedString">直列化した文字列</param>
     /// <returns>直列化元のインスタンス</returns>
-    public static T Deserialize<T>(string serializedString, Encoding encoding = null)
+    public static T Deserialize<T>(this string serializedString, Encoding encoding = null)
     {
       return (T)Deserialize(typeof(T), serializedString, encoding);
     }

@@ -1,0 +1,47 @@
+// Stand-in for Google.Apis.Gmail.v1's UsersResource, written for this project from its callers.
+using System;
+
+namespace Google.Apis.Gmail.v1
+{
+    /// <summary>The "users" collection of the Gmail service.</summary>
+    public class UsersResource
+    {
+        public UsersResource()
+        {
+            Messages = new MessagesResource();
+        }
+
+        public MessagesResource Messages { get; }
+
+        /// <summary>The "users.messages" collection.</summary>
+        public class MessagesResource
+        {
+            /// <summary>A request to send body (its Raw holds the base64url RFC 2822 message) as userId ("me": the signed-in user).</summary>
+            public SendRequest Send(Data.Message body, string userId)
+            {
+                return new SendRequest(body ?? throw new ArgumentNullException(nameof(body)),
+                    userId ?? throw new ArgumentNullException(nameof(userId)));
+            }
+
+            /// <summary>users.messages.send.</summary>
+            public class SendRequest
+            {
+                public SendRequest(Data.Message body, string userId)
+                {
+                    Body = body;
+                    UserId = userId;
+                }
+
+                public Data.Message Body { get; }
+
+                public string UserId { get; }
+
+                /// <summary>Always fails: there is no Gmail client in this build.</summary>
+                public Data.Message Execute()
+                {
+                    throw new NotSupportedException("The Gmail service is not available in this build.");
+                }
+            }
+        }
+    }
+}

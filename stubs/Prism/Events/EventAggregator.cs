@@ -1,0 +1,30 @@
+// Stand-in for Prism's EventAggregator, written for this project from its callers.
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace Prism.Events
+{
+    /// <summary>
+    /// One event instance per type. UIThread subscribers are posted to the synchronization context
+    /// current when the aggregator was created.
+    /// </summary>
+    public class EventAggregator : IEventAggregator
+    {
+        private readonly Dictionary<Type, EventBase> _events = new Dictionary<Type, EventBase>();
+        private readonly SynchronizationContext _synchronizationContext = SynchronizationContext.Current;
+
+        public TEventType GetEvent<TEventType>() where TEventType : EventBase, new()
+        {
+            lock (_events)
+            {
+                if (!_events.TryGetValue(typeof(TEventType), out var existing))
+                {
+                    existing = new TEventType { SynchronizationContext = _synchronizationContext };
+                    _events.Add(typeof(TEventType), existing);
+                }
+                return (TEventType)existing;
+            }
+        }
+    }
+}

@@ -700,7 +700,7 @@ namespace WelveMex.ClickerAce.Library
                 var targetItems = moveItems.Where(item => item != current).OrderBy(item => item.Order).ToList();
 
                 // 親が対象の場合は、目標オペレーションの親に移動
-                if (targetType == OperationTarget.TargetThis)
+                if (targetType == OperationTarget.InItem)
                 {
                     if (current is OperateGroupInfo gp)
                     {
@@ -720,7 +720,7 @@ namespace WelveMex.ClickerAce.Library
                 {
                     // Items are inserted in descending order, each becoming the new current item,
                     // so they end up before the target in their original order.
-                    case OperationTarget.TargetBefore:
+                    case OperationTarget.InBefore:
                         // 対象前 : アイテムを逆順に列挙して入れ替えて最終的にシフトしたことにする
                         targetItems.OrderByDescending(item => item.Order).ToList().ForEach(item =>
                         {
@@ -755,7 +755,7 @@ namespace WelveMex.ClickerAce.Library
                         break;
                     // Each item is spliced after current and then becomes current, so the items
                     // follow the target in ascending order.
-                    case OperationTarget.TargetAfter:
+                    case OperationTarget.InAfter:
                         // 対象後 : アイテムを順に列挙して入れ替えて最終的にシフトしたことにする
                         targetItems.ForEach(item =>
                         {

@@ -13,7 +13,7 @@ using WelveMex.ClickerAce.Plugin.Exceptions;
 using WelveMex.ClickerAce.Plugin.Interfaces;
 using WelveMex.ClickerAce.Library.Exceptions;
 using WelveMex.ClickerAce.Library.Plugins;
-using WelveMex.ClickerAce.Library.Operations.PlanManager;
+using static WelveMex.ClickerAce.Library.PlanManager;
 
 namespace WelveMex.ClickerAce.Library.Operations
 {
@@ -428,7 +428,7 @@ namespace WelveMex.ClickerAce.Library.Operations
                         {
                             // A header failure is reported against HeaderItem when there is one,
                             // so the failure marker lands on the header step and not on the group.
-                            this.SetPlayFailureOperate(this?.HeaderItem ?? this, ex);
+                            this.SetPlayFailureOperate((OperateInfo)this?.HeaderItem ?? this, ex);
                             return OperationResult.Error;
                         }
 
@@ -505,7 +505,7 @@ namespace WelveMex.ClickerAce.Library.Operations
                             }
                             catch (Exception ex)
                             {
-                                this.SetPlayFailureOperate(this?.FooterItem ?? this, ex);
+                                this.SetPlayFailureOperate((OperateInfo)this?.FooterItem ?? this, ex);
                                 gpResult = OperationResult.Error;
                             }
                         }

@@ -8,7 +8,6 @@ using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using WelveMex.ClickerAce.Library.Exceptions;
-using WelveMex.ClickerAce.Library.Serialization;
 using WelveMex.ClickerAce.Library.Settings;
 using WelveMex.ClickerAce.Plugin;
 using WelveMex.Common;
@@ -104,7 +103,7 @@ namespace WelveMex.ClickerAce.Library.Operations {
 			IsConsideration = IsLicensedOnly // Pluginの使用ライセンスが
 				.CombineLatest( // LicenseTypeの変更と
 					SettingManager.LicenseSetting.ObserveProperty(m => m.LicenseType, isPushCurrentValueAtFirst: true), // LicenseTypeに変更が加えられたら処理を実行
-					(o1, o2) => o1 && o2 == LicenseSetting.LicenseTypes.Consideration) // LicenseTypeが検討中であれば
+					(o1, o2) => o1 && o2 == LicenseSetting.LicenseTypes.CheckingLicense) // LicenseTypeが検討中であれば
 				.ToReadOnlyReactivePropertySlim()
 				.AddTo(ReactiveDisposer); // メモリリーク防止
 

@@ -341,13 +341,10 @@ namespace WelveMex.ClickerAce.Library.Services
                     pm
                         .ExecuteOperationAsync(
                             dialogService: null,
-                            ea: EventAggregator,
-                            cl: null,
-                            fidEndCallback: null,
-                            isCheckConnection: false,
+                            eventAggregator: EventAggregator,
                             cancellationToken: planData.CancellationToken,
                             variableParameters: planData.VariableParameters,
-                            isFromService: true)
+                            isService: true)
                         .Wait(planData.CancellationToken);
                     // The first operation holding a PlayFailureException turns the whole run into
                     // a failure.

@@ -24,7 +24,7 @@ namespace WelveMex.ClickerAce.Library.Services
 		/// <summary>
 		/// サービス名
 		/// </summary>
-		protected static string ServiceName { get; } = "ClickerAceService";
+		public static string ServiceName { get; } = "ClickerAceService";
 
 		/// <summary>
 		/// GUIからインストール時に使用する名前付きパイプ名

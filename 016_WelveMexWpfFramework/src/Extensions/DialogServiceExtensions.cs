@@ -62,6 +62,22 @@ namespace WelveMex.Wpf.Framework.Extensions
             return result?.Result == ButtonResult.OK;
         }
 
+        /// <summary>
+        /// 閉じるボタンだけのカスタムダイアログを表示します。
+        /// </summary>
+        public static IDialogResult ShowCustomDialog(this IDialogService dialogService, string viewName)
+        {
+            return ShowCustomDialog(dialogService, viewName, DialogButtons.Close);
+        }
+
+        /// <summary>
+        /// OK/キャンセルボタンのカスタムダイアログを表示します。OKが既定のボタンです。
+        /// </summary>
+        public static IDialogResult ShowCustomDialog(this IDialogService dialogService, string viewName, IDialogParameters parameters)
+        {
+            return ShowCustomDialog(dialogService, viewName, parameters, DialogButtons.OKCancel, ButtonResult.OK);
+        }
+
         public static IDialogResult ShowCustomDialog(this IDialogService dialogService, string viewName, DialogButtons buttons, ButtonResult defaultButton = ButtonResult.None)
         {
             //後ですり替わっていなければ、nullになる。

@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using WelveMex.ClickerAce.Library.Services;
+using Xunit;
+
+namespace WelveMex.Tests.Service
+{
+    public class ServiceDataTests
+    {
+        /// <summary>
+        /// The service's list manager, with its protected save reachable.
+        /// </summary>
+        private class ListManager : AbstractServiceDataManager<ListManager>
+        {
+            private ListManager() { }
+            protected override string ServiceBaseFolderImpl => AppContext.BaseDirectory;
+            public bool Save(IEnumerable<ServiceData> list) => SaveServiceData(list);
+        }
+
+        [Fact]
+        public void TheServiceListAndEachPlanCopyAreSavedAndLoadedBack()
+        {
+            var work = Directory.CreateTempSubdirectory().FullName;
+            var listExisted = File.Exists(ListManager.ServiceDataFile);
+            var backup = listExisted ? File.ReadAllBytes(ListManager.ServiceDataFile) : null;
+            try
+            {
+                var planPath = Path.Combine(work, "nightly.capl");
+                File.WriteAllText(planPath, "plan");
+                var data = new ServiceData(planPath, "nightly", null) { LastUpdateDateTime = new DateTime(2026, 12, 1), Status = ServiceStatus.Ready };
+                var folder = Path.Combine(work, data.UniqueId.ToString());
+                Directory.CreateDirectory(folder);
+
+                Assert.True(data.Save(folder));
+                Assert.Equal("plan", File.ReadAllText(Path.Combine(folder, "nightly.capl")));
+
+                var manager = ListManager.Instance;
+                Assert.True(manager.Save(new[] { data }));
+                Assert.True(manager.LoadServiceData());
+
+                var loaded = Assert.Single(manager.TaskDatas);
+                Assert.Equal((data.UniqueId, "nightly", planPath, Path.Combine(folder, "nightly.capl"), ServiceStatus.Ready),
+                    (loaded.UniqueId, loaded.Name, loaded.OriginalFileName, loaded.FilePath, loaded.Status));
+            }
+            finally
+            {
+                if (listExisted) File.WriteAllBytes(ListManager.ServiceDataFile, backup);
+                else File.Delete(ListManager.ServiceDataFile);
+                Directory.Delete(work, true);
+            }
+        }
+
+        [Fact]
+        public void AReloadReplacesChangedEntriesAndDropsRemovedOnes()
+        {
+            var manager = ListManager.Instance;
+            var kept = new ServiceData("a.capl", "kept", null) { LastUpdateDateTime = new DateTime(2026, 1, 1) };
+            var dropped = new ServiceData("b.capl", "dropped", null);
+            manager.ResetServiceData(new[] { kept, dropped });
+
+            var renamed = new ServiceData("renamed", kept) { LastUpdateDateTime = kept.LastUpdateDateTime };
+            var disabled = new ServiceData("disabled", kept) { LastUpdateDateTime = kept.LastUpdateDateTime, Status = ServiceStatus.Disabled };
+            manager.ResetServiceData(new[] { renamed });
+            Assert.Same(kept, Assert.Single(manager.TaskDatas));
+            Assert.Equal("renamed", kept.Name);
+
+            manager.ResetServiceData(new[] { disabled });
+            Assert.Same(disabled, Assert.Single(manager.TaskDatas));
+            manager.ResetServiceData(Array.Empty<ServiceData>());
+        }
+    }
+}

@@ -3,6 +3,8 @@ using WelveMex.ClickerAce.Plugin;
 using Prism.Events;
 
 using System.Windows.Controls;
+using System.Windows.Input;
+using WelveMex.ImageIdentificationPlugin.ViewModels;
 
 namespace WelveMex.ImageIdentificationPlugin.Views
 {
@@ -18,6 +20,13 @@ namespace WelveMex.ImageIdentificationPlugin.Views
         {
             // Named elements such as ImageCanvas and matrixTransform stay null until this returns.
             InitializeComponent(); // 初始化XAML中定义的组件和控件
+        }
+
+        // ReactiveProperty.WPF's EventToReactiveCommand is not served, so the click on the
+        // search image is handed to the command here.
+        private void TargetCanvas_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            ((EditViewModel)DataContext).PositionClickCommand.Execute(e.GetPosition((Canvas)sender));
         }
     }
 }

@@ -1,5 +1,4 @@
 using WelveMex.ClickerAce.Plugin;
-using WelveMex.ClickerAce.Plugin.Attributes;
 using WelveMex.ClickerAce.Plugin.Categories;
 using WelveMex.ClickerAce.Plugin.Commons;
 using WelveMex.ClickerAce.Plugin.Interfaces;
@@ -25,19 +24,19 @@ namespace CalcConverterPlugin
         private ImageSource _smallIcon;
         public override ImageSource SmallIcon
             => _smallIcon ?? (_smallIcon
-                    = new BitmapImage(new System.Uri($"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName()};"
+                    = new BitmapImage(new System.Uri($"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName().Name};"
                                                    + $"component/Assets/CalcConverterIcon_x16.png")));
 
         private ImageSource _icon;
         public override ImageSource Icon
             => _icon ?? (_icon
-                    = new BitmapImage(new System.Uri($"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName()};"
+                    = new BitmapImage(new System.Uri($"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName().Name};"
                                                    + $"component/Assets/CalcConverterIcon_x32.png")));
 
         private ImageSource _largeIcon;
         public override ImageSource LargeIcon
             => _largeIcon ?? (_largeIcon
-                    = new BitmapImage(new System.Uri($"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName()};"
+                    = new BitmapImage(new System.Uri($"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName().Name};"
                                                    + $"component/Assets/CalcConverterIcon_x48.png")));
 
         public string EditControlName => typeof(Views.EditView).FullName;

@@ -1,5 +1,4 @@
 using WelveMex.ClickerAce.Plugin;
-using WelveMex.ClickerAce.Plugin.Attributes;
 using WelveMex.ClickerAce.Plugin.Commons;
 using WelveMex.ClickerAce.Plugin.ViewModels;
 using WelveMex.ClickerAce.Library.Commons;

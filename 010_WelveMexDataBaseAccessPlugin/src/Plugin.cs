@@ -25,13 +25,13 @@ namespace WelveMex.DataBaseAccessPlugin
         public override PluginCategory Category { get; } = new PluginCategory("データベース(ODBC)操作", 402);
 
         private ImageSource _smallIcon;
-        public override ImageSource SmallIcon => _smallIcon ??= new BitmapImage(new Uri($@"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName()};component/Assets/DataBaseAccessIcon_x16.png"));
+        public override ImageSource SmallIcon => _smallIcon ??= new BitmapImage(new Uri($@"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName().Name};component/Assets/DataBaseAccessIcon_x16.png"));
 
         private ImageSource _icon;
-        public override ImageSource Icon => _icon ??= new BitmapImage(new Uri($@"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName()};component/Assets/DataBaseAccessIcon_x32.png"));
+        public override ImageSource Icon => _icon ??= new BitmapImage(new Uri($@"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName().Name};component/Assets/DataBaseAccessIcon_x32.png"));
 
         private ImageSource _largeIcon;
-        public override ImageSource LargeIcon => _largeIcon ??= new BitmapImage(new Uri($@"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName()};component/Assets/DataBaseAccessIcon_x48.png"));
+        public override ImageSource LargeIcon => _largeIcon ??= new BitmapImage(new Uri($@"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName().Name};component/Assets/DataBaseAccessIcon_x48.png"));
 
         public string EditControlName => typeof(Views.EditView).FullName;
 

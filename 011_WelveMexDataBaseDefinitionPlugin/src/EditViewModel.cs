@@ -222,6 +222,8 @@ namespace WelveMex.DataBaseDefinitionPlugin.ViewModels
                 pluginRecord.DataSourceName = SelectedDataSource.Value;
                 pluginRecord.UserName = UserName.Value;
                 pluginRecord.Password = Password.Value;
+                // The clone already holds the old parameters, which the grid replaces.
+                pluginRecord.Parameters.Clear();
                 if (CSParameters.Any())
                 {
                     foreach (var item in CSParameters)

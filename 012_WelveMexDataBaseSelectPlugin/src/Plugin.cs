@@ -54,7 +54,7 @@ namespace WelveMex.DataBaseSelectPlugin
         /// 小イメージアイコン
         /// </summary>
         public override ImageSource SmallIcon =>
-            _smallIcon ?? (_smallIcon = new System.Windows.Media.Imaging.BitmapImage(new Uri(string.Format("pack://application:,,,/{0};component/Assets/DataBaseSelectIcon_x16.png", System.Reflection.Assembly.GetExecutingAssembly().GetName())))
+            _smallIcon ?? (_smallIcon = new System.Windows.Media.Imaging.BitmapImage(new Uri(string.Format("pack://application:,,,/{0};component/Assets/DataBaseSelectIcon_x16.png", System.Reflection.Assembly.GetExecutingAssembly().GetName().Name)))
             );
         
         private ImageSource _icon;
@@ -63,7 +63,7 @@ namespace WelveMex.DataBaseSelectPlugin
         /// 中イメージアイコン
         /// </summary>
         public override ImageSource Icon =>
-            _icon ?? (_icon = new System.Windows.Media.Imaging.BitmapImage(new Uri(string.Format("pack://application:,,,/{0};component/Assets/DataBaseSelectIcon_x32.png", System.Reflection.Assembly.GetExecutingAssembly().GetName())))
+            _icon ?? (_icon = new System.Windows.Media.Imaging.BitmapImage(new Uri(string.Format("pack://application:,,,/{0};component/Assets/DataBaseSelectIcon_x32.png", System.Reflection.Assembly.GetExecutingAssembly().GetName().Name)))
             );
 
         private ImageSource _largeIcon;
@@ -72,7 +72,7 @@ namespace WelveMex.DataBaseSelectPlugin
         /// 大イメージアイコン
         /// </summary>
         public override ImageSource LargeIcon =>
-            _largeIcon ?? (_largeIcon = new System.Windows.Media.Imaging.BitmapImage(new Uri(string.Format("pack://application:,,,/{0};component/Assets/DataBaseSelectIcon_x48.png", System.Reflection.Assembly.GetExecutingAssembly().GetName())))
+            _largeIcon ?? (_largeIcon = new System.Windows.Media.Imaging.BitmapImage(new Uri(string.Format("pack://application:,,,/{0};component/Assets/DataBaseSelectIcon_x48.png", System.Reflection.Assembly.GetExecutingAssembly().GetName().Name)))
             );
 
         /// <summary>

@@ -11,7 +11,6 @@ using WelveMex.ClickerAce.Plugin.Commons;
 using WelveMex.ClickerAce.Plugin.ViewModels;
 using WelveMex.Validator;
 using WelveMex.Validator.Numerics;
-using WelveMex.Wpf.Framework.Collections;
 using WelveMex.Wpf.Framework.Exceptions;
 using WelveMex.Wpf.Framework.Services;
 using Reactive.Bindings;
@@ -86,7 +85,7 @@ namespace WelveMex.DataBaseAccessPlugin.ViewModels
 
             if (!VariableCandidateList.Any())
             {
-                throw new MessageException(MessageException.MessageLevel.Warning, "ODBC接続設定がありません。\nこの操作は[ODBC接続設定]操作グループの中に追加してください。", false);
+                throw new MessageException(MessageException.MessageLevel.Warn, "ODBC接続設定がありません。\nこの操作は[ODBC接続設定]操作グループの中に追加してください。", false);
             }
 
             if (!IsNew)

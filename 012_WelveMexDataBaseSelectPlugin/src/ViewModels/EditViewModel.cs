@@ -27,7 +27,6 @@ using System.IO;
 using static WelveMex.Wpf.Framework.Exceptions.MessageException;
 using Prism.Mvvm;
 using System.Text;
-using WelveMex.Wpf.Framework.Rx;
 using System.Windows;
 using Prism.Commands;
 

@@ -67,7 +67,7 @@ namespace WelveMex.PausePlugin
         {
             // The icon is built once on first access and cached; the pack URI resolves the image
             // from this plugin's own assembly rather than the host application.
-            get { return _smallIcon ?? (_smallIcon = new BitmapImage(new Uri($"pack://application:,,,/{System.Reflection.Assembly.GetExecutingAssembly().GetName()};component/Assets/PauseIcon_x16.png"))); }
+            get { return _smallIcon ?? (_smallIcon = new BitmapImage(new Uri($"pack://application:,,,/{System.Reflection.Assembly.GetExecutingAssembly().GetName().Name};component/Assets/PauseIcon_x16.png"))); }
         }
 
         /// <summary>
@@ -75,7 +75,7 @@ namespace WelveMex.PausePlugin
         /// </summary>
         public override ImageSource Icon
         {
-            get { return _icon?? (_icon = new BitmapImage(new Uri($"pack://application:,,,/{System.Reflection.Assembly.GetExecutingAssembly().GetName()};component/Assets/PauseIcon_x32.png"))); }
+            get { return _icon?? (_icon = new BitmapImage(new Uri($"pack://application:,,,/{System.Reflection.Assembly.GetExecutingAssembly().GetName().Name};component/Assets/PauseIcon_x32.png"))); }
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace WelveMex.PausePlugin
         /// </summary>
         public override ImageSource LargeIcon
         {
-            get { return _largeIcon ?? (_largeIcon = new BitmapImage(new Uri($"pack://application:,,,/{System.Reflection.Assembly.GetExecutingAssembly().GetName()};component/Assets/PauseIcon_x48.png"))); }
+            get { return _largeIcon ?? (_largeIcon = new BitmapImage(new Uri($"pack://application:,,,/{System.Reflection.Assembly.GetExecutingAssembly().GetName().Name};component/Assets/PauseIcon_x48.png"))); }
         }
 
         /// <summary>
@@ -415,7 +415,7 @@ namespace WelveMex.PausePlugin
             return datetime;
         }
 
-        internal bool CheckMailData(IMailProvider provider, PluginRecord rec, Dictionary<string, object> variableParameters = null)
+        internal bool CheckMailData(IMailProvider provider, PluginRecord rec, IDictionary<string, object> variableParameters = null)
         {
             // Every fetched message must match every filter; a single failing message makes the
             // whole check false.

@@ -37,15 +37,15 @@ namespace SendMailPlugin.SendMail
         /// Each icon is built once on first use and then cached.
         /// </summary>
         public override ImageSource SmallIcon
-            => this._smallIcon ?? (this._smallIcon = new BitmapImage(new Uri($"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName()};component/Assets/SendMailIcon_x16.png")));
+            => this._smallIcon ?? (this._smallIcon = new BitmapImage(new Uri($"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName().Name};component/Assets/SendMailIcon_x16.png")));
 
         private ImageSource _icon;
         public override ImageSource Icon
-            => this._icon ?? (this._icon = new BitmapImage(new Uri($"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName()};component/Assets/SendMailIcon_x32.png")));
+            => this._icon ?? (this._icon = new BitmapImage(new Uri($"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName().Name};component/Assets/SendMailIcon_x32.png")));
 
         private ImageSource _largeIcon;
         public override ImageSource LargeIcon
-            => this._largeIcon ?? (this._largeIcon = new BitmapImage(new Uri($"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName()};component/Assets/SendMailIcon_x48.png")));
+            => this._largeIcon ?? (this._largeIcon = new BitmapImage(new Uri($"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName().Name};component/Assets/SendMailIcon_x48.png")));
 
         public override PluginCategory Category { get; } = DefinedPluginCatetory.Others;
 
@@ -64,18 +64,18 @@ namespace SendMailPlugin.SendMail
                     if (parameter.VariableParameters.TryGetValue(rec.SmtpVariableName, out object value) && value is SmtpDefinisions.SmtpDefinisionsPluginRecord var)
                         smtpSettings = var;
                     else
-                        throw new MessageException(MessageException.MessageLevel.Warning, $"変数[{rec.SmtpVariableName}]が正しく設定されていません。");
+                        throw new MessageException(MessageException.MessageLevel.Warn, $"変数[{rec.SmtpVariableName}]が正しく設定されていません。");
                 }
 
                 if (smtpSettings == null)
-                    throw new MessageException(MessageException.MessageLevel.Warning, "メールサーバが設定されていません。");
+                    throw new MessageException(MessageException.MessageLevel.Warn, "メールサーバが設定されていません。");
 
                 using (MimeMessage message = new MimeMessage())
                 {
                     // Only To is required. Empty Cc and Bcc lists are allowed.
                     var flg = this.AddMailTo(message, cList: rec.SendTo, bList: null, propName: "To", variableParmeters: parameter.VariableParameters);
                     if (!flg)
-                        throw new MessageException(MessageException.MessageLevel.Warning, "宛先が設定されていません.");
+                        throw new MessageException(MessageException.MessageLevel.Warn, "宛先が設定されていません.");
                     this.AddMailTo(message, cList: rec.SendCc, bList: null, propName: "Cc", variableParmeters: parameter.VariableParameters);
                     this.AddMailTo(message, cList: rec.SendBcc, bList: null, propName: "Bcc", variableParmeters: parameter.VariableParameters);
 
@@ -282,11 +282,11 @@ namespace SendMailPlugin.SendMail
                 {
                     // A variable entry must resolve to a non-empty string holding a valid address.
                     if (!variableParmeters.TryGetValue(data.Value, out var value) || !(value is string text) || string.IsNullOrEmpty(text))
-                        throw new MessageException(MessageException.MessageLevel.Warning, $"変数[{data.Value}]が正しく設定されていません。");
+                        throw new MessageException(MessageException.MessageLevel.Warn, $"変数[{data.Value}]が正しく設定されていません。");
 
                     var address = SendMailUtils.ConvertMailaddress(text);
                     if (address == null)
-                        throw new MessageException(MessageException.MessageLevel.Warning, $"メールアドレスの形式に誤りがあります。[{text}]");
+                        throw new MessageException(MessageException.MessageLevel.Warn, $"メールアドレスの形式に誤りがあります。[{text}]");
                     (prop.GetValue(message) as InternetAddressList)?.Add(address);
                     flg = true;
                 }

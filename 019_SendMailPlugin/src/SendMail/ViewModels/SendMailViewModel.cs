@@ -12,7 +12,6 @@ using WelveMex.ClickerAce.Plugin.Interfaces;
 using WelveMex.ClickerAce.Plugin.ViewModels;
 using WelveMex.Logging;
 using WelveMex.Wpf.Framework.Services;
-using WelveMex.Wpf.Framework.Commons;
 using WelveMex.Wpf.Framework.Services.Settings;
 using Reactive.Bindings;
 using Reactive.Bindings.Extensions;

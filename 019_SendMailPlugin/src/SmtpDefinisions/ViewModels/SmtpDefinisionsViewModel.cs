@@ -231,7 +231,7 @@ namespace SendMailPlugin.SmtpDefinisions.ViewModels
 
 				CanTestExecuting.Value ?
 					!VariableHasErrors.Value ?
-						SelectedAuthType.Value != SmtpAuthTypes.PlainAuth ?
+						SelectedAuthType.Value != SmtpAuthTypes.Password ?
 							false : SmtpHasErrors.Value
 					: true
 				: true
@@ -248,7 +248,7 @@ namespace SendMailPlugin.SmtpDefinisions.ViewModels
 			// a new test before OK is enabled.
 			SelectedAuthType.Subscribe(t =>
 			{
-				if(t == SmtpAuthTypes.PlainAuth)
+				if(t == SmtpAuthTypes.Password)
 				{
 					TestResult.Value = true;
 				}
@@ -306,7 +306,7 @@ namespace SendMailPlugin.SmtpDefinisions.ViewModels
 
 				PluginRecord.Value = Value;
 
-				if(SelectedAuthType.Value == SmtpAuthTypes.PlainAuth)
+				if(SelectedAuthType.Value == SmtpAuthTypes.Password)
 				{
 					// Setting the address runs the Gmail helper before the saved host, port, user
 					// and security are written. The saved values then win over the filled-in ones.
@@ -539,7 +539,7 @@ namespace SendMailPlugin.SmtpDefinisions.ViewModels
 			}
 			// For Google sign-in the server fields are not written, so a clone keeps any earlier
 			// plain settings.
-			if(SelectedAuthType.Value == SmtpAuthTypes.PlainAuth)
+			if(SelectedAuthType.Value == SmtpAuthTypes.Password)
 			{
 				rec.SmtpMailaddress = SmtpMailaddress.Value;
 				rec.SmtpHost = SmtpHost.Value;

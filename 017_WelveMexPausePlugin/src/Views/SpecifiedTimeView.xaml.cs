@@ -1,0 +1,10 @@
+namespace WelveMex.PausePlugin.Views
+{
+    public partial class SpecifiedTimeView
+    {
+        public SpecifiedTimeView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace SendMailPlugin.SmtpDefinisions.Views
+{
+    public partial class SmtpDefinisionsView
+    {
+        public SmtpDefinisionsView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace SendMailPlugin.Views
+{
+    public partial class MailaddressSettingView
+    {
+        public MailaddressSettingView()
+        {
+            InitializeComponent();
+        }
+    }
+}

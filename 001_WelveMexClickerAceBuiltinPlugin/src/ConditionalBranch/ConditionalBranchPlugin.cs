@@ -57,7 +57,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch
         {
             get
             {
-                return _largeIcon ?? (_largeIcon = new BitmapImage(new Uri(@"pack://application:,,,/ClickerAce.Builtin.Plugin;component/Sleep/ConditionalBranch/ConditionalBranchIcon_x48.png")));
+                return _largeIcon ?? (_largeIcon = new BitmapImage(new Uri(@"pack://application:,,,/ClickerAce.Builtin.Plugin;component/ConditionalBranch/Assets/ConditionalBranchIcon_x48.png")));
             }
         }
 

@@ -14,7 +14,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch
     /// Saved settings for one branch step. Property names are part of the serialized data contract.
     /// </summary>
     [DataContract]
-    public class ConditionalBranchRecord : GroupPluginRecordBase<ConditionalBranchPlugin>, IWaitablePluginRecord
+    public class ConditionalBranchRecord : GroupPluginRecordBase<ConditionalBranchPlugin>, IWaitablePluginRecord, IFailurePluginRecord
     {
         /// <inheritdoc/>
         public override GroupType Type => GroupType.FinResult;

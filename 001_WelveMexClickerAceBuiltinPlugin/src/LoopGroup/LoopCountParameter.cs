@@ -1,8 +1,10 @@
 using WelveMex.ClickerAce.Builtin.Plugin.LoopGroup.Enums;
 using WelveMex.ClickerAce.Plugin;
+using System.Runtime.Serialization;
 
 namespace WelveMex.ClickerAce.Builtin.Plugin.LoopGroup
 {
+  [DataContract]
   public class LoopCountParameter : VariableParameter
   {
     /// <summary>
@@ -11,6 +13,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.LoopGroup
     public override bool IsReference => true;
     public override bool IsDefinition => false;
 
+    [DataMember(EmitDefaultValue = false)]
     public LoopTypes LoopType { get; set; }
 
     /// <summary>

@@ -8,6 +8,7 @@ using System.Runtime.Serialization;
 
 namespace WelveMex.ClickerAce.Builtin.Plugin.LoopGroup
 {
+  [DataContract]
   [UseRelativePathRecord]
   public class LoopGroupRecord : GroupPluginRecordBase<LoopGroupPlugin>, IWaitablePluginRecord, IVariableParameterPluginRecord
   {
@@ -25,9 +26,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.LoopGroup
     [DataMember(EmitDefaultValue = false)]
     public VariableParameter GetLoopCountVariable { get; set; }
 
-    /// <summary>
-    /// Has no DataMember attribute, so it is not saved with the other fields.
-    /// </summary>
+    [DataMember(EmitDefaultValue = false)]
     public TimeSpan WaitTime { get; set; }
 
     [DataMember(EmitDefaultValue = false)]
@@ -68,11 +67,18 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.LoopGroup
     /// </summary>
     [DataMember(EmitDefaultValue = false)]
     [Obsolete]
-    public bool IsUnlimited { get => false; set => VarLoopCount.LoopType = (value ? LoopTypes.Infinite : LoopTypes.Count); }
+    public bool IsUnlimited { get => false; set => VarLoopCount.LoopType = (value ? LoopTypes.Unlimited : LoopTypes.Constants); }
 
     /// <summary>
     /// Without a saved value, a loop repeats 5 times.
     /// </summary>
+    [DataMember]
     public LoopCountParameter VarLoopCount { get; set; } = new LoopCountParameter(5);
+
+    /// <summary>
+    /// The serializer runs no initializer; the default is set before the saved members are read.
+    /// </summary>
+    [OnDeserializing]
+    private void OnDeserializing(StreamingContext context) => VarLoopCount = new LoopCountParameter(5);
   }
 }

@@ -1,5 +1,3 @@
-using WelveMex.ClickerAce.Builtin.Plugin.Resources;
-
 using System.Diagnostics.CodeAnalysis;
 
 namespace WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch.Enums

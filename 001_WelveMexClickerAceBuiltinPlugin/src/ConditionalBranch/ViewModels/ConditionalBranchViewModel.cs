@@ -6,7 +6,6 @@ using WelveMex.ClickerAce.Plugin;
 using WelveMex.ClickerAce.Plugin.Commands;
 using WelveMex.ClickerAce.Plugin.Commons;
 using WelveMex.ClickerAce.Plugin.Operations;
-using WelveMex.ClickerAce.Plugin.Windows.Utils;
 using WelveMex.Validator;
 using WelveMex.Wpf.Framework.Exceptions;
 using Prism.Events;
@@ -150,7 +149,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch.ViewModels
                     }
                     catch
                     {
-                        return PluginInstance.GetErrorMessage(new BuiltinPluginException(PluginErrorCode.InvalidRegularExpression));
+                        return PluginInstance.GetErrorMessage(new BuiltinPluginException((int)ConditionalBranchPlugin.OperateError.RegexCompiledException));
                     }
                 })
                 .AddTo(ReactiveDisposer);

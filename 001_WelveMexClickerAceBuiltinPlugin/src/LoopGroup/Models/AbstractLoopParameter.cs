@@ -1,4 +1,3 @@
-using WelveMex.Primitives;
 using WelveMex.ClickerAce.Builtin.Plugin.LoopGroup.Models;
 using WelveMex.ClickerAce.Plugin;
 using Prism.Services.Dialogs;

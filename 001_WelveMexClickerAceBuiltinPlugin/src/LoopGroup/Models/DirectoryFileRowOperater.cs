@@ -1,4 +1,3 @@
-using WelveMex.Primitives;
 using WelveMex.ClickerAce.Plugin;
 using WelveMex.ClickerAce.Plugin.Commons;
 using System;

@@ -1,4 +1,3 @@
-using WelveMex.Primitives;
 using WelveMex.ClickerAce.Builtin.Plugin.LoopGroup.Enums;
 using WelveMex.ClickerAce.Builtin.Plugin.Exceptions;
 using WelveMex.ClickerAce.Plugin;

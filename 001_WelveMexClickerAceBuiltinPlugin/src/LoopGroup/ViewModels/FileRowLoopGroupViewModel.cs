@@ -1,5 +1,4 @@
 using WelveMex.ClickerAce.Builtin.Plugin.LoopGroup.Models;
-using WelveMex.ClickerAce.Library.Text;
 using WelveMex.ClickerAce.Plugin;
 using WelveMex.Validator;
 using WelveMex.Wpf.Framework.Services.Settings;

@@ -1,4 +1,3 @@
-using WelveMex.Primitives;
 using WelveMex.ClickerAce.Plugin;
 using WelveMex.ClickerAce.Builtin.Plugin.LoopGroup.Enums;
 using WelveMex.ClickerAce.Builtin.Plugin.LoopGroup.Models;
@@ -8,6 +7,7 @@ using Reactive.Bindings;
 using Reactive.Bindings.Extensions;
 using System;
 using System.ComponentModel.DataAnnotations;
+using System.Reactive.Linq;
 using System.Text.RegularExpressions;
 
 namespace WelveMex.ClickerAce.Builtin.Plugin.LoopGroup.ViewModels

@@ -1,0 +1,68 @@
+using System.Diagnostics;
+using System.Linq;
+using WelveMex.ClickerAce.Interface.Builtin.Plugin.Recordings;
+using WelveMex.ClickerAce.Library.Commons;
+using WelveMex.ClickerAce.Plugin;
+using WelveMex.Common;
+
+namespace WelveMex.ClickerAce.Library
+{
+    /// <summary>
+    /// Records the user's input: while recording, the recording plug-ins report each action and
+    /// its record is added to the end of the active plan.
+    /// </summary>
+    public class RecordManager : SingletonModelBase<RecordManager>
+    {
+        private RecordManager()
+        {
+        }
+
+        private bool _isRecording;
+
+        public bool IsRecording
+        {
+            get => _isRecording;
+            private set => SetProperty(ref _isRecording, value);
+        }
+
+        private IRecordingPlugin[] RecordingPlugins => PluginManager.Instance.Plugins.OfType<IRecordingPlugin>().ToArray();
+
+        public void ToggleRecord()
+        {
+            if (IsRecording)
+            {
+                foreach (var plugin in RecordingPlugins)
+                {
+                    plugin.Stop();
+                    plugin.RecordEvent = null;
+                }
+
+                IsRecording = false;
+            }
+            else
+            {
+                foreach (var plugin in RecordingPlugins)
+                {
+                    plugin.RecordEvent = RecordEvent;
+                    plugin.Start();
+                }
+
+                IsRecording = true;
+            }
+        }
+
+        /// <summary>
+        /// An action on this program's own windows (such as the button that stops the recording)
+        /// is left out when the plug-in asks so.
+        /// </summary>
+        private void RecordEvent(object sender, IRecordingEventArgs e)
+        {
+            if (e.ExceptMineProcess && e.RecordData.ProcessId == (uint)Process.GetCurrentProcess().Id)
+            {
+                return;
+            }
+
+            OsSingleton<PlanManagers>.Instance.ActivePlan?.AddOperate(e.RecordData);
+        }
+    }
+}

@@ -18,11 +18,14 @@ namespace WelveMex.ClickerAce.Core.Reactive
         /// <param name="canExecuteSource">外部から渡されたbool値を監視し実行の可否を判定するソース</param>
         /// <param name="activity">Prism.IActiveAwareのインスタンス</param>
         /// <param name="initialValue">初期値</param>
-        public static ActivityReactiveCommand ToActivityReactiveCommand(this IObservable<bool> canExecuteSource, IActiveAware activity, bool initialValue = true)
+        /// <param name="checkCanExecute">falseの場合、ソースを監視せず常に実行可能</param>
+        public static ActivityReactiveCommand ToActivityReactiveCommand(this IObservable<bool> canExecuteSource, IActiveAware activity, bool initialValue = true, bool checkCanExecute = true)
         {
             // The source comes first here so it reads as a chain, while the constructor takes the
             // activity first.
-            return new ActivityReactiveCommand(activity, canExecuteSource, initialValue);
+            return checkCanExecute
+                ? new ActivityReactiveCommand(activity, canExecuteSource, initialValue)
+                : new ActivityReactiveCommand(activity);
         }
         /// <summary>
         /// 外部から渡されたbool値を監視し実行の可否を判定するソース、アクティビティ、スケジューラ、初期値を指定して、ActivityReactiveCommandを作成します。

@@ -182,7 +182,7 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Dialogs
                         { "PlanFilePath", PlanFilePath },
                         { "IsServiceMode", IsServiceMode.Value }
                     },
-                    DialogButtons.OkCancel,
+                    DialogButtons.OKCancel,
                     ButtonResult.OK);
 
                 if (result.Result.Equals(ButtonResult.OK))

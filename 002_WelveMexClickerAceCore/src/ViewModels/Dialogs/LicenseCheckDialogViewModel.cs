@@ -16,8 +16,8 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Dialogs
     using WelveMex.Wpf.Framework.ViewModels;
     using Prism.Common;
     using Prism.Services.Dialogs;
-    using Reactive.Bindings;
-    using Reactive.Bindings.Extensions;
+    using global::Reactive.Bindings;
+    using global::Reactive.Bindings.Extensions;
 
     /// <summary>
     /// Dialog for choosing a license type and, for the commercial type, entering a code that must

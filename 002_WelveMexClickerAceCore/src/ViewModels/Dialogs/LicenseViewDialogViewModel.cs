@@ -18,8 +18,8 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Dialogs
     using WelveMex.Wpf.Framework.ViewModels;
     using Prism.Common;
     using Prism.Services.Dialogs;
-    using Reactive.Bindings;
-    using Reactive.Bindings.Extensions;
+    using global::Reactive.Bindings;
+    using global::Reactive.Bindings.Extensions;
     using WelveMex.Wpf.Framework.Extensions;
 
 

@@ -185,7 +185,7 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Operations
                         DialogService.ShowCheckableMessageDialog(ref checkValue,
                             GetStrResource("OperationFlow-DoubleClickMessage").Replace("\\n", Environment.NewLine),
                             GetStrResource("DoNotShowMessageNextTime"),
-                            GetStrResource("OperationFlow-DoubleClickTitle"), DialogButtons.Ok, ButtonResult.None);
+                            GetStrResource("OperationFlow-DoubleClickTitle"), DialogButtons.OK, ButtonResult.None);
                         // The tick state is stored and saved whichever way it is set, so leaving
                         // it clear keeps the hint on.
                         SettingManager.HintMessage.IsMultiOperationGroupDoubleClickComment = checkValue;
@@ -218,7 +218,7 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Operations
                         {"PlanFilePath", PlanManager.Plan.Value.PlanFilePath},
                         {"IsServiceMode", PlanManager.Plan.Value.IsServicePlan}
                     },
-                    DialogButtons.OkCancel, ButtonResult.OK);
+                    DialogButtons.OKCancel, ButtonResult.OK);
                 if (result.Result == ButtonResult.OK)
                 {
                     // An OK result that has no Value record is treated as a fatal error, and the

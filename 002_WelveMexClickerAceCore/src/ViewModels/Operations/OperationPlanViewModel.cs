@@ -15,22 +15,17 @@ using Microsoft.Xaml.Behaviors;
 using WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch;
 using WelveMex.ClickerAce.Builtin.Plugin.StartupState;
 using WelveMex.ClickerAce.Core.Commands;
-using WelveMex.ClickerAce.Core.Events;
 using WelveMex.ClickerAce.Core.Models.Operations;
 using WelveMex.ClickerAce.Core.PubSubEvents;
 using WelveMex.ClickerAce.Core.Reactive;
 using WelveMex.ClickerAce.Core.Views.Dialogs.Window;
 using WelveMex.ClickerAce.Library;
-using WelveMex.ClickerAce.Library.Imaging;
 using WelveMex.ClickerAce.Library.Operations;
+using WelveMex.ClickerAce.Library.Services;
 using WelveMex.ClickerAce.Plugin;
-using WelveMex.ClickerAce.Plugin.Attributes;
 using WelveMex.ClickerAce.Plugin.Commands;
-using WelveMex.ClickerAce.Plugin.Group;
-using WelveMex.ClickerAce.Plugin.Imaging;
 using WelveMex.ClickerAce.Plugin.Interfaces;
 using WelveMex.ClickerAce.Plugin.Operations;
-using WelveMex.ClickerAce.Plugin.Variables;
 using WelveMex.Common;
 using WelveMex.Common.CommandHistories;
 using WelveMex.Logging;
@@ -1810,7 +1805,7 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Operations
 		}
 
 		/// <summary>
-		/// Builds a text listing by running the plan through PlayPlan with an operateType callback;
+		/// Builds a text listing by running the plan through PlayPlan with a playAction callback;
 		/// each step gives one "flowTitle&lt;TAB&gt;title" line.
 		/// </summary>
 		private async Task CallOutputEvent()
@@ -1821,7 +1816,7 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Operations
 				await this.PlanManager.PlayPlan(
 					this.DialogService,
 					this.EventAggregator,
-					operateType: (op, flowTitle, operateType) =>
+					playAction: (op, flowTitle, operateType) =>
 					{
 						var plugin = op.Plugin;
 
@@ -1830,8 +1825,8 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Operations
 							return;
 						}
 
-						// Conditional branches are listed only on their Run action.
-						if (plugin is ConditionalBranchPlugin && operateType != PlanManager.OperationActionType.Run)
+						// Conditional branches are listed only on their Operate action.
+						if (plugin is ConditionalBranchPlugin && operateType != PlanManager.OperationActionType.Operate)
 						{
 							return;
 						}

@@ -1,5 +1,4 @@
 using WelveMex.ClickerAce.Library;
-using WelveMex.ClickerAce.Library.Models;
 using WelveMex.ClickerAce.Library.Services;
 using WelveMex.Common;
 using WelveMex.Logging;

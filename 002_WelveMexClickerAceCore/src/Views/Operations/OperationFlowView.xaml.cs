@@ -2,6 +2,8 @@ using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Input;
+using WelveMex.ClickerAce.Core.ViewModels.Operations;
 using WelveMex.ClickerAce.Library.Operations;
 #pragma warning disable 1591
 
@@ -34,6 +36,23 @@ namespace WelveMex.ClickerAce.Core.Views.Operations
                         viewCol.CustomSort = new CustomSorter();
                     }
                 }
+            }
+        }
+
+        private void OperationFlow_GotFocus(object sender, RoutedEventArgs e)
+        {
+            (DataContext as OperationFlowViewModel)?.OperationFlowGotFocusCommand?.Execute();
+        }
+
+        /// <summary>
+        /// A double click on a step edits it, unless the view only shows the flow.
+        /// </summary>
+        private void OperationItem_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            if (DataContext is OperationFlowViewModel viewModel && viewModel.IsEnableEvents.Value
+                && viewModel.OperationListDoubleClickCommand?.CanExecute() == true)
+            {
+                viewModel.OperationListDoubleClickCommand.Execute(((OperationItem)sender).Data);
             }
         }
 

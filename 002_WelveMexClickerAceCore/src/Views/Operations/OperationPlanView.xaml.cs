@@ -1,12 +1,12 @@
 using System;
 using System.Windows.Controls;
 using Unity;
-using ClickerAce.Core.Utilities;
 using Prism.Events;
 using System.Windows.Media.Imaging;
 using WelveMex.ClickerAce.Core.PubSubEvents;
 using System.Windows;
 using WelveMex.ClickerAce.Core.Views.Commons;
+using WelveMex.ClickerAce.Core.ViewModels.Operations;
 
 namespace WelveMex.ClickerAce.Core.Views.Operations
 {
@@ -30,6 +30,16 @@ namespace WelveMex.ClickerAce.Core.Views.Operations
         public void Dispose()
         {
             EventAggregator.GetEvent<PubSubEvent<GetControlImageEvent>>().Unsubscribe(CopyControlImage);
+        }
+
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            (DataContext as OperationPlanViewModel)?.OnLoadedCommand.Execute();
+        }
+
+        private void OperationList_GotFocus(object sender, RoutedEventArgs e)
+        {
+            (DataContext as OperationPlanViewModel)?.OperationListGotFocusCommand.Execute();
         }
 
         void CopyControlImage(GetControlImageEvent e)

@@ -1,0 +1,94 @@
+using System;
+using System.Linq;
+using System.Windows;
+using WelveMex.ClickerAce.Builtin.Plugin;
+using WelveMex.ClickerAce.Core;
+using WelveMex.ClickerAce.Interface.Events;
+using WelveMex.ClickerAce.Library;
+using WelveMex.ClickerAce.Library.Operations;
+using WelveMex.ClickerAce.Plugin;
+using WelveMex.Logging;
+using WelveMex.Wpf.Framework;
+using WelveMex.Wpf.Framework.Extensions;
+using Prism.Events;
+using Prism.Ioc;
+using Prism.Modularity;
+using Prism.Regions;
+using Prism.Services.Dialogs;
+using Prism.Unity;
+
+namespace ClickerAce
+{
+    /// <summary>
+    /// The program: settings and log, the modules (the fixed ones and those of the plug-in assemblies),
+    /// the main window and the first plan tab.
+    /// </summary>
+    public partial class App : PrismApplication
+    {
+        private string[] _args;
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            _args = e.Args;
+            // The settings are read before any view model asks for them.
+            _ = SettingManager.Instance;
+            OsLogger.Info("ClickerAce started.");
+            base.OnStartup(e);
+        }
+
+        protected override void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+        }
+
+        protected override void ConfigureModuleCatalog(IModuleCatalog moduleCatalog)
+        {
+            moduleCatalog.AddModule<FrameworkModule>();
+            moduleCatalog.AddModule<ClickerAceCoreModule>();
+            moduleCatalog.AddModule<BuiltinPluginModule>();
+            // Each plug-in assembly beside the program brings its own module.
+            foreach (var moduleType in PluginManager.Instance.Plugins
+                .Select(p => p.GetType().Assembly).Distinct()
+                .SelectMany(a => a.GetTypes())
+                .Where(t => typeof(IModule).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract))
+            {
+                moduleCatalog.AddModule(moduleType);
+            }
+        }
+
+        protected override Window CreateShell() => Container.Resolve<MainWindow>();
+
+        protected override void OnInitialized()
+        {
+            base.OnInitialized();
+
+            var eventAggregator = Container.Resolve<IEventAggregator>();
+            var dialogService = Container.Resolve<IDialogService>();
+            var externalPlan = new ExternalPlanRunner(dialogService, eventAggregator);
+            eventAggregator.GetEvent<PubSubEvent<ExecutePlanData>>().Subscribe(externalPlan.ExecutePlan, true);
+
+            Container.Resolve<IRegionManager>().RequestNavigate("PlanRegion", "OperationPlanView",
+                new NavigationParameters { { "Plan", OpenFirstPlan(dialogService) } });
+        }
+
+        /// <summary>
+        /// The plan named on the command line (a bare path, possibly split at its spaces), else a new plan.
+        /// </summary>
+        private OperationPlan OpenFirstPlan(IDialogService dialogService)
+        {
+            if (_args.Any())
+            {
+                var filePath = string.Join(" ", _args);
+                try
+                {
+                    return PlanManagers.Instance.Load(filePath).Plan.Value;
+                }
+                catch (Exception ex)
+                {
+                    OsLogger.Warn(ex);
+                    dialogService.ShowMessageDialog($"操作プラン[{filePath}]を開けませんでした。[{ex.Message}]", "ClickerAce");
+                }
+            }
+            return PlanManagers.Instance.NewPlan().Plan.Value;
+        }
+    }
+}

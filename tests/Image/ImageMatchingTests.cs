@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Loader;
 using System.Threading;
 using OpenCvSharp;
 using Xunit;
@@ -14,22 +13,12 @@ namespace WelveMex.Tests.Image
     /// <summary>
     /// The image search step's template matching (IipUtils.ImageIdentificationImpl, which the step and its editor reach
     /// through the BitmapSource conversions) on images drawn here; the screen capture and those conversions need
-    /// Windows and WPF and are left aside. Its hits keep a System.Windows.Rect, which the runtime's WindowsBase facade
-    /// lacks, so the plug-in is loaded beside Debian's Mono WindowsBase (libmono-windowsbase4.0-cil).
-    /// OpenCV's native runtime is served for linux-x64 only (and needs libgtk-3-0).
+    /// Windows and WPF's native parts and are left aside. OpenCV's native runtime is served for linux-x64 only
+    /// (and needs libgtk-3-0).
     /// </summary>
     public class ImageMatchingTests
     {
-        private const string MonoWindowsBase = "/usr/lib/mono/4.5/WindowsBase.dll";
-
-        private class PluginContext : AssemblyLoadContext
-        {
-            protected override Assembly Load(AssemblyName name)
-                => name.Name == "WindowsBase" ? LoadFromAssemblyPath(MonoWindowsBase) : null;
-        }
-
-        private static readonly MethodInfo Matching = new PluginContext()
-            .LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, "WelveMex.ImageIdentificationPlugin.dll"))
+        private static readonly MethodInfo Matching = typeof(WelveMex.ImageIdentificationPlugin.Plugin).Assembly
             .GetType("WelveMex.ImageIdentificationPlugin.Commons.IipUtils", true)
             .GetMethod("ImageIdentificationImpl", BindingFlags.NonPublic | BindingFlags.Static);
 

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch;
 using WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch.Enums;
 using WelveMex.ClickerAce.Builtin.Plugin.LoopGroup;
@@ -12,6 +14,7 @@ using WelveMex.ClickerAce.Interface.Builtin.Plugin;
 using WelveMex.ClickerAce.Library;
 using WelveMex.ClickerAce.Library.Operations;
 using WelveMex.ClickerAce.Plugin;
+using WelveMex.ClickerAce.Plugin.Exceptions;
 using WelveMex.Common;
 using Xunit;
 
@@ -143,6 +146,26 @@ namespace WelveMex.Tests.Library
             {
                 Directory.Delete(folder, true);
             }
+        }
+    
+        /// <summary>
+        /// Without an enabled licence a licence-only step fails in a normal play and the play stops there; free steps play.
+        /// </summary>
+        [Fact]
+        public async Task ALicenceOnlyStepFailsInANormalPlayWithoutALicence()
+        {
+            var sleep = manager.AddOperate(Sleep(1));
+            var calc = manager.AddOperate(new CalcConverterPlugin.PluginRecord { Formula = "1+1", Variable = new VariableParameter("sum") });
+            var played = new List<OperateInfo>();
+            var variables = new Dictionary<string, object>();
+
+            await manager.ExecuteOperationAsync(null, null, canNext: op => { played.Add(op); return true; },
+                cancellationToken: CancellationToken.None, variableParameters: variables);
+
+            Assert.Contains(sleep, played);
+            Assert.DoesNotContain(calc, played);
+            Assert.IsType<RequireLicensePluginException>(calc.PlayFailureException);
+            Assert.False(variables.ContainsKey("sum"));
         }
     }
 }

@@ -7,6 +7,7 @@ using WelveMex.ClickerAce.Interface.Events;
 using WelveMex.ClickerAce.Library;
 using WelveMex.ClickerAce.Library.Operations;
 using WelveMex.ClickerAce.Plugin;
+using WelveMex.Common;
 using WelveMex.Logging;
 using WelveMex.Wpf.Framework;
 using WelveMex.Wpf.Framework.Extensions;
@@ -66,18 +67,27 @@ namespace ClickerAce
             var externalPlan = new ExternalPlanRunner(dialogService, eventAggregator);
             eventAggregator.GetEvent<PubSubEvent<ExecutePlanData>>().Subscribe(externalPlan.ExecutePlan, true);
 
-            Container.Resolve<IRegionManager>().RequestNavigate("PlanRegion", "OperationPlanView",
-                new NavigationParameters { { "Plan", OpenFirstPlan(dialogService) } });
+            var parameters = new NavigationParameters { { "Plan", OpenFirstPlan(dialogService) } };
+            // The switches /AutoPlay, /ExitOnAutoPlay and /ShowAutoPlayMessage [false] after the plan path
+            // become the plan tab's auto-play parameters.
+            var switches = OsArguments.Parse(_args);
+            foreach (var name in new[] { "AutoPlay", "ExitOnAutoPlay", "ShowAutoPlayMessage" })
+            {
+                if (switches.TryGetValue(name, out var value))
+                    parameters.Add(name, value == null || value.IsTrue());
+            }
+            Container.Resolve<IRegionManager>().RequestNavigate("PlanRegion", "OperationPlanView", parameters);
         }
 
         /// <summary>
-        /// The plan named on the command line (a bare path, possibly split at its spaces), else a new plan.
+        /// The plan named on the command line before any switch (a bare path, possibly split at its spaces), else a new plan.
         /// </summary>
         private OperationPlan OpenFirstPlan(IDialogService dialogService)
         {
-            if (_args.Any())
+            var words = _args.TakeWhile(a => !a.StartsWith("/")).ToArray();
+            if (words.Any())
             {
-                var filePath = string.Join(" ", _args);
+                var filePath = string.Join(" ", words);
                 try
                 {
                     return PlanManagers.Instance.Load(filePath).Plan.Value;

@@ -6,6 +6,7 @@ using WelveMex.ClickerAce.Core;
 using WelveMex.ClickerAce.Interface.Events;
 using WelveMex.ClickerAce.Library;
 using WelveMex.ClickerAce.Library.Operations;
+using WelveMex.ClickerAce.Library.Services;
 using WelveMex.ClickerAce.Plugin;
 using WelveMex.Common;
 using WelveMex.Logging;
@@ -64,8 +65,9 @@ namespace ClickerAce
 
             var eventAggregator = Container.Resolve<IEventAggregator>();
             var dialogService = Container.Resolve<IDialogService>();
-            var externalPlan = new ExternalPlanRunner(dialogService, eventAggregator);
-            eventAggregator.GetEvent<PubSubEvent<ExecutePlanData>>().Subscribe(externalPlan.ExecutePlan, true);
+            // The external-plan step asks for another plan; it plays as a normal run, so the licence check stays.
+            eventAggregator.GetEvent<PubSubEvent<ExecutePlanData>>().Subscribe(
+                planData => ServiceProgramManager.ExecutePlan(planData, dialogService, eventAggregator, false), true);
 
             var parameters = new NavigationParameters { { "Plan", OpenFirstPlan(dialogService) } };
             // The switches /AutoPlay, /ExitOnAutoPlay and /ShowAutoPlayMessage [false] after the plan path

@@ -18,6 +18,7 @@ using WelveMex.ClickerAce.Interface.Events;
 using WelveMex.ClickerAce.Library;
 using WelveMex.ClickerAce.Library.Exceptions;
 using WelveMex.ClickerAce.Library.Operations;
+using WelveMex.ClickerAce.Library.Services;
 using WelveMex.ClickerAce.Plugin;
 using Xunit;
 
@@ -146,10 +147,22 @@ namespace WelveMex.Tests.Builtin
             Assert.Contains(targetStep, played);
         }
 
+        /// <summary>
+        /// The external-plan step plays another plan file with the play's variables, through the handler the program
+        /// subscribes (a normal run), and keeps the result in its variable.
+        /// </summary>
         [Fact]
-        public async Task TheExternalPlanStepAsksForThePlanAndKeepsItsResult()
+        public async Task TheExternalPlanStepPlaysThePlanFileAndKeepsItsResult()
         {
-            var planPath = Path.Combine(folder, "main.capl");
+            var sub = PlanManagers.Instance.NewPlan(false);
+            var subLoop = (OperateGroupInfo)sub.AddOperate(new LoopGroupRecord
+            {
+                VarLoopCount = new LoopCountParameter(2),
+                GetLoopCountVariable = new VariableParameter("pass"),
+            });
+            sub.AddOperate(subLoop, new SleepRecord());
+            Assert.True(sub.SaveAs(Path.Combine(folder, "sub.capl")));
+            sub.ClosePlan();
             manager.AddOperate(new PlanIncludeRecord
             {
                 PlanFilePath = "sub.capl",
@@ -157,21 +170,14 @@ namespace WelveMex.Tests.Builtin
                 IsFailEvenContinue = true,
                 PlanExecuteResult = new VariableParameter("result", typeof(bool)),
             });
-            Assert.True(manager.SaveAs(planPath));
+            Assert.True(manager.SaveAs(Path.Combine(folder, "main.capl")));
             var events = new EventAggregator();
-            var requests = new List<ExecutePlanData>();
-            events.GetEvent<PubSubEvent<ExecutePlanData>>().Subscribe(data =>
-            {
-                requests.Add(data);
-                data.SetResultAction(false);
-            }, true);
+            events.GetEvent<PubSubEvent<ExecutePlanData>>().Subscribe(
+                data => ServiceProgramManager.ExecutePlan(data, null, events, false), true);
 
             await Play(events: events);
 
-            var request = Assert.Single(requests);
-            Assert.Equal(("sub.capl", planPath, true, true), (request.FilePath, request.PlanFilePath, request.IsUseRelative, request.IsFailEvenContinue));
-            Assert.Same(variables, request.VariableParameters);
-            Assert.Equal(false, variables["result"]);
+            Assert.Equal((true, 2), (variables["result"], variables["pass"]));
         }
 
         /// <summary>

@@ -312,11 +312,14 @@ namespace WelveMex.ClickerAce.Library.Services
             });
         }
 
+        private void ExecutePlan(ExecutePlanData planData) => ExecutePlan(planData, null, EventAggregator, true);
+
         /// <summary>
         /// Runs one plan in response to an ExecutePlanData event. SetResultAction always receives
-        /// the outcome, even when an exception is thrown.
+        /// the outcome, even when an exception is thrown. The program plays it as a normal run
+        /// (isService false), with its own dialog service and aggregator.
         /// </summary>
-        private void ExecutePlan(ExecutePlanData planData)
+        public static void ExecutePlan(ExecutePlanData planData, IDialogService dialogService, IEventAggregator eventAggregator, bool isService)
         {
             OperateInfo failOperate = null;
             var isSuccess = true;
@@ -331,20 +334,20 @@ namespace WelveMex.ClickerAce.Library.Services
                     var relative = new Uri(current, planData.FilePath);
                     filePath = relative.LocalPath;
                 }
-                using (var pm = PlanManagers.Load(filePath, false, false))
+                using (var pm = OsSingleton<PlanManagers>.Instance.Load(filePath, false, false))
                 {
-                    if (pm.Operations.Any(o => o?.Plugin is IDisableServicePlugin))
+                    if (isService && pm.Operations.Any(o => o?.Plugin is IDisableServicePlugin))
                     {
                         throw new NotSupportedServiceException();
                     }
 
                     pm
                         .ExecuteOperationAsync(
-                            dialogService: null,
-                            eventAggregator: EventAggregator,
+                            dialogService: dialogService,
+                            eventAggregator: eventAggregator,
                             cancellationToken: planData.CancellationToken,
                             variableParameters: planData.VariableParameters,
-                            isService: true)
+                            isService: isService)
                         .Wait(planData.CancellationToken);
                     // The first operation holding a PlayFailureException turns the whole run into
                     // a failure.

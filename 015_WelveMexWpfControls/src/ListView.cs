@@ -92,7 +92,7 @@ public class ListView : System.Windows.Controls.ListView
 	/// <summary>
 	/// 指定オブジェクト以下のオブジェクトから指定した型のオブジェクトを再帰的に取得し返却する。
 	/// </summary>
-	private static T? GetAnyChild<T>(DependencyObject parent)
+	public static T? GetAnyChild<T>(DependencyObject parent)
 		where T : DependencyObject
 	{
 		// The search returns the first match met in stack order, not necessarily the nearest one,

@@ -53,33 +53,6 @@ namespace WelveMex.ClickerAce.Core.Views.Commons
         /// </summary>
         public static T GetAnyChild<T>(this DependencyObject parent)
             where T : DependencyObject
-        {
-            // The search returns the first match met in stack order, not necessarily the nearest one,
-            // and does not test the parent itself.
-            if (parent == null)
-                return null;
-
-            Stack<DependencyObject> stack = new Stack<DependencyObject>();
-            stack.Push(parent);
-
-            while (stack.Any())
-            {
-                parent = stack.Pop();
-
-                for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
-                {
-                    var child = VisualTreeHelper.GetChild(parent, i);
-                    if (child is T childViewer)
-                    {
-                        return childViewer;
-                    }
-                    else
-                    {
-                        stack.Push(child);
-                    }
-                }
-            }
-            return null;
-        }
+            => WelveMex.Wpf.Controls.ListView.GetAnyChild<T>(parent);
     }
 }

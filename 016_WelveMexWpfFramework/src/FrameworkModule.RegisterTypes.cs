@@ -2,7 +2,6 @@ using System.Windows;
 using Prism.Ioc;
 using WelveMex.Wpf.Framework.DependencyInjections;
 using WelveMex.Wpf.Framework.Services;
-using WelveMex.Wpf.Framework.ViewModels.Dialogs;
 using WelveMex.Wpf.Framework.Views.Dialogs;
 
 namespace WelveMex.Wpf.Framework;
@@ -15,8 +14,8 @@ public partial class FrameworkModule
     /// </summary>
     public void RegisterTypes(IContainerRegistry containerRegistry)
     {
-        containerRegistry.RegisterDialog<MessageDialog, MessageDialogViewModel>(nameof(MessageDialog));
-        containerRegistry.RegisterDialog<CheckableMessageDialog, CheckableMessageDialogViewModel>(nameof(CheckableMessageDialog));
+        containerRegistry.RegisterDynamicDialog<MessageDialog>();
+        containerRegistry.RegisterDynamicDialog<CheckableMessageDialog>();
 
         containerRegistry.RegisterSingleton<ICommonDialogService, CommonDialogService>();
         // Modules register on the UI thread, so this is the application's dispatcher.

@@ -26,6 +26,11 @@ namespace CalcConverterPlugin.ViewModels
         [RequiredValidator(ErrorMessage = "必須入力")]
         public ReactiveProperty<string> FormulaText { get; }
 
+        /// <summary>
+        /// The formula's validation message, shown above the formula; null while it is valid.
+        /// </summary>
+        public ReadOnlyReactivePropertySlim<string> FormulaTextErrorMessage { get; }
+
         [RequiredValidator(ErrorMessage = "必須入力")]
         [VariableNameValidator]
         public ReactiveProperty<string> VariableName { get; }
@@ -66,6 +71,9 @@ namespace CalcConverterPlugin.ViewModels
                                                   }
                                                   return null;
                                               })
+                                              .AddTo(ReactiveDisposer);
+            FormulaTextErrorMessage = FormulaText.ObserveValidationErrorMessage()
+                                              .ToReadOnlyReactivePropertySlim()
                                               .AddTo(ReactiveDisposer);
 
             // Defaults to "計算結果" for new records; the field is read-only in the view.

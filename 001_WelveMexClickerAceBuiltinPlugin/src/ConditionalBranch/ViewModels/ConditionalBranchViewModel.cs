@@ -178,7 +178,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch.ViewModels
             // Any OK dialog result carrying a "Value" operation becomes the branch target.
             eventAggregator.GetEvent<PubSubEvent<IDialogResult>>().Subscribe(res =>
             {
-                if (res.Result == ButtonResult.OK && res.Parameters.TryGetValue("Value", out IOperateInfo se))
+                if (res?.Result == ButtonResult.OK && res.Parameters.TryGetValue("Value", out IOperateInfo se))
                 {
                     SelectedBranchOperation.Value = se;
                 }

@@ -1,11 +1,12 @@
 using System.Windows;
 using System.Windows.Data;
+using System.Windows.Media;
 
 namespace WelveMex.ImageIdentificationPlugin.Views.Converters
 {
     /// <summary>
-    /// Builds WPF path markup for a cross centered on the point, with arms 10 units each side. A
-    /// non-Point value gives an empty path.
+    /// Builds the geometry of a cross centered on the point, with arms 10 units each side (a Path's
+    /// Data takes no markup string from a converter). A non-Point value gives an empty path.
     /// </summary>
     public class PointToCrossPathConverter : IValueConverter
     {
@@ -20,7 +21,7 @@ namespace WelveMex.ImageIdentificationPlugin.Views.Converters
 
             // The 10 here is written directly and does not use the length constant. A point
             // (50,20) gives "M50,10 50,30 M40,20 60,20".
-            return $"M{x},{y - 10} {x},{y + 10} M{x - 10},{y} {x + 10},{y}";
+            return Geometry.Parse($"M{x},{y - 10} {x},{y + 10} M{x - 10},{y} {x + 10},{y}");
         }
 
         public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)

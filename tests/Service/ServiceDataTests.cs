@@ -33,8 +33,16 @@ namespace WelveMex.Tests.Service
                 var folder = Path.Combine(work, data.UniqueId.ToString());
                 Directory.CreateDirectory(folder);
 
+                Assert.Equal(planPath, data.FilePath);
                 Assert.True(data.Save(folder));
                 Assert.Equal("plan", File.ReadAllText(Path.Combine(folder, "nightly.capl")));
+                Assert.Equal(Path.Combine(folder, "nightly.capl"), data.FilePath);
+
+                // Renamed after the user's file has gone: the service's copy is saved again.
+                File.Delete(planPath);
+                var renamedFolder = Directory.CreateDirectory(Path.Combine(work, "renamed")).FullName;
+                Assert.True(new ServiceData("renamed", data).Save(renamedFolder));
+                Assert.Equal("plan", File.ReadAllText(Path.Combine(renamedFolder, "nightly.capl")));
 
                 var manager = ListManager.Instance;
                 Assert.True(manager.Save(new[] { data }));

@@ -52,6 +52,7 @@ namespace WelveMex.ClickerAce.Library.Services
             Name = name;
             UniqueId = baseData?.UniqueId ?? Guid.NewGuid();
             OriginalFileName = planFilePath;
+            FilePath = planFilePath;
         }
 
         [DataMember]
@@ -67,7 +68,7 @@ namespace WelveMex.ClickerAce.Library.Services
         public string OriginalFileName { get; private set; }
 
         /// <summary>
-        /// The copy of the plan that the service plays.
+        /// The copy of the plan that the service plays; the user's plan file until it is copied.
         /// </summary>
         [DataMember(EmitDefaultValue = false)]
         public string FilePath { get; private set; }
@@ -90,17 +91,18 @@ namespace WelveMex.ClickerAce.Library.Services
         /// <summary>
         /// The plan, read from the user's file, or from the service's copy when the user's file is gone.
         /// </summary>
-        public OperationPlan Plan => _plan ??= PlanManagers.Instance.Load(
-            File.Exists(OriginalFileName) ? OriginalFileName : FilePath, false, false).Plan.Value;
+        public OperationPlan Plan => _plan ??= PlanManagers.Instance.Load(PlanSource, false, false).Plan.Value;
         private OperationPlan _plan;
 
+        private string PlanSource => File.Exists(OriginalFileName) ? OriginalFileName : FilePath;
+
         /// <summary>
-        /// Copies the user's plan file into the folder, and plays that copy from then on.
+        /// Copies the plan (the user's file, or the service's copy when it is gone) into the folder, and plays that copy from then on.
         /// </summary>
         public bool Save(string folderPath)
         {
             var filePath = Path.Combine(folderPath, Path.GetFileName(OriginalFileName));
-            File.Copy(OriginalFileName, filePath, true);
+            File.Copy(PlanSource, filePath, true);
             FilePath = filePath;
             return true;
         }

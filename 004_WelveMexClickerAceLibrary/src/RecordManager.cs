@@ -9,7 +9,7 @@ namespace WelveMex.ClickerAce.Library
 {
     /// <summary>
     /// Records the user's input: while recording, the recording plug-ins report each action and
-    /// its record is added to the end of the active plan.
+    /// its record is added to the end of the active plan, as the editor adds a step there.
     /// </summary>
     public class RecordManager : SingletonModelBase<RecordManager>
     {
@@ -62,7 +62,18 @@ namespace WelveMex.ClickerAce.Library
                 return;
             }
 
-            OsSingleton<PlanManagers>.Instance.ActivePlan?.AddOperate(e.RecordData);
+            // Added as the editor adds a step at the end of the plan: into a step group of its own
+            // after the last one, each one undo step.
+            var plan = OsSingleton<PlanManagers>.Instance.ActivePlan;
+            var last = plan?.Plan.Value.Route.LastChild;
+            if (last == null)
+            {
+                plan?.AddOperate(e.RecordData);
+            }
+            else
+            {
+                plan.InsertAfterTitleGroup(last, e.RecordData);
+            }
         }
     }
 }

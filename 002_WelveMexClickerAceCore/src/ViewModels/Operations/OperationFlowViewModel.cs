@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Windows;
 using WelveMex.ClickerAce.Core.Commands;
 using WelveMex.ClickerAce.Core.Models.Operations;
@@ -54,6 +55,12 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Operations
                 .ToReactivePropertyAsSynchronized(s => s.Value).AddTo(ReactiveDisposable);
             SelectedFlowItems = PlanState.SelectedFlowItems
                 .ToReactivePropertySlimAsSynchronized(s => s.Value).AddTo(ReactiveDisposable);
+            TestPlayStart = PlanManager.ObserveProperty(m => m.TestPlayStart)
+                .ToReadOnlyReactivePropertySlim().AddTo(ReactiveDisposable);
+            // The test-play range is drawn to the stop set last.
+            TestPlayStop = PlanManager.TestPlayStops.CollectionChangedAsObservable()
+                .Select(_ => PlanManager.TestPlayStops.LastOrDefault())
+                .ToReadOnlyReactivePropertySlim(PlanManager.TestPlayStops.LastOrDefault()).AddTo(ReactiveDisposable);
             IsPlaying = PlanManager.ObserveProperty(m => m.IsPlaying)
                 .ToReadOnlyReactivePropertySlim().AddTo(ReactiveDisposable);
             IsRecoding = RecordManager
@@ -131,6 +138,8 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Operations
 
         public ReactiveProperty<OperateInfo> SelectedFlowItem { get; private set; }
         public ReactivePropertySlim<ObservableCollection<object>> SelectedFlowItems { get; private set; }
+        public ReadOnlyReactivePropertySlim<OperateInfo> TestPlayStart { get; private set; }
+        public ReadOnlyReactivePropertySlim<OperateInfo> TestPlayStop { get; private set; }
         #endregion
 
         #region Process

@@ -12,12 +12,10 @@ namespace Google.Apis.Gmail.v1
     {
         public GmailService(BaseClientService.Initializer initializer)
         {
-            Initializer = initializer ?? throw new ArgumentNullException(nameof(initializer));
+            if (initializer == null)
+                throw new ArgumentNullException(nameof(initializer));
             Users = new UsersResource();
         }
-
-        /// <summary>The settings (application name, credential) the service was created with.</summary>
-        public BaseClientService.Initializer Initializer { get; }
 
         public UsersResource Users { get; }
 

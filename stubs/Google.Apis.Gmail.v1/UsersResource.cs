@@ -19,23 +19,16 @@ namespace Google.Apis.Gmail.v1
             /// <summary>A request to send body (its Raw holds the base64url RFC 2822 message) as userId ("me": the signed-in user).</summary>
             public SendRequest Send(Data.Message body, string userId)
             {
-                return new SendRequest(body ?? throw new ArgumentNullException(nameof(body)),
-                    userId ?? throw new ArgumentNullException(nameof(userId)));
+                if (body == null)
+                    throw new ArgumentNullException(nameof(body));
+                if (userId == null)
+                    throw new ArgumentNullException(nameof(userId));
+                return new SendRequest();
             }
 
             /// <summary>users.messages.send.</summary>
             public class SendRequest
             {
-                public SendRequest(Data.Message body, string userId)
-                {
-                    Body = body;
-                    UserId = userId;
-                }
-
-                public Data.Message Body { get; }
-
-                public string UserId { get; }
-
                 /// <summary>Always fails: there is no Gmail client in this build.</summary>
                 public Data.Message Execute()
                 {

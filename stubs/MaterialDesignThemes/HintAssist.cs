@@ -9,7 +9,5 @@ namespace MaterialDesignThemes.Wpf
             "Hint", typeof(object), typeof(HintAssist), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.Inherits));
 
         public static object GetHint(DependencyObject element) => element.GetValue(HintProperty);
-
-        public static void SetHint(DependencyObject element, object value) => element.SetValue(HintProperty, value);
     }
 }

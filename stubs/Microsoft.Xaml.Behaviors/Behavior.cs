@@ -22,9 +22,6 @@ namespace Microsoft.Xaml.Behaviors
         /// <summary>The element the behaviour is attached to, or null.</summary>
         protected DependencyObject AssociatedObject => _associatedObject;
 
-        /// <summary>The type the element must have.</summary>
-        protected Type AssociatedType => _associatedType;
-
         public void Attach(DependencyObject dependencyObject)
         {
             if (ReferenceEquals(dependencyObject, _associatedObject))

@@ -5,48 +5,38 @@ using System.Collections.Specialized;
 namespace ObservableCollections
 {
     /// <summary>
-    /// One change of a collection. For a single item, NewItem/OldItem carry it and IsSingleItem is
-    /// true; otherwise NewItems/OldItems do.
+    /// One change of a collection. For a single item, OldItem carries the item that left and
+    /// IsSingleItem is true; otherwise OldItems does.
     /// </summary>
     public readonly ref struct NotifyCollectionChangedEventArgs<T>
     {
         public readonly NotifyCollectionChangedAction Action;
         public readonly bool IsSingleItem;
-        public readonly T NewItem;
         public readonly T OldItem;
-        public readonly ReadOnlySpan<T> NewItems;
         public readonly ReadOnlySpan<T> OldItems;
-        public readonly int NewStartingIndex;
-        public readonly int OldStartingIndex;
 
         public NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction action, bool isSingleItem,
-            T newItem = default, T oldItem = default, ReadOnlySpan<T> newItems = default, ReadOnlySpan<T> oldItems = default,
-            int newStartingIndex = -1, int oldStartingIndex = -1)
+            T oldItem = default, ReadOnlySpan<T> oldItems = default)
         {
             Action = action;
             IsSingleItem = isSingleItem;
-            NewItem = newItem;
             OldItem = oldItem;
-            NewItems = newItems;
             OldItems = oldItems;
-            NewStartingIndex = newStartingIndex;
-            OldStartingIndex = oldStartingIndex;
         }
 
-        public static NotifyCollectionChangedEventArgs<T> Add(T newItem, int newStartingIndex)
+        public static NotifyCollectionChangedEventArgs<T> Add()
         {
-            return new NotifyCollectionChangedEventArgs<T>(NotifyCollectionChangedAction.Add, true, newItem: newItem, newStartingIndex: newStartingIndex);
+            return new NotifyCollectionChangedEventArgs<T>(NotifyCollectionChangedAction.Add, true);
         }
 
-        public static NotifyCollectionChangedEventArgs<T> Remove(T oldItem, int oldStartingIndex)
+        public static NotifyCollectionChangedEventArgs<T> Remove(T oldItem)
         {
-            return new NotifyCollectionChangedEventArgs<T>(NotifyCollectionChangedAction.Remove, true, oldItem: oldItem, oldStartingIndex: oldStartingIndex);
+            return new NotifyCollectionChangedEventArgs<T>(NotifyCollectionChangedAction.Remove, true, oldItem);
         }
 
-        public static NotifyCollectionChangedEventArgs<T> Replace(T newItem, T oldItem, int startingIndex)
+        public static NotifyCollectionChangedEventArgs<T> Replace(T oldItem)
         {
-            return new NotifyCollectionChangedEventArgs<T>(NotifyCollectionChangedAction.Replace, true, newItem, oldItem,
-                newStartingIndex: startingIndex, oldStartingIndex: startingIndex);
+            return new NotifyCollectionChangedEventArgs<T>(NotifyCollectionChangedAction.Replace, true, oldItem);
         }
 
         /// <summary>Everything went; single-item form with default items, so handlers dispose nothing.</summary>

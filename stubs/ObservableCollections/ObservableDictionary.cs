@@ -11,7 +11,7 @@ namespace ObservableCollections
     /// Add for a new key, Replace whenever an existing key is assigned (even with the same value),
     /// Remove with the removed pair, Reset on Clear.
     /// </summary>
-    public sealed class ObservableDictionary<TKey, TValue> : IDictionary<TKey, TValue>, IReadOnlyDictionary<TKey, TValue>
+    public sealed class ObservableDictionary<TKey, TValue> : IDictionary<TKey, TValue>
     {
         private readonly Dictionary<TKey, TValue> _dictionary = new Dictionary<TKey, TValue>();
 
@@ -37,13 +37,12 @@ namespace ObservableCollections
                     if (_dictionary.TryGetValue(key, out var oldValue))
                     {
                         _dictionary[key] = value;
-                        Raise(NotifyCollectionChangedEventArgs<KeyValuePair<TKey, TValue>>.Replace(
-                            new KeyValuePair<TKey, TValue>(key, value), new KeyValuePair<TKey, TValue>(key, oldValue), -1));
+                        Raise(NotifyCollectionChangedEventArgs<KeyValuePair<TKey, TValue>>.Replace(new KeyValuePair<TKey, TValue>(key, oldValue)));
                     }
                     else
                     {
                         _dictionary.Add(key, value);
-                        Raise(NotifyCollectionChangedEventArgs<KeyValuePair<TKey, TValue>>.Add(new KeyValuePair<TKey, TValue>(key, value), -1));
+                        Raise(NotifyCollectionChangedEventArgs<KeyValuePair<TKey, TValue>>.Add());
                     }
                 }
             }
@@ -80,17 +79,13 @@ namespace ObservableCollections
             }
         }
 
-        IEnumerable<TKey> IReadOnlyDictionary<TKey, TValue>.Keys => Keys;
-
-        IEnumerable<TValue> IReadOnlyDictionary<TKey, TValue>.Values => Values;
-
         /// <summary>Throws ArgumentException when the key is already present.</summary>
         public void Add(TKey key, TValue value)
         {
             lock (SyncRoot)
             {
                 _dictionary.Add(key, value);
-                Raise(NotifyCollectionChangedEventArgs<KeyValuePair<TKey, TValue>>.Add(new KeyValuePair<TKey, TValue>(key, value), -1));
+                Raise(NotifyCollectionChangedEventArgs<KeyValuePair<TKey, TValue>>.Add());
             }
         }
 
@@ -116,7 +111,7 @@ namespace ObservableCollections
                     return false;
 
                 _dictionary.Remove(key);
-                Raise(NotifyCollectionChangedEventArgs<KeyValuePair<TKey, TValue>>.Remove(new KeyValuePair<TKey, TValue>(key, oldValue), -1));
+                Raise(NotifyCollectionChangedEventArgs<KeyValuePair<TKey, TValue>>.Remove(new KeyValuePair<TKey, TValue>(key, oldValue)));
                 return true;
             }
         }
@@ -130,7 +125,7 @@ namespace ObservableCollections
                     return false;
 
                 _dictionary.Remove(item.Key);
-                Raise(NotifyCollectionChangedEventArgs<KeyValuePair<TKey, TValue>>.Remove(new KeyValuePair<TKey, TValue>(item.Key, value), -1));
+                Raise(NotifyCollectionChangedEventArgs<KeyValuePair<TKey, TValue>>.Remove(new KeyValuePair<TKey, TValue>(item.Key, value)));
                 return true;
             }
         }

@@ -48,9 +48,5 @@ namespace WelveMex.Tests.Core
             Shown.Add((name, parameters));
             callback(new DialogResult());
         }
-
-        public void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback) => throw new NotSupportedException();
-        public void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback, string windowName) => throw new NotSupportedException();
-        public void ShowDialog(string name, IDialogParameters parameters, Action<IDialogResult> callback, string windowName) => throw new NotSupportedException();
     }
 }

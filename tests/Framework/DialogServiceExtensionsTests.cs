@@ -23,10 +23,6 @@ namespace WelveMex.Tests.Framework
                 Parameters = parameters;
                 callback(_answer);
             }
-
-            public void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback) => throw new NotSupportedException();
-            public void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback, string windowName) => throw new NotSupportedException();
-            public void ShowDialog(string name, IDialogParameters parameters, Action<IDialogResult> callback, string windowName) => throw new NotSupportedException();
         }
 
         /// <summary>

@@ -20,18 +20,8 @@ namespace Prism.Commands
             _canExecuteMethod = canExecuteMethod ?? throw new ArgumentNullException(nameof(canExecuteMethod));
         }
 
-        public void Execute()
-        {
-            _executeMethod();
-        }
+        protected override void ExecuteCore(object parameter) => _executeMethod();
 
-        public bool CanExecute()
-        {
-            return _canExecuteMethod();
-        }
-
-        protected override void ExecuteCore(object parameter) => Execute();
-
-        protected override bool CanExecuteCore(object parameter) => CanExecute();
+        protected override bool CanExecuteCore(object parameter) => _canExecuteMethod();
     }
 }

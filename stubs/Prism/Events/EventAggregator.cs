@@ -1,18 +1,13 @@
 // Stand-in for Prism's EventAggregator, written for this project from its callers.
 using System;
 using System.Collections.Generic;
-using System.Threading;
 
 namespace Prism.Events
 {
-    /// <summary>
-    /// One event instance per type. UIThread subscribers are posted to the synchronization context
-    /// current when the aggregator was created.
-    /// </summary>
+    /// <summary>One event instance per type.</summary>
     public class EventAggregator : IEventAggregator
     {
         private readonly Dictionary<Type, EventBase> _events = new Dictionary<Type, EventBase>();
-        private readonly SynchronizationContext _synchronizationContext = SynchronizationContext.Current;
 
         public TEventType GetEvent<TEventType>() where TEventType : EventBase, new()
         {
@@ -20,7 +15,7 @@ namespace Prism.Events
             {
                 if (!_events.TryGetValue(typeof(TEventType), out var existing))
                 {
-                    existing = new TEventType { SynchronizationContext = _synchronizationContext };
+                    existing = new TEventType();
                     _events.Add(typeof(TEventType), existing);
                 }
                 return (TEventType)existing;

@@ -1,31 +1,25 @@
 // Stand-in for Prism's EventBase, written for this project from its callers.
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace Prism.Events
 {
     /// <summary>
-    /// Keeps an event's subscriptions and delivers a publication to each according to its
-    /// ThreadOption. Subscribers are held strongly until they unsubscribe or their token is disposed.
+    /// Keeps an event's subscriptions and delivers a publication to each on the publishing thread.
+    /// Subscribers are held strongly until they unsubscribe or their token is disposed.
     /// </summary>
     public abstract class EventBase
     {
         private readonly List<Subscription> _subscriptions = new List<Subscription>();
 
-        /// <summary>The context UIThread subscribers are posted to; set by the aggregator that creates the event.</summary>
-        public SynchronizationContext SynchronizationContext { get; set; }
-
-        protected SubscriptionToken AddSubscription(Delegate action, ThreadOption threadOption)
+        protected SubscriptionToken AddSubscription(Delegate action)
         {
             if (action == null)
                 throw new ArgumentNullException(nameof(action));
 
             var token = new SubscriptionToken(Unsubscribe);
             lock (_subscriptions)
-                _subscriptions.Add(new Subscription(action, threadOption, token));
+                _subscriptions.Add(new Subscription(action, token));
             return token;
         }
 
@@ -40,22 +34,10 @@ namespace Prism.Events
             }
         }
 
-        protected bool ContainsSubscription(Delegate action)
-        {
-            lock (_subscriptions)
-                return _subscriptions.Any(s => s.Action.Equals(action));
-        }
-
         public virtual void Unsubscribe(SubscriptionToken token)
         {
             lock (_subscriptions)
                 _subscriptions.RemoveAll(s => s.Token == token);
-        }
-
-        public virtual bool Contains(SubscriptionToken token)
-        {
-            lock (_subscriptions)
-                return _subscriptions.Any(s => s.Token == token);
         }
 
         /// <summary>Calls invoke with each subscriber's delegate, over a snapshot of the subscriptions.</summary>
@@ -66,35 +48,18 @@ namespace Prism.Events
                 snapshot = _subscriptions.ToArray();
 
             foreach (var subscription in snapshot)
-            {
-                var action = subscription.Action;
-                switch (subscription.ThreadOption)
-                {
-                    case ThreadOption.UIThread when SynchronizationContext != null:
-                        SynchronizationContext.Post(_ => invoke(action), null);
-                        break;
-                    case ThreadOption.BackgroundThread:
-                        Task.Run(() => invoke(action));
-                        break;
-                    default:
-                        invoke(action);
-                        break;
-                }
-            }
+                invoke(subscription.Action);
         }
 
         private sealed class Subscription
         {
-            public Subscription(Delegate action, ThreadOption threadOption, SubscriptionToken token)
+            public Subscription(Delegate action, SubscriptionToken token)
             {
                 Action = action;
-                ThreadOption = threadOption;
                 Token = token;
             }
 
             public Delegate Action { get; }
-
-            public ThreadOption ThreadOption { get; }
 
             public SubscriptionToken Token { get; }
         }

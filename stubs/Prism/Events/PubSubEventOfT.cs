@@ -13,18 +13,13 @@ namespace Prism.Events
 
         public SubscriptionToken Subscribe(Action<TPayload> action, ThreadOption threadOption)
         {
-            return AddSubscription(action, threadOption);
+            return AddSubscription(action);
         }
 
         /// <summary>Subscribers are always kept alive here, so keepSubscriberReferenceAlive changes nothing.</summary>
         public SubscriptionToken Subscribe(Action<TPayload> action, bool keepSubscriberReferenceAlive)
         {
-            return AddSubscription(action, ThreadOption.PublisherThread);
-        }
-
-        public SubscriptionToken Subscribe(Action<TPayload> action, ThreadOption threadOption, bool keepSubscriberReferenceAlive)
-        {
-            return AddSubscription(action, threadOption);
+            return AddSubscription(action);
         }
 
         public virtual void Publish(TPayload payload)
@@ -35,11 +30,6 @@ namespace Prism.Events
         public virtual void Unsubscribe(Action<TPayload> subscriber)
         {
             RemoveSubscription(subscriber);
-        }
-
-        public virtual bool Contains(Action<TPayload> subscriber)
-        {
-            return ContainsSubscription(subscriber);
         }
     }
 }

@@ -6,11 +6,5 @@ namespace Prism.Events
     {
         /// <summary>Synchronously, on the publishing thread, before Publish returns.</summary>
         PublisherThread,
-
-        /// <summary>Posted to the synchronization context the aggregator was created on (inline when there was none).</summary>
-        UIThread,
-
-        /// <summary>On a thread-pool thread.</summary>
-        BackgroundThread,
     }
 }

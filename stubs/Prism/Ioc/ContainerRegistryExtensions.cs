@@ -11,24 +11,9 @@ namespace Prism.Ioc
     /// </summary>
     public static class ContainerRegistryExtensions
     {
-        public static IContainerRegistry Register<TFrom, TTo>(this IContainerRegistry registry) where TTo : TFrom
-        {
-            return registry.Register(typeof(TFrom), typeof(TTo));
-        }
-
-        public static IContainerRegistry Register<TFrom, TTo>(this IContainerRegistry registry, string name) where TTo : TFrom
-        {
-            return registry.Register(typeof(TFrom), typeof(TTo), name);
-        }
-
         public static IContainerRegistry RegisterSingleton<TFrom, TTo>(this IContainerRegistry registry) where TTo : TFrom
         {
             return registry.RegisterSingleton(typeof(TFrom), typeof(TTo));
-        }
-
-        public static IContainerRegistry RegisterSingleton<T>(this IContainerRegistry registry)
-        {
-            return registry.RegisterSingleton(typeof(T), typeof(T));
         }
 
         public static IContainerRegistry RegisterInstance<T>(this IContainerRegistry registry, T instance)
@@ -43,12 +28,6 @@ namespace Prism.Ioc
 
         public static void RegisterForNavigation<TView>(this IContainerRegistry registry, string name = null)
         {
-            registry.RegisterForNavigation(typeof(TView), name);
-        }
-
-        public static void RegisterForNavigation<TView, TViewModel>(this IContainerRegistry registry, string name = null)
-        {
-            ViewModelLocationProvider.Register(typeof(TView).ToString(), typeof(TViewModel));
             registry.RegisterForNavigation(typeof(TView), name);
         }
 

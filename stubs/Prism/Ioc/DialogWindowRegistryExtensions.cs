@@ -10,7 +10,7 @@ namespace Prism.Ioc
     /// </summary>
     public static class DialogWindowRegistryExtensions
     {
-        /// <summary>The window dialogs are hosted in; without a name it replaces the default DialogWindow.</summary>
+        /// <summary>The window dialogs are hosted in; DialogService uses the one registered without a name and has no default.</summary>
         public static void RegisterDialogWindow<TWindow>(this IContainerRegistry registry, string name = null) where TWindow : Window, IDialogWindow
         {
             if (string.IsNullOrEmpty(name))

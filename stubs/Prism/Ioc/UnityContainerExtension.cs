@@ -11,11 +11,6 @@ namespace Prism.Ioc
     {
         private readonly Dictionary<(Type, string), Type> _namedMappings = new Dictionary<(Type, string), Type>();
 
-        public UnityContainerExtension()
-            : this(new UnityContainer())
-        {
-        }
-
         public UnityContainerExtension(IUnityContainer container)
         {
             Instance = container ?? throw new ArgumentNullException(nameof(container));

@@ -21,8 +21,6 @@ namespace Prism.Modularity
             _container = container ?? throw new ArgumentNullException(nameof(container));
         }
 
-        public IReadOnlyList<IModule> Modules => _modules;
-
         /// <summary>Creates each module not created yet and calls its RegisterTypes.</summary>
         public void RegisterTypes(IModuleCatalog catalog)
         {
@@ -45,13 +43,6 @@ namespace Prism.Modularity
         {
             while (_initializedCount < _modules.Count)
                 _modules[_initializedCount++].OnInitialized(_container);
-        }
-
-        /// <summary>Both phases at once.</summary>
-        public void Run(IModuleCatalog catalog)
-        {
-            RegisterTypes(catalog);
-            OnInitialized();
         }
     }
 }

@@ -38,11 +38,6 @@ namespace Prism.Mvvm
                 Mappings[viewTypeName] = viewModelType;
         }
 
-        public static void Register<TView, TViewModel>()
-        {
-            Register(typeof(TView).ToString(), typeof(TViewModel));
-        }
-
         /// <summary>The view model type for a view type, or null when none is mapped or found.</summary>
         public static Type GetViewModelType(Type viewType)
         {

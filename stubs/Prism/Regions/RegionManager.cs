@@ -34,12 +34,6 @@ namespace Prism.Regions
         private readonly Dictionary<string, List<KeyValuePair<string, NavigationParameters>>> _pending =
             new Dictionary<string, List<KeyValuePair<string, NavigationParameters>>>(StringComparer.Ordinal);
 
-        /// <summary>A manager that resolves views from the application's container (ContainerLocator).</summary>
-        public RegionManager()
-            : this(null)
-        {
-        }
-
         [InjectionConstructor]
         public RegionManager(IContainerExtension container)
         {

@@ -40,9 +40,6 @@ namespace Prism.Unity
             containerExtension.RegisterSingleton<IRegionManager, RegionManager>();
             containerExtension.RegisterSingleton<IDialogService, DialogService>();
 
-            // Built now, on the UI thread, so UIThread subscribers are posted to its context.
-            containerExtension.Resolve(typeof(IEventAggregator));
-
             var moduleCatalog = CreateModuleCatalog();
             containerExtension.RegisterInstance(moduleCatalog);
 

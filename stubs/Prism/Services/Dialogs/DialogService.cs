@@ -23,33 +23,13 @@ namespace Prism.Services.Dialogs
             _container = container ?? throw new ArgumentNullException(nameof(container));
         }
 
-        public void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback)
-        {
-            ShowDialogInternal(name, parameters, callback, false, null);
-        }
-
-        public void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback, string windowName)
-        {
-            ShowDialogInternal(name, parameters, callback, false, windowName);
-        }
-
         public void ShowDialog(string name, IDialogParameters parameters, Action<IDialogResult> callback)
-        {
-            ShowDialogInternal(name, parameters, callback, true, null);
-        }
-
-        public void ShowDialog(string name, IDialogParameters parameters, Action<IDialogResult> callback, string windowName)
-        {
-            ShowDialogInternal(name, parameters, callback, true, windowName);
-        }
-
-        private void ShowDialogInternal(string name, IDialogParameters parameters, Action<IDialogResult> callback, bool modal, string windowName)
         {
             // Windows live on the UI thread; a call from another thread waits there for the dialog.
             var dispatcher = Application.Current?.Dispatcher;
             if (dispatcher != null && !dispatcher.CheckAccess())
             {
-                dispatcher.Invoke(() => ShowDialogInternal(name, parameters, callback, modal, windowName));
+                dispatcher.Invoke(() => ShowDialog(name, parameters, callback));
                 return;
             }
 
@@ -57,7 +37,7 @@ namespace Prism.Services.Dialogs
             if (!(MvvmHelpers.GetDataContext(view) is IDialogAware viewModel))
                 throw new InvalidOperationException($"The view model of the dialog '{name}' must implement IDialogAware.");
 
-            var window = CreateDialogWindow(windowName);
+            var window = CreateDialogWindow();
             if (view is DependencyObject d && Dialog.GetWindowStyle(d) is Style style)
                 window.Style = style;
 
@@ -70,24 +50,15 @@ namespace Prism.Services.Dialogs
             ConfigureLifetime(window, viewModel, callback);
             viewModel.OnDialogOpened(parameters ?? new DialogParameters());
 
-            if (modal)
-                window.ShowDialog();
-            else
-                window.Show();
+            window.ShowDialog();
         }
 
-        private IDialogWindow CreateDialogWindow(string windowName)
+        /// <summary>The window registered with RegisterDialogWindow without a name; there is no default.</summary>
+        private IDialogWindow CreateDialogWindow()
         {
-            if (string.IsNullOrEmpty(windowName))
-            {
-                return _container.IsRegistered(typeof(IDialogWindow))
-                    ? (IDialogWindow)_container.Resolve(typeof(IDialogWindow))
-                    : new DialogWindow();
-            }
-
-            if (!_container.IsRegistered(typeof(IDialogWindow), windowName))
-                throw new InvalidOperationException($"No dialog window is registered under the name '{windowName}'.");
-            return (IDialogWindow)_container.Resolve(typeof(IDialogWindow), windowName);
+            if (!_container.IsRegistered(typeof(IDialogWindow)))
+                throw new InvalidOperationException("No dialog window is registered.");
+            return (IDialogWindow)_container.Resolve(typeof(IDialogWindow));
         }
 
         /// <summary>The application's active window, else its main window when it is shown.</summary>

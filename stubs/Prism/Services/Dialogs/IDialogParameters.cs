@@ -6,8 +6,6 @@ namespace Prism.Services.Dialogs
     /// <summary>Values passed into and out of a dialog; the first entry of a key wins.</summary>
     public interface IDialogParameters : IEnumerable<KeyValuePair<string, object>>
     {
-        int Count { get; }
-
         IEnumerable<string> Keys { get; }
 
         void Add(string key, object value);

@@ -21,7 +21,7 @@ namespace ObservableCollections
 
         public event NotifyCollectionChangedEventHandler<KeyValuePair<TKey, TValue>> CollectionChanged;
 
-        public object SyncRoot { get; } = new object();
+        private object SyncRoot { get; } = new object();
 
         public TValue this[TKey key]
         {

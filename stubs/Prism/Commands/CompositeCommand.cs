@@ -33,7 +33,7 @@ namespace Prism.Commands
         public event EventHandler CanExecuteChanged;
 
         /// <summary>A snapshot of the registered commands.</summary>
-        public IList<ICommand> RegisteredCommands
+        private IList<ICommand> RegisteredCommands
         {
             get
             {

@@ -16,7 +16,7 @@ namespace Prism.Ioc
             Instance = container ?? throw new ArgumentNullException(nameof(container));
         }
 
-        public IUnityContainer Instance { get; }
+        private IUnityContainer Instance { get; }
 
         public IContainerRegistry Register(Type from, Type to)
         {

@@ -11,17 +11,12 @@ namespace Prism.Ioc
     {
         private readonly Dictionary<(Type, string), Type> _namedMappings = new Dictionary<(Type, string), Type>();
 
-        public UnityContainerExtension()
-            : this(new UnityContainer())
-        {
-        }
-
         public UnityContainerExtension(IUnityContainer container)
         {
             Instance = container ?? throw new ArgumentNullException(nameof(container));
         }
 
-        public IUnityContainer Instance { get; }
+        private IUnityContainer Instance { get; }
 
         public IContainerRegistry Register(Type from, Type to)
         {

@@ -38,11 +38,12 @@ namespace WelveMex.Tests.Service
                 Assert.Equal("plan", File.ReadAllText(Path.Combine(folder, "nightly.capl")));
                 Assert.Equal(Path.Combine(folder, "nightly.capl"), data.FilePath);
 
-                // Renamed after the user's file has gone: the service's copy is saved again.
+                // Renamed after the user's file has gone: saved into its own folder again, the copy stays.
                 File.Delete(planPath);
-                var renamedFolder = Directory.CreateDirectory(Path.Combine(work, "renamed")).FullName;
-                Assert.True(new ServiceData("renamed", data).Save(renamedFolder));
-                Assert.Equal("plan", File.ReadAllText(Path.Combine(renamedFolder, "nightly.capl")));
+                var renamed = new ServiceData("renamed", data);
+                Assert.True(renamed.Save(folder));
+                Assert.Equal("plan", File.ReadAllText(Path.Combine(folder, "nightly.capl")));
+                Assert.Equal(Path.Combine(folder, "nightly.capl"), renamed.FilePath);
 
                 var manager = ListManager.Instance;
                 Assert.True(manager.Save(new[] { data }));

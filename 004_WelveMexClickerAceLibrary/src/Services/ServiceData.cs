@@ -98,11 +98,13 @@ namespace WelveMex.ClickerAce.Library.Services
 
         /// <summary>
         /// Copies the plan (the user's file, or the service's copy when it is gone) into the folder, and plays that copy from then on.
+        /// A copy that is already that file stays as it is.
         /// </summary>
         public bool Save(string folderPath)
         {
             var filePath = Path.Combine(folderPath, Path.GetFileName(OriginalFileName));
-            File.Copy(PlanSource, filePath, true);
+            if (!string.Equals(Path.GetFullPath(PlanSource), Path.GetFullPath(filePath), StringComparison.OrdinalIgnoreCase))
+                File.Copy(PlanSource, filePath, true);
             FilePath = filePath;
             return true;
         }

@@ -103,8 +103,9 @@ namespace WelveMex.ClickerAce.Library.Services
         public bool Save(string folderPath)
         {
             var filePath = Path.Combine(folderPath, Path.GetFileName(OriginalFileName));
-            if (!string.Equals(Path.GetFullPath(PlanSource), Path.GetFullPath(filePath), StringComparison.OrdinalIgnoreCase))
-                File.Copy(PlanSource, filePath, true);
+            var source = PlanSource;
+            if (!string.Equals(Path.GetFullPath(source), Path.GetFullPath(filePath), StringComparison.OrdinalIgnoreCase))
+                File.Copy(source, filePath, true);
             FilePath = filePath;
             return true;
         }

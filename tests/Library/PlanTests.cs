@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch;
@@ -148,6 +149,26 @@ namespace WelveMex.Tests.Library
             }
         }
     
+        /// <summary>
+        /// The jump data of two steps whose jumps loop back: each finds the other.
+        /// </summary>
+        [Fact]
+        public void JumpDataOfStepsThatLoopBackPointAtEachOther()
+        {
+            var a = manager.AddOperate(Sleep(1));
+            var b = manager.AddOperate(Sleep(2));
+            manager.SetFailure(b, a);
+            var type = typeof(OperationData).Assembly.GetType("WelveMex.ClickerAce.Library.Operations.OperationManager");
+            var operations = type.GetProperty("Instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy).GetValue(null);
+            OperationData Data(OperateInfo op) => (OperationData)type.GetMethod("GetDataInstance").Invoke(operations, new object[] { op });
+
+            using var first = Data(a);
+            using var second = Data(b);
+
+            Assert.Same(second, first.Success.Value);
+            Assert.Same(first, second.Failure.Value);
+        }
+
         /// <summary>
         /// Without an enabled licence a licence-only step fails in a normal play and the play stops there; free steps play.
         /// </summary>

@@ -31,6 +31,8 @@ namespace WelveMex.ClickerAce.Library.Operations
         internal OperationData(OperateInfo op)
         {
             this.Operate = op;
+            // Stored first (inside GetDataInstance's lock), so a jump back to this operation finds it.
+            this.OperationManager.DicOperation[op] = this;
             this.Success = this.Operate
                 .ObserveProperty(o => o.Success, true)
                 .Select(this.OperationManager.GetDataInstance)

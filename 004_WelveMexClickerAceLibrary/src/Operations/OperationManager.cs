@@ -19,7 +19,7 @@ namespace WelveMex.ClickerAce.Library.Operations
         /// <summary>
         /// 操作データキャッシュ
         /// </summary>
-        private Dictionary<OperateInfo, OperationData> DicOperation { get; } = new();
+        internal Dictionary<OperateInfo, OperationData> DicOperation { get; } = new();
         /// <summary>
         /// Dictionary access is only partly locked: reads, Remove and the final indexer are outside
         /// the lock.
@@ -42,14 +42,15 @@ namespace WelveMex.ClickerAce.Library.Operations
             }
 
             // The key is checked again inside the lock so two callers racing on the same op do not
-            // both Add.
+            // both build one. The new instance stores itself before it looks up its jump targets,
+            // so jumps that lead back to it find it instead of building it again.
             if (!this.DicOperation.ContainsKey(op))
             {
                 lock (lockObject)
                 {
                     if (!this.DicOperation.ContainsKey(op))
                     {
-                        this.DicOperation.Add(op, new OperationData(op));
+                        this.DicOperation[op] = new OperationData(op);
                     }
                 }
             }

@@ -150,7 +150,7 @@ namespace WelveMex.Tests.Library
         }
     
         /// <summary>
-        /// The jump data of two steps whose jumps loop back: each finds the other.
+        /// The jump data of two steps whose jumps loop back: each finds the other, and lists it as the step before it.
         /// </summary>
         [Fact]
         public void JumpDataOfStepsThatLoopBackPointAtEachOther()
@@ -167,6 +167,8 @@ namespace WelveMex.Tests.Library
 
             Assert.Same(second, first.Success.Value);
             Assert.Same(first, second.Failure.Value);
+            Assert.Contains(first, second.Previews);
+            Assert.Contains(second, first.Previews);
         }
 
         /// <summary>

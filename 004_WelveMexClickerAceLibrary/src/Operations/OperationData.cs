@@ -33,6 +33,12 @@ namespace WelveMex.ClickerAce.Library.Operations
             this.Operate = op;
             // Stored first (inside GetDataInstance's lock), so a jump back to this operation finds it.
             this.OperationManager.DicOperation[op] = this;
+            // Made before the jumps are looked up: a jump back reaches this instance while it is
+            // built, and lists itself here.
+            this.PreviewsBase = new ReactiveCollection<OperateInfo>()
+                .AddTo(ReactiveDisposer);
+            this.Previews = PreviewsBase.ToReadOnlyReactiveCollection(this.OperationManager.GetDataInstance)
+                .AddTo(ReactiveDisposer);
             this.Success = this.Operate
                 .ObserveProperty(o => o.Success, true)
                 .Select(this.OperationManager.GetDataInstance)
@@ -43,15 +49,11 @@ namespace WelveMex.ClickerAce.Library.Operations
                 .Select(this.OperationManager.GetDataInstance)
                 .ToReadOnlyReactivePropertySlim()
                 .AddTo(ReactiveDisposer);
-            this.PreviewsBase = new ReactiveCollection<OperateInfo>()
-                .AddTo(ReactiveDisposer);
-            this.Previews = PreviewsBase.ToReadOnlyReactiveCollection(this.OperationManager.GetDataInstance)
-                .AddTo(ReactiveDisposer);
-            // Pairs each value with the one before it; the initial value from ObserveProperty has
-            // no predecessor, so no pair is emitted for it.
-            this.Success.Zip(this.Success.Skip(1), (oldValue, newValue) => (newValue, oldValue))
+            // Pairs each value with the one before it; the initial value from ObserveProperty is
+            // paired with null, so the first jump target lists this operation too.
+            this.Success.StartWith((OperationData)null).Zip(this.Success, (oldValue, newValue) => (newValue, oldValue))
                 .Subscribe(SetSuccess).AddTo(ReactiveDisposer);
-            this.Failure.Zip(this.Failure.Skip(1), (oldValue, newValue) => (newValue, oldValue))
+            this.Failure.StartWith((OperationData)null).Zip(this.Failure, (oldValue, newValue) => (newValue, oldValue))
                 .Subscribe(SetFailure).AddTo(ReactiveDisposer);
         }
 

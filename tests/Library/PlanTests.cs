@@ -162,13 +162,16 @@ namespace WelveMex.Tests.Library
             var operations = type.GetProperty("Instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy).GetValue(null);
             OperationData Data(OperateInfo op) => (OperationData)type.GetMethod("GetDataInstance").Invoke(operations, new object[] { op });
 
-            using var first = Data(a);
-            using var second = Data(b);
-
-            Assert.Same(second, first.Success.Value);
-            Assert.Same(first, second.Failure.Value);
-            Assert.Contains(first, second.Previews);
-            Assert.Contains(second, first.Previews);
+            // Built off the test's synchronization context, so the Previews lists fill at once.
+            var (first, second) = Task.Run(() => (Data(a), Data(b))).Result;
+            using (first)
+            using (second)
+            {
+                Assert.Same(second, first.Success.Value);
+                Assert.Same(first, second.Failure.Value);
+                Assert.Contains(first, second.Previews);
+                Assert.Contains(second, first.Previews);
+            }
         }
 
         /// <summary>

@@ -21,8 +21,7 @@ namespace WelveMex.ClickerAce.Library.Operations
         /// </summary>
         internal Dictionary<OperateInfo, OperationData> DicOperation { get; } = new();
         /// <summary>
-        /// Dictionary access is only partly locked: reads, Remove and the final indexer are outside
-        /// the lock.
+        /// Guards every access to DicOperation.
         /// </summary>
         private readonly object lockObject = new();
         private OperationManager()
@@ -41,25 +40,24 @@ namespace WelveMex.ClickerAce.Library.Operations
                 return null;
             }
 
-            // The key is checked again inside the lock so two callers racing on the same op do not
-            // both build one. The new instance stores itself before it looks up its jump targets,
-            // so jumps that lead back to it find it instead of building it again.
-            if (!this.DicOperation.ContainsKey(op))
+            // The new instance stores itself before it looks up its jump targets, so jumps that
+            // lead back to it find it instead of building it again.
+            lock (lockObject)
             {
-                lock (lockObject)
+                if (!this.DicOperation.ContainsKey(op))
                 {
-                    if (!this.DicOperation.ContainsKey(op))
-                    {
-                        this.DicOperation[op] = new OperationData(op);
-                    }
+                    this.DicOperation[op] = new OperationData(op);
                 }
+                return this.DicOperation[op];
             }
-            return this.DicOperation[op];
         }
 
         public void ReleaseDataInstance(OperateInfo op)
         {
-            this.DicOperation.Remove(op);
+            lock (lockObject)
+            {
+                this.DicOperation.Remove(op);
+            }
         }
     }
 

@@ -231,10 +231,9 @@ namespace WelveMex.ClickerAce.Library
                 targetOperations = OperationsBase;
             }
 
-            // The filtered targetOperations is not used below, so candidates always come from
-            // every operation. Readable properties are scanned by reflection for single parameters
-            // and parameter lists.
-            var vars = OperationsBase.Select(o => o.RecordData).OfType<IVariableParameterPluginRecord>()
+            // Readable properties of the target operations are scanned by reflection for single
+            // parameters and parameter lists.
+            var vars = targetOperations.Select(o => o.RecordData).OfType<IVariableParameterPluginRecord>()
                 .SelectMany(r => ((object)r).GetType().GetProperties().Where(p => p.CanRead)
                     .Select(p => p.GetValue(r)));
             return vars.OfType<IVariableParameter>()

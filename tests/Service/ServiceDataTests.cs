@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using WelveMex.ClickerAce.Library.Services;
 using Xunit;
 
@@ -58,6 +59,36 @@ namespace WelveMex.Tests.Service
                 if (listExisted) File.WriteAllBytes(ListManager.ServiceDataFile, backup);
                 else File.Delete(ListManager.ServiceDataFile);
                 Directory.Delete(work, true);
+            }
+        }
+
+        [Fact]
+        public void ARegistrationThatFailsPutsTheRegisteredPlansBack()
+        {
+            var installer = ServiceInstallerManager.Instance;
+            var kept = new ServiceData("kept.capl", "kept", null);
+            var keptFolder = Path.Combine(ServiceInstallerManager.ServicePlanFolder, kept.UniqueId.ToString());
+            var broken = new ServiceData(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "missing.capl"), "broken", null);
+            var install = typeof(ServiceInstallerManager).GetMethod("InstallPlan", BindingFlags.NonPublic | BindingFlags.Instance);
+            try
+            {
+                Directory.CreateDirectory(keptFolder);
+                File.WriteAllText(Path.Combine(keptFolder, "kept.capl"), "plan");
+                installer.TaskDatas.Add(kept);
+
+                // The new entry's plan file is missing, so registering it throws after the kept entry was removed.
+                Assert.ThrowsAny<Exception>(() => install.Invoke(installer, new object[] { new[] { broken } }));
+
+                Assert.Equal("plan", File.ReadAllText(Path.Combine(keptFolder, "kept.capl")));
+            }
+            finally
+            {
+                installer.TaskDatas.Clear();
+                foreach (var id in new[] { kept.UniqueId, broken.UniqueId })
+                {
+                    var folder = Path.Combine(ServiceInstallerManager.ServicePlanFolder, id.ToString());
+                    if (Directory.Exists(folder)) Directory.Delete(folder, true);
+                }
             }
         }
 

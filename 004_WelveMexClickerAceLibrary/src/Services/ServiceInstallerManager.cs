@@ -291,6 +291,11 @@ namespace WelveMex.ClickerAce.Library.Services
 				}
 
 			}
+			catch
+			{
+				success = false;
+				throw;
+			}
 			finally
 			{
 				if (!success)

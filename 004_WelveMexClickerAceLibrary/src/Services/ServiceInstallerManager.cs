@@ -81,6 +81,11 @@ namespace WelveMex.ClickerAce.Library.Services
 						Task.Delay(1000).Wait();
 					}
 				}
+				catch
+				{
+					success = false;
+					throw;
+				}
 				finally
 				{
 					using (var pipeServer = new NamedPipeServerStream(ServicePipeName, PipeDirection.Out, -1, PipeTransmissionMode.Message, PipeOptions.None, 4096, 4096, security))
@@ -94,6 +99,7 @@ namespace WelveMex.ClickerAce.Library.Services
 			}
 			catch (Exception ex)
 			{
+				success = false;
 				OsLogger.Warn(ex);
 			}
 			finally 

@@ -154,6 +154,7 @@ namespace WelveMex.ClickerAce.Library.Services
 				}
 				catch (Exception ex)
 				{
+					ret = false;
 					OsLogger.Error(ex);
 				}
 			}

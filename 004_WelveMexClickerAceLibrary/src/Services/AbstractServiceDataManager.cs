@@ -149,10 +149,8 @@ namespace WelveMex.ClickerAce.Library.Services
 				{
 					var build = FileVersionInfo.GetVersionInfo(ServiceProgram);
 					var provide = FileVersionInfo.GetVersionInfo(ServiceBaseProgram);
-					if (build.ProductMajorPart >= provide.ProductMajorPart &&
-						build.ProductMinorPart >= provide.ProductMinorPart &&
-						build.ProductBuildPart >= provide.ProductBuildPart &&
-						build.ProductPrivatePart >= provide.ProductPrivatePart)
+					if (new Version(build.ProductMajorPart, build.ProductMinorPart, build.ProductBuildPart, build.ProductPrivatePart) >=
+						new Version(provide.ProductMajorPart, provide.ProductMinorPart, provide.ProductBuildPart, provide.ProductPrivatePart))
 					{
 						return ExistService();
 					}

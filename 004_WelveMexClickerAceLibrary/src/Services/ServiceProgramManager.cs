@@ -398,8 +398,13 @@ namespace WelveMex.ClickerAce.Library.Services
                 t.Disposed += St_Disposed;
                 // ExecuteAsync starts running at once. If it completes synchronously, its Disposed
                 // handler needs EditTaskLock. That lock is re-entrant on the same thread, so the
-                // removal happens before this entry is stored.
-                DicServiceTask[t] = t.ExecuteAsync();
+                // removal happens before this entry could be stored: a run that has already ended
+                // is not stored.
+                var task = t.ExecuteAsync();
+                if (!task.IsCompleted)
+                {
+                    DicServiceTask[t] = task;
+                }
             }
         }
 

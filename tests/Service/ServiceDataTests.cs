@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using WelveMex.ClickerAce.Library.Services;
 using Xunit;
 
@@ -89,6 +90,29 @@ namespace WelveMex.Tests.Service
                     var folder = Path.Combine(ServiceInstallerManager.ServicePlanFolder, id.ToString());
                     if (Directory.Exists(folder)) Directory.Delete(folder, true);
                 }
+            }
+        }
+
+        [Fact]
+        public void APlanThatFailsAtOnceIsRemovedAndTheServiceStops()
+        {
+            var listExisted = File.Exists(ServiceProgramManager.ServiceDataFile);
+            var backup = listExisted ? File.ReadAllBytes(ServiceProgramManager.ServiceDataFile) : null;
+            var service = ServiceProgramManager.Instance;
+            var broken = new ServiceData(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "missing.capl"), "broken", null);
+            try
+            {
+                service.Start();
+                service.TaskDatas.Add(broken);
+                service.TaskDatas.Remove(broken);
+
+                // The pipe that serves the list can't be opened here, so its task ends without being cancelled.
+                Assert.True(Task.Run(service.Stop).Wait(TimeSpan.FromSeconds(30)));
+            }
+            finally
+            {
+                if (listExisted) File.WriteAllBytes(ServiceProgramManager.ServiceDataFile, backup);
+                else if (File.Exists(ServiceProgramManager.ServiceDataFile)) File.Delete(ServiceProgramManager.ServiceDataFile);
             }
         }
 

@@ -240,9 +240,9 @@ namespace WelveMex.ClickerAce.Library.Services
             {
                 // 転送用に実行中のパイプをキャンセルする
                 SendTaskCancellationToken.Cancel();
-                // Polls once a second until the pipe loop's task is cancelled. It only reaches
-                // that state when an OperationCanceledException escapes it.
-                while (!SendServiceServerTask.IsCanceled)
+                // Polls once a second until the pipe loop's task has ended: cancelled while it
+                // waits for a client, or ended through its loop condition or break.
+                while (!SendServiceServerTask.IsCompleted)
                 {
                     // タスクのキャンセルを待機
                     Task.Delay(1000).Wait();
@@ -300,8 +300,7 @@ namespace WelveMex.ClickerAce.Library.Services
                     }
                     catch (OperationCanceledException)
                     {
-                        // Rethrown so the task ends as Canceled, which is the state Stop waits
-                        // for.
+                        // Rethrown so the task ends as Canceled, which ends the loop.
                         throw;
                     }
                     catch (Exception ex)

@@ -435,11 +435,22 @@ namespace WelveMex.ClickerAce.Library.Services
         /// </summary>
         private void KillServiceProcess(ServiceData service)
         {
-            var st = DicServiceTask.Keys.FirstOrDefault(d => d.Data.UniqueId == service.UniqueId);
+            ServiceTask st;
+            Task task = null;
+            // The run is looked up under EditTaskLock, since runs remove themselves as they end; it
+            // may end before the cancel, which clears its token.
+            lock (EditTaskLock)
+            {
+                st = DicServiceTask.Keys.FirstOrDefault(d => d.Data.UniqueId == service.UniqueId);
+                if (st != null)
+                {
+                    task = DicServiceTask[st];
+                }
+            }
             if (st != null)
             {
-                st.CancellationToken.Cancel();
-                DicServiceTask[st].Wait();
+                st.CancellationToken?.Cancel();
+                task.Wait();
 
                 RemoveTask(st);
             }

@@ -250,12 +250,16 @@ namespace WelveMex.ClickerAce.Library.Services
 
                 EventAggregator.GetEvent<PubSubEvent<ExecutePlanData>>().Unsubscribe(ExecutePlan);
 
-                // The query is lazy, and both the cancel step and WaitAll enumerate it. A task
-                // that ends between the two is left out of the wait.
-                var q = from t in DicServiceTask
-                        where !t.Value.Status.Exists(TaskStatus.RanToCompletion, TaskStatus.Canceled, TaskStatus.Faulted)
-                        select t;
-                q.Select(t => t.Key).ToList().ForEach(t => t.CancellationToken.Cancel()); // キャンセル
+                // The running tasks are taken once under EditTaskLock, since cancelled runs remove
+                // themselves from the table; a run that ends before its cancel has cleared its token.
+                List<KeyValuePair<ServiceTask, Task>> q;
+                lock (EditTaskLock)
+                {
+                    q = (from t in DicServiceTask
+                         where !t.Value.Status.Exists(TaskStatus.RanToCompletion, TaskStatus.Canceled, TaskStatus.Faulted)
+                         select t).ToList();
+                }
+                q.Select(t => t.Key).ToList().ForEach(t => t.CancellationToken?.Cancel()); // キャンセル
                 Task.WaitAll(q.Select(t => t.Value).ToArray());
 
                 SaveServiceData(null);

@@ -4,15 +4,18 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Prism.Events;
+using Prism.Services.Dialogs;
 using WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch;
 using WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch.Enums;
 using WelveMex.ClickerAce.Builtin.Plugin.LoopGroup;
 using WelveMex.ClickerAce.Builtin.Plugin.LoopGroup.Models;
 using WelveMex.ClickerAce.Builtin.Plugin.PlanInclude;
+using WelveMex.ClickerAce.Builtin.Plugin.PlanInclude.ViewModels;
 using WelveMex.ClickerAce.Builtin.Plugin.Sleep;
 using WelveMex.ClickerAce.Interface.Events;
 using WelveMex.ClickerAce.Library;
@@ -178,6 +181,44 @@ namespace WelveMex.Tests.Builtin
             await Play(events: events);
 
             Assert.Equal((true, 2), (variables["result"], variables["pass"]));
+        }
+
+        /// <summary>
+        /// The external-plan editor of a saved plan: toggling the relative option leaves an empty or typed relative path
+        /// as it is and keeps a plan on a network share as given; the loop editor's path conversion does the same.
+        /// </summary>
+        [Fact]
+        public void TheRelativeOptionConvertsOnlyPathsThatHaveARelativeForm()
+        {
+            var mainPlan = Path.Combine(folder, "main.capl");
+            var editor = OpenPlanIncludeEditor(mainPlan);
+            var share = @"\\server\share\sub.capl";
+
+            editor.PlanFilePath.Value = "";
+            editor.UseRelativePath.Value = true;
+            Assert.Equal("", editor.PlanFilePath.Value);
+            editor.UseRelativePath.Value = false;
+            Assert.True(string.IsNullOrEmpty(editor.PlanFilePath.Value));
+            editor.PlanFilePath.Value = "sub.capl";
+            editor.UseRelativePath.Value = true;
+            Assert.Equal("sub.capl", editor.PlanFilePath.Value);
+            editor.UseRelativePath.Value = false;
+            editor.PlanFilePath.Value = share;
+            editor.UseRelativePath.Value = true;
+            Assert.Equal(share, editor.PlanFilePath.Value);
+
+            var loopModel = typeof(LoopGroupRecord).Assembly.GetType("WelveMex.ClickerAce.Builtin.Plugin.LoopGroup.Models.LoopDataModel");
+            string Convert(string name, params object[] args) =>
+                (string)loopModel.GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
+            Assert.Equal(@"\\server\share\rows.txt", Convert("GetRelativePath", @"\\server\share\rows.txt", true, mainPlan));
+            Assert.Equal("", Convert("GetAbsolutePath", "", mainPlan));
+        }
+
+        private static PlanIncludeViewModel OpenPlanIncludeEditor(string planFilePath)
+        {
+            var editor = new PlanIncludeViewModel();
+            ((IDialogAware)editor).OnDialogOpened(new DialogParameters { { "Mode", "New" }, { "PlanFilePath", planFilePath } });
+            return editor;
         }
 
         /// <summary>

@@ -536,14 +536,17 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.LoopGroup.Models
             // target C:\a\b\f.txt give "b/f.txt", which becomes "b\f.txt".
             var fileUri = new Uri(value);
             var basePathUri = new Uri(basePalnDirectoryPath);
-            // Unescaping restores characters such as spaces that the URI form encoded as %20.
-            return Uri.UnescapeDataString(basePathUri.MakeRelativeUri(fileUri).ToString().Replace('/', '\\'));
+            // Unescaping restores characters such as spaces that the URI form encoded as %20. A file
+            // on another host (a network share) has no relative form and is kept as given.
+            var relativeUri = basePathUri.MakeRelativeUri(fileUri);
+            return relativeUri.IsAbsoluteUri ? value : Uri.UnescapeDataString(relativeUri.ToString().Replace('/', '\\'));
         }
 
         internal static string GetAbsolutePath(string value, string basePalnDirectoryPath)
         {
-            // Without a base the path cannot be resolved, so it is returned as is.
-            if (value == null || string.IsNullOrEmpty(basePalnDirectoryPath))
+            // Without a base the path cannot be resolved, so it is returned as is; an empty path
+            // also stays, as against the base it would name the plan file itself.
+            if (string.IsNullOrEmpty(value) || string.IsNullOrEmpty(basePalnDirectoryPath))
             {
                 return value;
             }

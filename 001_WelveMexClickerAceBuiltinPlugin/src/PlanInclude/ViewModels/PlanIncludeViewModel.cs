@@ -197,8 +197,8 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.PlanInclude.ViewModels
 
         private string GetRelativePath(string value)
         {
-            // 相対パスを使用しない場合は対象外
-            if (value == null || !UseRelativePath.Value)
+            // 相対パスを使用しない場合は対象外; an empty or typed relative path is kept as it is.
+            if (!UseRelativePath.Value || !Uri.TryCreate(value, UriKind.Absolute, out var path))
             {
                 return value;
             }
@@ -206,18 +206,19 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.PlanInclude.ViewModels
             // siblings come out as the bare file name, and the result is escaped, e.g. a space
             // becomes %20.
             var basePath = new Uri(EditingPlanFilePath);
-            var path = new Uri(value);
             var relPath = basePath.MakeRelativeUri(path);
-            // URI separators are turned back into Windows backslashes.
-            return relPath.ToString().Replace('/', '\\');
+            // URI separators are turned back into Windows backslashes; a plan on another host (a
+            // network share) has no relative form and is kept as given.
+            return relPath.IsAbsoluteUri ? value : relPath.ToString().Replace('/', '\\');
         }
 
         private string GetAbsolutePath(string value)
         {
-            // 操作プランが保存されていない場合は対象外
-            if (value == null || string.IsNullOrEmpty(EditingPlanFilePath))
+            // 操作プランが保存されていない場合は対象外; an empty path stays empty (null), as against
+            // the base it would name the editing plan itself.
+            if (string.IsNullOrEmpty(value) || string.IsNullOrEmpty(EditingPlanFilePath))
             {
-                return value;
+                return string.IsNullOrEmpty(value) ? null : value;
             }
 
             // An already absolute value replaces the base, so this works for both forms.

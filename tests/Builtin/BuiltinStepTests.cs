@@ -214,6 +214,21 @@ namespace WelveMex.Tests.Builtin
             Assert.Equal("", Convert("GetAbsolutePath", "", mainPlan));
         }
 
+        /// <summary>
+        /// A relative path typed with the relative option off is found by the editor's check (against the plan) but not
+        /// by the open command, which then ends without opening anything.
+        /// </summary>
+        [Fact]
+        public async Task TheExternalPlanEditorsOpenCommandEndsQuietlyWhenThePathIsNotFound()
+        {
+            File.WriteAllText(Path.Combine(folder, "sub.capl"), "");
+            var editor = OpenPlanIncludeEditor(Path.Combine(folder, "main.capl"));
+            editor.PlanFilePath.Value = "sub.capl";
+            Assert.True(editor.OpenPlanCommand.CanExecute());
+
+            await editor.OpenPlanCommand.ExecuteAsync();
+        }
+
         private static PlanIncludeViewModel OpenPlanIncludeEditor(string planFilePath)
         {
             var editor = new PlanIncludeViewModel();

@@ -151,28 +151,28 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.PlanInclude.ViewModels
         }
 
         /// <summary>
-        /// Returning null instead of a Task leaves an awaiting command with nothing to await;
-        /// callers must tolerate that.
+        /// Without a path or a file to open, a completed task is returned so the awaiting command
+        /// simply ends.
         /// </summary>
         private Task OpenPlanEvent()
         {
             if (string.IsNullOrEmpty(PlanFilePath.Value))
             {
-                return null;
+                return Task.CompletedTask;
             }
             
             var absFilePath = UseRelativePath.Value ? GetAbsolutePath(PlanFilePath.Value) : PlanFilePath.Value;
             if (!File.Exists(absFilePath))
             {
-                return null;
+                return Task.CompletedTask;
             }
 
-            // Starts a new instance of the host executable with the plan path as its argument; a
-            // path with spaces is passed unquoted.
+            // Starts a new instance of the host executable with the plan path as its argument,
+            // quoted so a path with spaces stays one argument.
             var psi = new ProcessStartInfo()
             {
                 FileName = Assembly.GetEntryAssembly().Location,
-                Arguments = absFilePath,
+                Arguments = $"\"{absFilePath}\"",
                 CreateNoWindow = true,
                 UseShellExecute = false,
             };
@@ -190,6 +190,8 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.PlanInclude.ViewModels
                 {
                     // 10ms待機
                     Task.Delay(TimeSpan.FromMilliseconds(10)).Wait();
+                    // Responding keeps the value first read until the process is refreshed.
+                    p.Refresh();
                 }   
             });
 

@@ -304,7 +304,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch.ViewModels
             }
             // Throws when there is no list at all (null), not just when it is empty; the user sees
             // a warning.
-            if (!VariableList.Value.Any())
+            if (VariableList.Value?.Any() != true)
             {
                 throw new MessageException(MessageException.MessageLevel.Warn, "変数が設定されていません。");
             }

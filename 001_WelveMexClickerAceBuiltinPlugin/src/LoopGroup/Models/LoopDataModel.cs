@@ -412,7 +412,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.LoopGroup.Models
                         // is skipped here, but the number is still kept below.
                         try
                         {
-                            if (record.FileEncodingCodePage != -1)
+                            if (record.FileEncodingCodePage != -1 && !EncodingList.Any(e => e.CodePage == record.FileEncodingCodePage))
                             {
                                 var enc = Encoding.GetEncoding(record.FileEncodingCodePage);
                                 EncodingList.Add(new EncodingHolder(enc.EncodingName, enc.CodePage));

@@ -92,7 +92,8 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.LoopGroup.Models
                 }
                 catch (Exception e)
                 {
-
+                    // The stream of a failed try is closed before the next one opens its own.
+                    Stream?.Dispose();
                     error = e;
                 }
             } while (--retryCount > 0);

@@ -150,8 +150,9 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.LowLevelMouse.ViewModels
                     // the image is loaded.
                     using (var bitmap = new Bitmap(f))
                     {
-                        var bitmap2 = new Bitmap(bitmap.Width, bitmap.Height);
-                        Graphics.FromImage(bitmap2).DrawImage(bitmap, 0, 0, bitmap.Width, bitmap.Height);
+                        using var bitmap2 = new Bitmap(bitmap.Width, bitmap.Height);
+                        using (var graphics = Graphics.FromImage(bitmap2))
+                            graphics.DrawImage(bitmap, 0, 0, bitmap.Width, bitmap.Height);
                         var hBitmap = bitmap2.GetHbitmap();
                         try
                         {

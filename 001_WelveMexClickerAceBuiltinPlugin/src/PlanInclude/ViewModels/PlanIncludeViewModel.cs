@@ -151,28 +151,28 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.PlanInclude.ViewModels
         }
 
         /// <summary>
-        /// Returning null instead of a Task leaves an awaiting command with nothing to await;
-        /// callers must tolerate that.
+        /// Without a path or a file to open, a completed task is returned so the awaiting command
+        /// simply ends.
         /// </summary>
         private Task OpenPlanEvent()
         {
             if (string.IsNullOrEmpty(PlanFilePath.Value))
             {
-                return null;
+                return Task.CompletedTask;
             }
             
             var absFilePath = UseRelativePath.Value ? GetAbsolutePath(PlanFilePath.Value) : PlanFilePath.Value;
             if (!File.Exists(absFilePath))
             {
-                return null;
+                return Task.CompletedTask;
             }
 
-            // Starts a new instance of the host executable with the plan path as its argument; a
-            // path with spaces is passed unquoted.
+            // Starts a new instance of the host executable with the plan path as its argument,
+            // quoted so a path with spaces stays one argument.
             var psi = new ProcessStartInfo()
             {
                 FileName = Assembly.GetEntryAssembly().Location,
-                Arguments = absFilePath,
+                Arguments = $"\"{absFilePath}\"",
                 CreateNoWindow = true,
                 UseShellExecute = false,
             };
@@ -190,6 +190,8 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.PlanInclude.ViewModels
                 {
                     // 10ms待機
                     Task.Delay(TimeSpan.FromMilliseconds(10)).Wait();
+                    // Responding keeps the value first read until the process is refreshed.
+                    p.Refresh();
                 }   
             });
 
@@ -197,8 +199,8 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.PlanInclude.ViewModels
 
         private string GetRelativePath(string value)
         {
-            // 相対パスを使用しない場合は対象外
-            if (value == null || !UseRelativePath.Value)
+            // 相対パスを使用しない場合は対象外; an empty or typed relative path is kept as it is.
+            if (!UseRelativePath.Value || !Uri.TryCreate(value, UriKind.Absolute, out var path))
             {
                 return value;
             }
@@ -206,18 +208,19 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.PlanInclude.ViewModels
             // siblings come out as the bare file name, and the result is escaped, e.g. a space
             // becomes %20.
             var basePath = new Uri(EditingPlanFilePath);
-            var path = new Uri(value);
             var relPath = basePath.MakeRelativeUri(path);
-            // URI separators are turned back into Windows backslashes.
-            return relPath.ToString().Replace('/', '\\');
+            // URI separators are turned back into Windows backslashes; a plan on another host (a
+            // network share) has no relative form and is kept as given.
+            return relPath.IsAbsoluteUri ? value : relPath.ToString().Replace('/', '\\');
         }
 
         private string GetAbsolutePath(string value)
         {
-            // 操作プランが保存されていない場合は対象外
-            if (value == null || string.IsNullOrEmpty(EditingPlanFilePath))
+            // 操作プランが保存されていない場合は対象外; an empty path stays empty (null), as against
+            // the base it would name the editing plan itself.
+            if (string.IsNullOrEmpty(value) || string.IsNullOrEmpty(EditingPlanFilePath))
             {
-                return value;
+                return string.IsNullOrEmpty(value) ? null : value;
             }
 
             // An already absolute value replaces the base, so this works for both forms.

@@ -73,9 +73,10 @@ namespace WelveMex.ClickerAce.Core.Views.Operations
                     OperationPlayBlock control = sender as OperationPlayBlock;
                     if (control is null) return;
                     if (object.Equals(e.NewValue, e.OldValue)) return;
-                    // ContainerFromItem returns null until the step's container is generated, and
-                    // then StartItem stays null until the position is set again.
-                    control.StartItem.Value = OsViewUtils.GetAnyChild<OperationItem>(control.OperationView.ItemContainerGenerator.ContainerFromItem(
+                    // ContainerFromItem returns null until the step's container is generated, as
+                    // does a missing OperationView, and then StartItem stays null until the
+                    // position is set again.
+                    control.StartItem.Value = OsViewUtils.GetAnyChild<OperationItem>(control.OperationView?.ItemContainerGenerator.ContainerFromItem(
                         control.OperationView?.Items.OfType<OperateInfo>().Where(c => c == control.StartPosition).FirstOrDefault()));
                 }));
 
@@ -92,7 +93,7 @@ namespace WelveMex.ClickerAce.Core.Views.Operations
                     OperationPlayBlock control = sender as OperationPlayBlock;
                     if (control is null) return;
                     if (object.Equals(e.NewValue, e.OldValue)) return;
-                    control.StopItem.Value = OsViewUtils.GetAnyChild<OperationItem>(control.OperationView.ItemContainerGenerator.ContainerFromItem(
+                    control.StopItem.Value = OsViewUtils.GetAnyChild<OperationItem>(control.OperationView?.ItemContainerGenerator.ContainerFromItem(
                         control.OperationView?.Items.OfType<OperateInfo>().Where(c => c == control.StopPosition).FirstOrDefault()));
                 }));
 

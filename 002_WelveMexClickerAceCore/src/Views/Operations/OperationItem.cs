@@ -186,12 +186,18 @@ namespace WelveMex.ClickerAce.Core.Views.Operations
 				.Select(s => s == Operate.Value)
 				.ToReadOnlyReactivePropertySlim()
 				.AddTo(ReactiveDisposer);
-			// Recomputed by scanning the whole stop collection on every change to it.
+			// Recomputed by scanning the whole stop collection on every change to it, and starts
+			// from the collection as it is now.
 			IsTestPlayStop = PlanManager.TestPlayStops.ToCollectionChanged()
 				.Select(_ => PlanManager.TestPlayStops.Any(s => s == Operate.Value))
-				.ToReadOnlyReactivePropertySlim()
+				.ToReadOnlyReactivePropertySlim(PlanManager.TestPlayStops.Any(s => s == Operate.Value))
 				.AddTo(ReactiveDisposer);
 
+			// The bound properties are new objects now, so the template reads them again.
+			RaisePropertyChanged(nameof(Title));
+			RaisePropertyChanged(nameof(EnableAction));
+			RaisePropertyChanged(nameof(IsTestPlayStart));
+			RaisePropertyChanged(nameof(IsTestPlayStop));
 		}
 
 		private void OperationItem_Loaded(object sender, RoutedEventArgs e)

@@ -139,13 +139,13 @@ namespace WelveMex.ClickerAce.Core.Reactive
                 if(_isActiveProperty != null)
                 {
                     _isActiveProperty.IsActiveChanged += OnIsActivePropertyChanged;
+                    IsActive = _isActiveProperty.IsActive;
                 }
             }
         }
 
         /// <summary>
-        /// IsActive is copied only when the source raises its event, so it starts false until the
-        /// first change is raised.
+        /// IsActive is copied when the source is set and again whenever it raises its event.
         /// </summary>
         private void OnIsActivePropertyChanged(object sender, EventArgs e)
         {

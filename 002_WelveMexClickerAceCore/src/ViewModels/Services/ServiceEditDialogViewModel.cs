@@ -137,9 +137,9 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Services
             PlanFilePath = new ReactiveProperty<string>().SetValidateAttribute(() => PlanFilePath)
                 .SetValidateNotifyError(planFile =>
                 {
-                    // The file check runs only for new entries. An existing entry keeps its stored
-                    // path even if that file no longer exists.
-                    if(!IsNewData.Value)
+                    // The file check runs for new entries and for a newly chosen file. An existing
+                    // entry keeps its stored path even if that file no longer exists.
+                    if(!IsNewData.Value && planFile == SelectedData?.OriginalFileName)
                     {
                         return null;
                     }

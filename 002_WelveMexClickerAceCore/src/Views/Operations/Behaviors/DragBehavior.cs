@@ -41,6 +41,9 @@ namespace WelveMex.ClickerAce.Core.Views.Operations.Behaviors
 
         private void AssociatedObject_PreviewMouseMove(object sender, MouseEventArgs e)
         {
+            // A release outside the element never reaches ButtonUp here, so a move without the
+            // button held cancels the pending drag.
+            if (e.LeftButton != MouseButtonState.Pressed) startPos = null;
             if (sender is T control && startPos.HasValue)
             {
                 var delta = control.PointToScreen(e.GetPosition(control)) - startPos.Value;

@@ -25,7 +25,7 @@ namespace WelveMex.ClickerAce.Core.Views.Operations.Behaviors
 
 
         public static readonly DependencyProperty AcceptDataFormatProperty =
-            DependencyProperty.Register(nameof(AcceptDataFormat), typeof(string), typeof(OperationListDragBehavior),
+            DependencyProperty.Register(nameof(AcceptDataFormat), typeof(string), typeof(OperationListDropBehavior),
                 new FrameworkPropertyMetadata(string.Empty));
 
         public string AcceptDataFormat

@@ -166,7 +166,8 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Dialogs
                 if (v == null || ImageFilePath.HasErrors) return;
 
                 var bitmap = new BitmapImage();
-                using (var ms = new MemoryStream(File.ReadAllBytes(ImageFilePath.Value)))
+                // Opened with the validator's share flags, so a file it could read loads here too.
+                using (var ms = new FileStream(ImageFilePath.Value, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 {
                     bitmap.BeginInit();
                     // OnLoad decodes the whole image during EndInit, so the stream can be disposed

@@ -192,8 +192,8 @@ namespace WelveMex.PausePlugin
                                 {
                                     break;
                                 }
-                                // With filters set, new mail alone is not enough; the messages
-                                // must also pass CheckMailData.
+                                // With filters set, new mail alone is not enough; one of the new
+                                // messages must also pass CheckMailData.
                                 if (CheckMailData(provider, record, parameter?.VariableParameters))
                                 {
                                     break;
@@ -417,8 +417,8 @@ namespace WelveMex.PausePlugin
 
         internal bool CheckMailData(IMailProvider provider, PluginRecord rec, IDictionary<string, object> variableParameters = null)
         {
-            // Every fetched message must match every filter; a single failing message makes the
-            // whole check false.
+            // A fetched message must match every filter; the first one that does makes the whole
+            // check true.
             foreach (var message in provider.GetMessages())
             {
                 bool isMatch = true;
@@ -453,8 +453,9 @@ namespace WelveMex.PausePlugin
                     //比較対象が存在しない場合は条件不一致として終了ですわ
                     if(compareValue == null)
                     {
-                       // A missing field rejects the whole check, not just this filter or message.
-                       return false;
+                       // A missing field rejects this message only.
+                       isMatch = false;
+                       break;
                     }
                     //条件設定値を取得しておくわ
                     var filterValue = CAPluginUtils.GetVarExpansionString(filter.Value, variableParameters);
@@ -479,13 +480,13 @@ namespace WelveMex.PausePlugin
                             break;
                     }
                 }
-                if (!isMatch)
+                if (isMatch)
                 {
-                    return false;
+                    return true;
                 }
             }
 
-            return true;
+            return false;
         }
 
         /// <summary>

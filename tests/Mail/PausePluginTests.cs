@@ -117,5 +117,43 @@ namespace WelveMex.Tests.Mail
                 cancel.Cancel();
             }
         }
+
+        /// <summary>
+        /// A matching mail that arrives together with an unrelated one ends the wait too.
+        /// </summary>
+        [Fact]
+        public async Task TheMailWaitEndsWhenAMatchingMailArrivesWithAnUnrelatedOne()
+        {
+            var (from, box) = (MailServer.NewAddress("from"), MailServer.NewAddress("box"));
+            var record = new PluginRecord
+            {
+                PauseType = PauseTypes.MailReceive,
+                ProviderType = "POP3",
+                MailHostName = MailServer.Host,
+                MailPort = MailServer.Pop3Port,
+                MailUserName = box,
+                MailPassword = MailServer.Password,
+                SecureSocket = SecureSocketOptions.None,
+                // long enough for both mails to arrive before the next check
+                MailCheckInterval = TimeSpan.FromSeconds(5),
+                MailFilterData = new[] { new MailFilterData { FilterType = MailTargetTypes.Subject, ConditionType = MailConditionTypes.Contains, Value = "Order 7" } },
+            };
+            using var cancel = new CancellationTokenSource(TimeSpan.FromMinutes(1));
+            var wait = Task.Run(() => Plugin.Action(new StepParameter(record, cancelToken: cancel.Token)));
+            try
+            {
+                await Task.Delay(500);
+                MailServer.Send(from, box, "Order 7 shipped");
+                MailServer.Receive(box);
+                MailServer.Send(from, box, "Newsletter");
+                MailServer.Receive(box, 2);
+
+                Assert.True(await wait.WaitAsync(TimeSpan.FromSeconds(30)));
+            }
+            finally
+            {
+                cancel.Cancel();
+            }
+        }
     }
 }

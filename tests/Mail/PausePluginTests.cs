@@ -7,6 +7,7 @@ using MailKit.Security;
 using WelveMex.ClickerAce.Plugin;
 using WelveMex.PausePlugin;
 using WelveMex.PausePlugin.Models;
+using WelveMex.PausePlugin.Models.Providers;
 using WelveMex.Tests.Support;
 using Xunit;
 
@@ -153,6 +154,33 @@ namespace WelveMex.Tests.Mail
             finally
             {
                 cancel.Cancel();
+            }
+        }
+
+        /// <summary>
+        /// A login that fails (here: a step saved without a password) closes the connection it
+        /// opened, so the provider can sign in again.
+        /// </summary>
+        [Theory]
+        [InlineData("POP3", MailServer.Pop3Port)]
+        [InlineData("IMAP", MailServer.ImapPort)]
+        public void AFailedMailLoginClosesItsConnection(string provider, int port)
+        {
+            var record = new PluginRecord
+            {
+                MailHostName = MailServer.Host,
+                MailPort = port,
+                MailUserName = MailServer.NewAddress("box"),
+                SecureSocket = SecureSocketOptions.None,
+            };
+            using IMailProvider mail = provider == "POP3" ? new Pop3Provider(record) : new ImapProvider(record);
+
+            Assert.Throws<ArgumentNullException>(() => mail.CreateTransaction());
+
+            record.MailPassword = MailServer.Password;
+            using (mail.CreateTransaction())
+            {
+                Assert.False(mail.CheckHasNewMail());
             }
         }
     }

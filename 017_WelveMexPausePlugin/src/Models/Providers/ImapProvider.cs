@@ -39,9 +39,15 @@ namespace WelveMex.PausePlugin.Models.Providers {
             public ImapTransaction(AbstractMailProvider provider, ImapClient client, PluginRecord record) : base(provider) {
                 Client = client;
                 Client.Connect(record.MailHostName, record.MailPort, record.SecureSocket);
-                Client.Authenticate(record.MailUserName, record.MailPassword);
-                // 受信箱は読み取り専用で開く
-                Client.Inbox.Open(FolderAccess.ReadOnly);
+                try {
+                    Client.Authenticate(record.MailUserName, record.MailPassword);
+                    // 受信箱は読み取り専用で開く
+                    Client.Inbox.Open(FolderAccess.ReadOnly);
+                } catch {
+                    // no transaction exists yet to disconnect a failed login
+                    Client.Disconnect(true);
+                    throw;
+                }
             }
 
             private ImapClient Client { get; }

@@ -46,9 +46,14 @@ namespace WelveMex.PausePlugin.Models.Providers {
             public Pop3Transaction(AbstractMailProvider provider, Pop3Client client, PluginRecord record) : base(provider) {
                 Client = client;
                 // Connecting and authenticating in the constructor means a failed login throws
-                // before any transaction object exists.
+                // before any transaction object exists, so it disconnects here itself.
                 Client.Connect(record.MailHostName, record.MailPort, record.SecureSocket);
-                Client.Authenticate(record.MailUserName, record.MailPassword);
+                try {
+                    Client.Authenticate(record.MailUserName, record.MailPassword);
+                } catch {
+                    Client.Disconnect(true);
+                    throw;
+                }
             }
 
             private Pop3Client Client { get; }

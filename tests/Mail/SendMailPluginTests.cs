@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using MailKit.Security;
 using MimeKit;
 using SendMailPlugin.Commons;
@@ -107,6 +108,30 @@ namespace WelveMex.Tests.Mail
                 Assert.Empty(Assert.Single(sent).Attachments);
             else
                 Assert.Empty(sent);
+        }
+
+        /// <summary>
+        /// A step whose play is already cancelled sends nothing, on the server definition's first send
+        /// and after one that went through.
+        /// </summary>
+        [Fact]
+        public void AStepPlayedWithACancelledTokenSendsNothing()
+        {
+            var (from, to) = (MailServer.NewAddress("from"), MailServer.NewAddress("to"));
+            var record = new SendMailPluginRecord { SmtpSettings = Server(from), SendTo = new[] { new MailAddressData(to) }, Body = "body" };
+            using var cancel = new CancellationTokenSource();
+            cancel.Cancel();
+            var step = Plugin<SendMailPlugin.SendMail.SendMailPlugin>();
+
+            record.Subject = "cancelled first";
+            Assert.IsAssignableFrom<OperationCanceledException>(Assert.ThrowsAny<Exception>(() => step.Action(new StepParameter(record, cancelToken: cancel.Token))).InnerException);
+            record.Subject = "played";
+            Assert.True(step.Action(new StepParameter(record)));
+            record.Subject = "cancelled later";
+            Assert.IsAssignableFrom<OperationCanceledException>(Assert.ThrowsAny<Exception>(() => step.Action(new StepParameter(record, cancelToken: cancel.Token))).InnerException);
+
+            MailServer.Send(from, to, "marker");
+            Assert.Equal(new[] { "played", "marker" }, MailServer.Receive(to, 2).Select(m => m.Subject));
         }
     }
 }

@@ -24,9 +24,8 @@ namespace SendMailPlugin.SmtpDefinisions.Providers
 
         public async Task<bool> SendMailAsync(MimeMessage message, CancellationToken cancellationToken)
         {
-            // The lambda reads the property only when cancellation fires, so it reaches the source
-            // that SmtpConnect creates afterwards.
-            cancellationToken.Register(() => this.CancellationToken.Cancel());
+            // SmtpConnect links its source to the caller's token, so a token that is already
+            // cancelled stops the send before it connects.
             return await SmtpConnect(async smtp =>
             {
                 // The sender comes from the settings and is added to any From addresses already on
@@ -41,7 +40,7 @@ namespace SendMailPlugin.SmtpDefinisions.Providers
                     throw new Exception("メールの送信に失敗しました。" + "(" + e.Message + ")", e);
                 }
                 return true;
-            });
+            }, cancellationToken);
         }
 
         public async Task<bool> ConnectionTest()
@@ -59,11 +58,11 @@ namespace SendMailPlugin.SmtpDefinisions.Providers
         public bool Deauthorize() => true;
 
 
-        private async Task<bool> SmtpConnect(Func<SmtpClient, Task<bool>> command)
+        private async Task<bool> SmtpConnect(Func<SmtpClient, Task<bool>> command, CancellationToken cancellationToken = default)
         {
             // A fresh source is made per connection, so Cancel() affects only the current connect,
-            // authenticate or send.
-            this.CancellationToken = new CancellationTokenSource();
+            // authenticate or send. It is linked to the caller's token, if any.
+            this.CancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             using (SmtpClient smtp = new SmtpClient())
             {
                 try

@@ -3,10 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Input;
 using MailKit.Security;
 using MimeKit;
+using Prism.Services.Dialogs;
 using SendMailPlugin.Commons;
 using SendMailPlugin.SendMail;
+using SendMailPlugin.SendMail.ViewModels;
 using SendMailPlugin.SmtpDefinisions;
 using WelveMex.ClickerAce.Plugin;
 using WelveMex.Tests.Support;
@@ -132,6 +135,33 @@ namespace WelveMex.Tests.Mail
 
             MailServer.Send(from, to, "marker");
             Assert.Equal(new[] { "played", "marker" }, MailServer.Receive(to, 2).Select(m => m.Subject));
+        }
+
+        /// <summary>
+        /// OK in the editor keeps the step's inline server setting while a server variable is chosen,
+        /// and falls back to it when the step's variable is no longer offered.
+        /// </summary>
+        [Theory]
+        [InlineData("server", "server")]
+        [InlineData("gone", null)]
+        public void TheEditorKeepsTheInlineServerSetting(string variableName, string expectedVariableName)
+        {
+            var inline = Server(MailServer.NewAddress("from"));
+            var dialog = new SendMailViewModel();
+            IDialogResult result = null;
+            dialog.RequestClose += r => result = r;
+
+            dialog.OnDialogOpened(new DialogParameters
+            {
+                { "Caption", "メール送信 - ClickerAce" },
+                { "Value", new SendMailPluginRecord { SmtpVariableName = variableName, SmtpSettings = inline, Body = "body" } },
+                { "VariableList", new IVariableParameter[] { new VariableParameter("server", typeof(SmtpDefinisionsPluginRecord)) } },
+            });
+            ((ICommand)dialog.OkCommand).Execute(null);
+
+            var saved = result.Parameters.GetValue<SendMailPluginRecord>("Value");
+            Assert.Equal(expectedVariableName, saved.SmtpVariableName);
+            Assert.Equal(inline.SmtpMailaddress, saved.SmtpSettings?.SmtpMailaddress);
         }
     }
 }

@@ -179,8 +179,8 @@ namespace SendMailPlugin.SendMail.ViewModels
                     throw new ArgumentNullException();
                 }
 
-                // smtp settins
-                SelectedServerSetting.Value = ServerSettingList.FirstOrDefault(v => v?.VariableName == Value.SmtpVariableName);
+                // smtp settins; a variable no longer offered falls back to the inline entry
+                SelectedServerSetting.Value = ServerSettingList.FirstOrDefault(v => v?.VariableName == Value.SmtpVariableName) ?? DefaultValue;
                 // The stored inline setting is kept even when a variable is selected, so switching
                 // back to the inline entry restores it.
                 DefaultValue.Value = Value.SmtpSettings;
@@ -314,7 +314,7 @@ namespace SendMailPlugin.SendMail.ViewModels
             value.SmtpVariableName = SelectedServerSetting.Value?.VariableName;
             // The inline setting is copied even when a variable is chosen, so it survives a later
             // switch back to inline.
-            value.SmtpSettings = SelectedServerSetting.Value.Value;
+            value.SmtpSettings = DefaultValue.Value;
 
             // body 
             value.Subject = MailSubject.Value ?? string.Empty;

@@ -289,7 +289,7 @@ namespace SendMailPlugin.Views
                 var values = new global::System.Collections.Generic.List<global::SendMailPlugin.Commons.MailAddressData>();
                 // Only a text equal to the name of a non-constant variable becomes a variable
                 // entry. Any other text is parsed as comma-separated addresses.
-                if (VariableList.Where(v => v.IsConst is false).Any(v => v.Name == address))
+                if (VariableList?.Where(v => v.IsConst is false).Any(v => v.Name == address) is true)
                 {
                     values.Add(new global::SendMailPlugin.Commons.MailAddressData(VariableList.First(v => v.Name == address).Name, true));
                 }
@@ -526,6 +526,10 @@ namespace SendMailPlugin.Views
         private void RefreshData()
         {
             MailList.Clear();
+            if (Value is null)
+            {
+                return;
+            }
             // VariableList and DialogService are read at the moment Value changes. Setting them
             // later does not reach the entries that already exist.
             MailList.Add(new MailInfo("To", Value, Value.GetType().GetProperty("SendTo"), VariableList, DialogService));

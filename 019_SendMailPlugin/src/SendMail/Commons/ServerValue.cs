@@ -18,9 +18,9 @@ namespace SendMailPlugin.SendMail.Commons
 
         public ServerValue(string displayName , string key, SmtpDefinisionsPluginRecord value)
         {
-            DisplayName = displayName;
             VariableName = key;
             Value = value;
+            DisplayName = displayName;
         }
 
         private string _displayName = null;

@@ -7,6 +7,7 @@ using MailKit.Security;
 using WelveMex.ClickerAce.Plugin;
 using WelveMex.PausePlugin;
 using WelveMex.PausePlugin.Models;
+using WelveMex.PausePlugin.Models.Providers;
 using WelveMex.Tests.Support;
 using Xunit;
 
@@ -115,6 +116,71 @@ namespace WelveMex.Tests.Mail
             finally
             {
                 cancel.Cancel();
+            }
+        }
+
+        /// <summary>
+        /// A matching mail that arrives together with an unrelated one ends the wait too.
+        /// </summary>
+        [Fact]
+        public async Task TheMailWaitEndsWhenAMatchingMailArrivesWithAnUnrelatedOne()
+        {
+            var (from, box) = (MailServer.NewAddress("from"), MailServer.NewAddress("box"));
+            var record = new PluginRecord
+            {
+                PauseType = PauseTypes.MailReceive,
+                ProviderType = "POP3",
+                MailHostName = MailServer.Host,
+                MailPort = MailServer.Pop3Port,
+                MailUserName = box,
+                MailPassword = MailServer.Password,
+                SecureSocket = SecureSocketOptions.None,
+                // long enough for both mails to arrive before the next check
+                MailCheckInterval = TimeSpan.FromSeconds(5),
+                MailFilterData = new[] { new MailFilterData { FilterType = MailTargetTypes.Subject, ConditionType = MailConditionTypes.Contains, Value = "Order 7" } },
+            };
+            using var cancel = new CancellationTokenSource(TimeSpan.FromMinutes(1));
+            var wait = Task.Run(() => Plugin.Action(new StepParameter(record, cancelToken: cancel.Token)));
+            try
+            {
+                await Task.Delay(500);
+                MailServer.Send(from, box, "Order 7 shipped");
+                MailServer.Receive(box);
+                MailServer.Send(from, box, "Newsletter");
+                MailServer.Receive(box, 2);
+
+                Assert.True(await wait.WaitAsync(TimeSpan.FromSeconds(30)));
+            }
+            finally
+            {
+                cancel.Cancel();
+            }
+        }
+
+        /// <summary>
+        /// A login that fails (here: a step saved without a password) closes the connection it
+        /// opened, so the provider can sign in again.
+        /// </summary>
+        [Theory]
+        [InlineData("POP3", MailServer.Pop3Port)]
+        [InlineData("IMAP", MailServer.ImapPort)]
+        public void AFailedMailLoginClosesItsConnection(string provider, int port)
+        {
+            var record = new PluginRecord
+            {
+                MailHostName = MailServer.Host,
+                MailPort = port,
+                MailUserName = MailServer.NewAddress("box"),
+                SecureSocket = SecureSocketOptions.None,
+            };
+            using IMailProvider mail = provider == "POP3" ? new Pop3Provider(record) : new ImapProvider(record);
+
+            Assert.Throws<ArgumentNullException>(() => mail.CreateTransaction());
+
+            record.MailPassword = MailServer.Password;
+            using (mail.CreateTransaction())
+            {
+                Assert.False(mail.CheckHasNewMail());
             }
         }
     }

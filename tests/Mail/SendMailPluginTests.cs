@@ -2,10 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Windows.Input;
 using MailKit.Security;
 using MimeKit;
+using Prism.Services.Dialogs;
 using SendMailPlugin.Commons;
 using SendMailPlugin.SendMail;
+using SendMailPlugin.SendMail.ViewModels;
 using SendMailPlugin.SmtpDefinisions;
 using WelveMex.ClickerAce.Plugin;
 using WelveMex.Tests.Support;
@@ -107,6 +111,57 @@ namespace WelveMex.Tests.Mail
                 Assert.Empty(Assert.Single(sent).Attachments);
             else
                 Assert.Empty(sent);
+        }
+
+        /// <summary>
+        /// A step whose play is already cancelled sends nothing, on the server definition's first send
+        /// and after one that went through.
+        /// </summary>
+        [Fact]
+        public void AStepPlayedWithACancelledTokenSendsNothing()
+        {
+            var (from, to) = (MailServer.NewAddress("from"), MailServer.NewAddress("to"));
+            var record = new SendMailPluginRecord { SmtpSettings = Server(from), SendTo = new[] { new MailAddressData(to) }, Body = "body" };
+            using var cancel = new CancellationTokenSource();
+            cancel.Cancel();
+            var step = Plugin<SendMailPlugin.SendMail.SendMailPlugin>();
+
+            record.Subject = "cancelled first";
+            Assert.IsAssignableFrom<OperationCanceledException>(Assert.ThrowsAny<Exception>(() => step.Action(new StepParameter(record, cancelToken: cancel.Token))).InnerException);
+            record.Subject = "played";
+            Assert.True(step.Action(new StepParameter(record)));
+            record.Subject = "cancelled later";
+            Assert.IsAssignableFrom<OperationCanceledException>(Assert.ThrowsAny<Exception>(() => step.Action(new StepParameter(record, cancelToken: cancel.Token))).InnerException);
+
+            MailServer.Send(from, to, "marker");
+            Assert.Equal(new[] { "played", "marker" }, MailServer.Receive(to, 2).Select(m => m.Subject));
+        }
+
+        /// <summary>
+        /// OK in the editor keeps the step's inline server setting while a server variable is chosen,
+        /// and falls back to it when the step's variable is no longer offered.
+        /// </summary>
+        [Theory]
+        [InlineData("server", "server")]
+        [InlineData("gone", null)]
+        public void TheEditorKeepsTheInlineServerSetting(string variableName, string expectedVariableName)
+        {
+            var inline = Server(MailServer.NewAddress("from"));
+            var dialog = new SendMailViewModel();
+            IDialogResult result = null;
+            dialog.RequestClose += r => result = r;
+
+            dialog.OnDialogOpened(new DialogParameters
+            {
+                { "Caption", "メール送信 - ClickerAce" },
+                { "Value", new SendMailPluginRecord { SmtpVariableName = variableName, SmtpSettings = inline, Body = "body" } },
+                { "VariableList", new IVariableParameter[] { new VariableParameter("server", typeof(SmtpDefinisionsPluginRecord)) } },
+            });
+            ((ICommand)dialog.OkCommand).Execute(null);
+
+            var saved = result.Parameters.GetValue<SendMailPluginRecord>("Value");
+            Assert.Equal(expectedVariableName, saved.SmtpVariableName);
+            Assert.Equal(inline.SmtpMailaddress, saved.SmtpSettings?.SmtpMailaddress);
         }
     }
 }

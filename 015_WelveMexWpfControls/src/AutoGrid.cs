@@ -216,7 +216,7 @@ namespace WelveMex.Wpf.Controls
                             if (0 == cIndex)
                             {
                                 uiChild.SetValue( Grid.RowProperty, rIndex - 1);
-                                uiChild.SetValue( Grid.ColumnProperty, this.ColumnCount - 1 );
+                                uiChild.SetValue( Grid.ColumnProperty, System.Math.Max( this.ColumnCount - 1, 0 ) );
                             }
                             else
                             {
@@ -233,7 +233,7 @@ namespace WelveMex.Wpf.Controls
                         {
                             if (0 == rIndex)
                             {
-                                uiChild.SetValue( Grid.RowProperty, RowCount - 1 );
+                                uiChild.SetValue( Grid.RowProperty, System.Math.Max( RowCount - 1, 0 ) );
                                 uiChild.SetValue( Grid.ColumnProperty, cIndex - 1 );
                             }
                             else

@@ -246,7 +246,9 @@ namespace WelveMex.Wpf.Controls
                     }
                 }
 
-                // With no children left, the base counts go back to the declared values.
+                // With no children left, the base counts go back to the declared values and the
+                // cursor to the start, so the next added child goes to the first cell. The removed
+                // child's slot is already empty here, though it is still counted.
                 if (!syncVisuals.Any())
                 {
                     base.RowCount = this.RowCount;
@@ -257,6 +259,8 @@ namespace WelveMex.Wpf.Controls
                 switch (Orientation)
                 {
                 case Orientation.Horizontal:
+                    CurrentRow = -1;
+                    CurrentCol = -1;
                     // Puts the cursor on the last occupied cell so the next added child follows
                     // it, then trims the base rows to that last row.
                     CurrentRow = syncVisuals.Select( c => (c.ReadLocalValue( Grid.RowProperty ) as int?) ?? 0 ).Max();

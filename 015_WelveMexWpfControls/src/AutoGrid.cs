@@ -132,6 +132,11 @@ namespace WelveMex.Wpf.Controls
         private int CurrentCol { get; set; } = -1;
 
         /// <summary>
+        /// Span of the child last placed at the cursor, along the orientation.
+        /// </summary>
+        private int CurrentSpan { get; set; } = 1;
+
+        /// <summary>
         /// 执行添加子元素
         /// </summary>
         private void AddChild( DependencyObject child )
@@ -147,10 +152,10 @@ namespace WelveMex.Wpf.Controls
                 // -1 into 0.
                 if (CurrentCol != -1)
                 {
-                    // Advances the cursor by this child's span and keeps the row while it stays
-                    // below ColumnCount. With ColumnCount 3 and spans of 1, children go to (0,0),
-                    // (0,1), (0,2), (1,0). With ColumnCount 0, each child gets its own row.
-                    if ( ( CurrentCol += childColumnSpan ) < ColumnCount ) break;
+                    // Advances the cursor past the previous child's span and keeps the row while it
+                    // stays below ColumnCount. With ColumnCount 3 and spans of 1, children go to
+                    // (0,0), (0,1), (0,2), (1,0). With ColumnCount 0, each child gets its own row.
+                    if ( ( CurrentCol += CurrentSpan ) < ColumnCount ) break;
                 }
 
                 CurrentCol = 0;
@@ -161,7 +166,7 @@ namespace WelveMex.Wpf.Controls
             case Orientation.Vertical:
                 if (CurrentRow != -1)
                 {
-                    if ( ( CurrentRow += childRowSpan ) < RowCount ) break;
+                    if ( ( CurrentRow += CurrentSpan ) < RowCount ) break;
                 }
                 
                 CurrentRow = 0;
@@ -171,6 +176,7 @@ namespace WelveMex.Wpf.Controls
 
             child.SetValue( Grid.RowProperty, CurrentRow );
             child.SetValue( Grid.ColumnProperty, CurrentCol );
+            CurrentSpan = Orientation == Orientation.Horizontal ? childColumnSpan : childRowSpan;
         }
 
         #endregion
@@ -253,14 +259,14 @@ namespace WelveMex.Wpf.Controls
                 {
                     base.RowCount = this.RowCount;
                     base.ColumnCount = this.ColumnCount;
+                    CurrentRow = -1;
+                    CurrentCol = -1;
                     return;
                 }
 
                 switch (Orientation)
                 {
                 case Orientation.Horizontal:
-                    CurrentRow = -1;
-                    CurrentCol = -1;
                     // Puts the cursor on the last occupied cell so the next added child follows
                     // it, then trims the base rows to that last row.
                     CurrentRow = syncVisuals.Select( c => (c.ReadLocalValue( Grid.RowProperty ) as int?) ?? 0 ).Max();
@@ -279,6 +285,12 @@ namespace WelveMex.Wpf.Controls
                     base.ColumnCount = CurrentCol + 1;
                     break;
                 }
+
+                // The next added child advances past the span of the child at the cursor.
+                CurrentSpan = syncVisuals.Where( c => CurrentRow == ((c.ReadLocalValue( Grid.RowProperty ) as int?) ?? 0)
+                        && CurrentCol == ((c.ReadLocalValue( Grid.ColumnProperty ) as int?) ?? 0) )
+                    .Select( c => (int)c.GetValue( Orientation == Orientation.Horizontal ? Grid.ColumnSpanProperty : Grid.RowSpanProperty ) )
+                    .DefaultIfEmpty( 1 ).Max();
             }
         }
 

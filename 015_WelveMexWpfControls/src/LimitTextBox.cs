@@ -121,7 +121,7 @@ public class LimitTextBox : TextBox
 		if (paste.Any())
 		{
 			if (this.MaxLength <= 0
-				|| this.SelectionLength < this.MaxLength)
+				|| this.SelectionStart < this.MaxLength)
 			{
 				var oldBefore = this.Text.Substring(0, this.SelectionStart);
 				var oldAfter = this.Text.Substring(this.SelectionStart + this.SelectionLength);

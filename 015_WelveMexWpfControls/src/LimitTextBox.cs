@@ -68,7 +68,8 @@ public class LimitTextBox : TextBox
 	public LimitTextBox()
 	{
 		this.PreviewTextInput += LimitTextBox_PreviewTextInput;
-		this.CommandBindings.Add(new CommandBinding(ApplicationCommands.Paste, LimitTextBox_ExecutePaste));
+		// The paste is offered only while the box is editable, as the built-in one is.
+		this.CommandBindings.Add(new CommandBinding(ApplicationCommands.Paste, LimitTextBox_ExecutePaste, (s, e) => e.CanExecute = !this.IsReadOnly));
 	}
 
 	private void OnLimitChanged()

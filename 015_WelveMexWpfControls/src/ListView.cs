@@ -75,7 +75,10 @@ public class ListView : System.Windows.Controls.ListView
 		{
 			// 親テンプレートでのClassが再設定されてしまうので手動で再付加
 			var style = Application.Current.FindResource(listView.GetValue(DefaultStyleKeyProperty)) as Style;
-			if (style?.Resources.MergedDictionaries.Contains(listView.OriginalResourceDictionary) == true)
+			// The view's style gets the original resources merged once. Without a view the style is
+			// this control's own, whose resources they are, so nothing is merged into itself.
+			if (style?.Resources.MergedDictionaries.Contains(listView.OriginalResourceDictionary) == false
+				&& style.Resources != listView.OriginalResourceDictionary)
 				style.Resources.MergedDictionaries.Add(listView.OriginalResourceDictionary);
 		}
 	}

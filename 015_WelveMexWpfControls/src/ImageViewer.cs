@@ -46,9 +46,9 @@ public class ImageViewer : Control
 			new FrameworkPropertyMetadata(new Point(0.0, 0.0), FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsRender,
 				(sender, e) =>
 				{
-					// The scroll viewer is only known after OnApplyTemplate, so this callback
-					// expects the template to be applied first.
-					if (e.OldValue != e.NewValue && e.NewValue is Point vec && sender is ImageViewer self)
+					// The scroll viewer is only known after OnApplyTemplate, so a value set before
+					// the template is applied scrolls nothing.
+					if (e.OldValue != e.NewValue && e.NewValue is Point vec && sender is ImageViewer self && self.scrollViewer != null)
 					{
 						// CurrentScale is a percentage, so 100 means 1:1.
 						var scale = self.CurrentScale / 100;

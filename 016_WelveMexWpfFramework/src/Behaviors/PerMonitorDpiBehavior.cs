@@ -25,12 +25,11 @@ namespace WelveMex.Wpf.Framework.Behaviors
         {
             base.OnDetaching();
 
-            if (TargetWindow is Window window == false)
-            {
-                return;
-            }
-            window.Unloaded -= this.OnWindowClosed;
-            window.Loaded -= this.OnWindowLoaded;
+            // The handlers were added on the associated element, which need not be the window,
+            // and the window hook goes with them.
+            AssociatedObject.Unloaded -= this.OnWindowClosed;
+            AssociatedObject.Loaded -= this.OnWindowLoaded;
+            OnWindowClosed(this, EventArgs.Empty);
         }
 
         private Window TargetWindow { get; set; }

@@ -68,7 +68,8 @@ public class LimitTextBox : TextBox
 	public LimitTextBox()
 	{
 		this.PreviewTextInput += LimitTextBox_PreviewTextInput;
-		this.CommandBindings.Add(new CommandBinding(ApplicationCommands.Paste, LimitTextBox_ExecutePaste));
+		// The paste is offered only while the box is editable, as the built-in one is.
+		this.CommandBindings.Add(new CommandBinding(ApplicationCommands.Paste, LimitTextBox_ExecutePaste, (s, e) => e.CanExecute = !this.IsReadOnly));
 	}
 
 	private void OnLimitChanged()
@@ -121,7 +122,7 @@ public class LimitTextBox : TextBox
 		if (paste.Any())
 		{
 			if (this.MaxLength <= 0
-				|| this.SelectionLength < this.MaxLength)
+				|| this.SelectionStart < this.MaxLength)
 			{
 				var oldBefore = this.Text.Substring(0, this.SelectionStart);
 				var oldAfter = this.Text.Substring(this.SelectionStart + this.SelectionLength);

@@ -97,7 +97,7 @@ namespace WelveMex.StartApplicationPlugin
                     // Polls every 1 ms for at most 10000 tries; Task.Delay(1) usually sleeps
                     // longer, so the real limit is above 10 seconds.
                     int tryCnt = 10000; // 最大10秒
-                    while (!process.Responding && --tryCnt > 0) // アイドル状態になるまで
+                    while (!process.WaitForInputIdle(1) && --tryCnt > 0) // アイドル状態になるまで
                     {
                         Task.Delay(1).Wait();
                         // Checked on every poll so a cancelled run stops promptly with
@@ -110,7 +110,7 @@ namespace WelveMex.StartApplicationPlugin
                 {
                     // Process に、関連付けられたウィンドウがありません(プロセスがWindowsUIガイドラインに従っていない場合に出る)
                 }
-                catch (Exception e)
+                catch (Exception e) when (!(e is OperateBreakException))
                 {
                     // The underlying message is kept so GetErrorMessage can show it in
                     // parentheses.

@@ -87,7 +87,7 @@ namespace WelveMex.StartApplicationPlugin
                 si.UseShellExecute = false;
             }
             // Process.Start can return null when an existing process is reused through the shell;
-            // the waits below then fail on process.
+            // there is then no process to wait for, and each wait below fails with its own error.
             var process = Process.Start(si);
 
             if (rec.IsWaitProcessStart)
@@ -120,6 +120,8 @@ namespace WelveMex.StartApplicationPlugin
 
             if (rec.IsWaitProcessFinish)
             {
+                if (process == null)
+                    throw new StartApplicationException(ErrorTypes.CanNotWaitForFinish);
                 bool finished = true;
                 // Counts one per one-second wait; a negative WaitTimeoutSeconds means wait with no
                 // limit, and 0 or 1 both give up after the first second.
@@ -159,6 +161,10 @@ namespace WelveMex.StartApplicationPlugin
             /// 待機タイムアウト
             /// </summary>
             FinishTimeout,
+            /// <summary>
+            /// 終了を待機できない
+            /// </summary>
+            CanNotWaitForFinish,
         };
 
         /// <summary>
@@ -181,6 +187,8 @@ namespace WelveMex.StartApplicationPlugin
                         return "開始の待機に失敗しました(" + e.Message + ")";
                     case ErrorTypes val when val == ErrorTypes.FinishTimeout:
                         return "最大待機時間を超えました。";
+                    case ErrorTypes val when val == ErrorTypes.CanNotWaitForFinish:
+                        return "終了の待機に失敗しました(既存のプロセスで開かれました)。";
                 }
             }
             return base.GetErrorMessage(e);

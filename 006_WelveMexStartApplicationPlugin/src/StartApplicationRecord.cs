@@ -139,8 +139,7 @@ namespace WelveMex.StartApplicationPlugin
                     try
                     {
                         ImageConverter cv = new ImageConverter();
-                        // With a null IconBase the conversion does not produce a byte array as
-                        // expected and the loop retries.
+                        // A null IconBase converts to an empty array, which is saved as no icon.
                         string ret = Convert.ToBase64String((byte[])cv.ConvertTo(IconBase, typeof(byte[])));
                         return (ret == null || string.Empty == ret ? null : ret);
                     }
@@ -218,11 +217,12 @@ namespace WelveMex.StartApplicationPlugin
         private void UpdateIcon()
         {
             string path = Utils.GetFullPath(FilePath);
-            // A null, empty or missing path clears the icon instead of throwing from
-            // ExtractAssociatedIcon.
+            // A null or empty path clears the icon; a missing file keeps the icon restored from
+            // Base64Icon (loaded before FilePath). Neither throws from ExtractAssociatedIcon.
             if (string.Empty == (path ?? string.Empty) || !File.Exists(path))
             {
-                IconBase = null;
+                if (string.Empty == (path ?? string.Empty))
+                    IconBase = null;
                 return;
             }
             IconBase = Icon.ExtractAssociatedIcon(path).ToBitmap();

@@ -329,8 +329,9 @@ namespace WelveMex.ImageIdentificationPlugin.ViewModels
                         throw new ArgumentNullException();
 
                     SearchTargetImage.Value = Value.SearchImage;
-                    // The cast truncates. A stored 0.955 is shown as 95.
-                    MatchRate.Value = (int)(Value.MatchRate * 100d);
+                    // Rounded to the nearest whole percent: 0.57 * 100 is just below 57, which a
+                    // bare cast would show as 56.
+                    MatchRate.Value = (int)Math.Round(Value.MatchRate * 100d);
                     IsSearchUnlimited.Value = Value.IsSearchUnlimited;
                     SearchWaitTime.Value = Value.SearchWaitLimit;
                     // The point is stored relative to the template but shown relative to the

@@ -372,7 +372,7 @@ namespace WelveMex.ImageIdentificationPlugin.ViewModels
         /// <summary>
         /// InValidate時に前の設定に戻すためのフラグ保存用
         /// </summary>
-        bool PreviewSearchUnlimitedValue;
+        bool? PreviewSearchUnlimitedValue;
 
         /// <summary>
         /// 動作区分を変更したときの動作
@@ -384,14 +384,17 @@ namespace WelveMex.ImageIdentificationPlugin.ViewModels
                 return;
 
             // Pause forces the unlimited search. The previous setting is remembered and restored
-            // when another action is chosen.
+            // when another action replaces Pause; a change between other actions keeps it.
             if (type == ActionTypes.Pause)
             {
                 PreviewSearchUnlimitedValue = IsSearchUnlimited.Value;
                 IsSearchUnlimited.Value = true;
             }
-            else
-                IsSearchUnlimited.Value = PreviewSearchUnlimitedValue;
+            else if (PreviewSearchUnlimitedValue is bool preview)
+            {
+                IsSearchUnlimited.Value = preview;
+                PreviewSearchUnlimitedValue = null;
+            }
         }
 
         protected override PluginRecord Apply()

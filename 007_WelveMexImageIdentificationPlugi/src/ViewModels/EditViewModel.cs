@@ -329,8 +329,9 @@ namespace WelveMex.ImageIdentificationPlugin.ViewModels
                         throw new ArgumentNullException();
 
                     SearchTargetImage.Value = Value.SearchImage;
-                    // The cast truncates. A stored 0.955 is shown as 95.
-                    MatchRate.Value = (int)(Value.MatchRate * 100d);
+                    // Rounded to the nearest whole percent: 0.57 * 100 is just below 57, which a
+                    // bare cast would show as 56.
+                    MatchRate.Value = (int)Math.Round(Value.MatchRate * 100d);
                     IsSearchUnlimited.Value = Value.IsSearchUnlimited;
                     SearchWaitTime.Value = Value.SearchWaitLimit;
                     // The point is stored relative to the template but shown relative to the
@@ -371,7 +372,7 @@ namespace WelveMex.ImageIdentificationPlugin.ViewModels
         /// <summary>
         /// InValidate時に前の設定に戻すためのフラグ保存用
         /// </summary>
-        bool PreviewSearchUnlimitedValue;
+        bool? PreviewSearchUnlimitedValue;
 
         /// <summary>
         /// 動作区分を変更したときの動作
@@ -383,14 +384,17 @@ namespace WelveMex.ImageIdentificationPlugin.ViewModels
                 return;
 
             // Pause forces the unlimited search. The previous setting is remembered and restored
-            // when another action is chosen.
+            // when another action replaces Pause; a change between other actions keeps it.
             if (type == ActionTypes.Pause)
             {
                 PreviewSearchUnlimitedValue = IsSearchUnlimited.Value;
                 IsSearchUnlimited.Value = true;
             }
-            else
-                IsSearchUnlimited.Value = PreviewSearchUnlimitedValue;
+            else if (PreviewSearchUnlimitedValue is bool preview)
+            {
+                IsSearchUnlimited.Value = preview;
+                PreviewSearchUnlimitedValue = null;
+            }
         }
 
         protected override PluginRecord Apply()

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using WelveMex.Common.CommandHistories;
 using Xunit;
 
@@ -69,6 +71,31 @@ namespace WelveMex.Tests.Common
             manager.Undo();
             Assert.Equal(100, count);
             Assert.False(manager.CanUndo);
+        }
+
+        private class DisposableCommand : ICommand, IDisposable
+        {
+            public int Disposed;
+            public void Do() { }
+            public void Undo() { }
+            public void Dispose() => Disposed++;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void RecordAndDispose(ICommand command)
+        {
+            using var manager = new CommandManager();
+            manager.Record(command);
+        }
+
+        [Fact]
+        public void ADisposedManagerDisposesItsCommandsOnlyOnce()
+        {
+            var command = new DisposableCommand();
+            RecordAndDispose(command);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Equal(1, command.Disposed);
         }
     }
 }

@@ -33,11 +33,12 @@ namespace WelveMex.Common.CommandHistories
     public virtual void Dispose()
     {
       RedoCommands.CollectionChanged -= RedoCommands_CollectionChanged;
-      // Commands still held are disposed when the manager is disposed, including from the
-      // finalizer.
+      // Commands still held are disposed when the manager is disposed, or from the finalizer
+      // when it never was.
       RedoCommands.OfType<IDisposable>().ToList().ForEach(c => c.Dispose());
       UndoCommands.CollectionChanged -= UndoCommands_CollectionChanged;
       UndoCommands.OfType<IDisposable>().ToList().ForEach(c => c.Dispose());
+      GC.SuppressFinalize(this);
     }
 
     ~CommandManager()

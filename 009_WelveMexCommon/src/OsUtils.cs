@@ -377,8 +377,8 @@ namespace WelveMex.Common
           return Convert.ChangeType(value, wType);
         }
       }
-      // 継承型の場合
-      if (readTypeInfo.IsSubclassOf(wType))
+      // 継承型（同じ型、インターフェースを含む）の場合
+      if (wType.IsAssignableFrom(readTypeInfo))
         return value;
       // 文字列の場合
       if (wType == typeof(string))

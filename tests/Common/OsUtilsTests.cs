@@ -66,6 +66,15 @@ namespace WelveMex.Tests.Common
         }
 
         [Fact]
+        public void ParseKeepsAValueThatIsAlreadyOfTheTargetType()
+        {
+            var sample = new Sample { Name = "plan" };
+            Assert.Same(sample, OsUtils.Parse<Sample>(sample));
+            var list = new List<string> { "a" };
+            Assert.Same(list, OsUtils.Parse<IEnumerable<string>>(list));
+        }
+
+        [Fact]
         public void ArgumentsCollectTheWordsAfterEachSwitch()
         {
             var args = OsArguments.Parse(new[] { "plan.capl", "/a", "x", "y", "/b", "/c", "z" });

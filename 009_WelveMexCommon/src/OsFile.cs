@@ -11,14 +11,13 @@ namespace WelveMex.Common
         public static string GetRandomFileName() => Path.GetRandomFileName();
 
         /// <summary>
-        /// The existence check tests the bare name in the current directory, not inside the given
-        /// directory.
+        /// The existence check tests the name inside the given directory.
         /// </summary>
         public static string GetRandomFileName(string directory)
         {
             string fileName;
             do fileName = GetRandomFileName();
-            while (File.Exists(fileName));
+            while (File.Exists(Path.Combine(directory, fileName)));
             return Path.Combine(directory, fileName);
         }
 
@@ -27,7 +26,7 @@ namespace WelveMex.Common
         {
             string fileName;
             do fileName = GetRandomFileNameWithExtension(extensionName);
-            while (File.Exists(fileName));
+            while (File.Exists(Path.Combine(directory, fileName)));
             return Path.Combine(directory, fileName);
         }
 

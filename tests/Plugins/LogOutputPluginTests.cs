@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using WelveMex.ClickerAce.Builtin.Plugin.PlanInclude;
 using WelveMex.ClickerAce.Plugin;
 using WelveMex.LogOutputPlugin;
@@ -41,6 +42,33 @@ namespace WelveMex.Tests.Plugins
             Assert.True(Output(variables, LogLevel.Warn, "%user% logged in"));
 
             Assert.Equal($"{DateTime.Now:yyyy-MM-dd}|WARN |plan|taro logged in\n", File.ReadAllText(Path.Combine(_folder, "plan.log")));
+        }
+
+        [Fact]
+        public void ABadSettingFailsTheStepInsteadOfRetryingForever()
+        {
+            var bad = new Action<LogSettingRecord>[]
+            {
+                s => s.LogPatterns = null,
+                s => s.LogDateFormat = "%",
+                s => s.LogEncoding = -1,
+                s => s.LogFilePath = "%dir%/missing/plan.log",
+            };
+            var outputs = new List<Task>();
+            foreach (var change in bad)
+            {
+                var variables = new Dictionary<string, object> { ["dir"] = _folder };
+                var setting = new LogSettingRecord
+                {
+                    LogFilePath = "%dir%/plan.log",
+                    LogPatterns = new[] { PatternColumns.Date, PatternColumns.Message },
+                    LogSettingVariable = new VariableParameter("ログ設定", typeof(PluginLogging)),
+                };
+                change(setting);
+                Assert.True(new LogSettingPlugin().Action(new StepParameter(setting, variables)));
+                outputs.Add(Task.Run(() => Output(variables, LogLevel.Error, "x")));
+            }
+            Assert.All(outputs, t => Assert.Throws<AggregateException>(() => t.Wait(TimeSpan.FromSeconds(10))));
         }
 
         [Fact]

@@ -163,9 +163,10 @@ namespace WelveMex.LogOutputPlugin.Commons
 		{
 			var filePath = CAPluginUtils.GetVarExpansionString(Settings.LogFilePath, variableParameters);
 
-			// The loop repeats only when an exception is caught; any failure, such as a locked
-			// file or a bad encoding code page, is logged and the whole line is rebuilt and
-			// retried with no limit.
+			// The loop repeats only when a plain IOException is caught, such as a file locked by
+			// another process: it is logged and the whole line is rebuilt and retried with no
+			// limit. A bad setting, such as a missing folder or a bad encoding code page, fails
+			// the step.
 			for (;;)
 			{
 				try
@@ -232,7 +233,7 @@ namespace WelveMex.LogOutputPlugin.Commons
 						}
 					}
 				}
-				catch (Exception ex)
+				catch (System.IO.IOException ex) when (ex.GetType() == typeof(System.IO.IOException))
 				{
 					OsLogger.Warn(ex);
 					continue;

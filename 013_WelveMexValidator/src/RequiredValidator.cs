@@ -2,8 +2,8 @@ using System.ComponentModel.DataAnnotations;
 
 namespace WelveMex.Validator {
     /// <summary>
-    /// Derives from ValidationAttribute directly, so null and empty values fail here, unlike
-    /// ValidatorBase types.
+    /// Derives from ValidationAttribute directly, so null and (unless AllowEmptyStrings) empty
+    /// values fail here, unlike ValidatorBase types.
     /// </summary>
     [System.AttributeUsage( System.AttributeTargets.Property | 
         System.AttributeTargets.Field | 
@@ -16,7 +16,7 @@ namespace WelveMex.Validator {
             else {
                 // Without AllowEmptyStrings, whitespace-only text such as "  " also fails.
                 if (AllowEmptyStrings) {
-                    return !string.Empty.Equals(value.ToString());
+                    return true;
                 }
                 else {
                     return !string.Empty.Equals(value.ToString().Trim());

@@ -14,7 +14,7 @@ namespace WelveMex.Tests.Validator
             Assert.False(new RequiredValidator().IsValid(null));
             Assert.False(new RequiredValidator().IsValid("  "));
             Assert.True(new RequiredValidator { AllowEmptyStrings = true }.IsValid("  "));
-            Assert.False(new RequiredValidator { AllowEmptyStrings = true }.IsValid(""));
+            Assert.True(new RequiredValidator { AllowEmptyStrings = true }.IsValid(""));
         }
 
         [Fact]

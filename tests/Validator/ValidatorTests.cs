@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using WelveMex.Validator;
 using WelveMex.Validator.DateTimes;
 using WelveMex.Validator.Numerics;
@@ -53,6 +54,22 @@ namespace WelveMex.Tests.Validator
             Assert.True(new DecimalLengthValidator(5, 2).IsValid("123.45"));
             Assert.False(new DecimalLengthValidator(5, 2).IsValid("1234.5"));
             Assert.False(new DecimalLengthValidator(5, 2).IsValid("1.234"));
+        }
+
+        [Fact]
+        public void DecimalLengthCountsDigitsUnderACommaCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.True(new DecimalLengthValidator(5, 2).IsValid("123,45"));
+                Assert.False(new DecimalLengthValidator(5, 2).IsValid("1,234"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 
 namespace WelveMex.Validator.Numerics {
@@ -44,8 +45,9 @@ namespace WelveMex.Validator.Numerics {
             if (!valid) return false;
 
             // Abs drops the sign so '-' is not counted. A parsed "1.50" keeps its trailing zero
-            // and counts two fraction digits.
-            string parsedValue = Math.Abs(decimal.Parse(value.ToString())).ToString();
+            // and counts two fraction digits. The text is read in the current culture and written
+            // back with '.' as the separator.
+            string parsedValue = Math.Abs(decimal.Parse(value.ToString())).ToString(CultureInfo.InvariantCulture);
 
             if (parsedValue.Any(c => c == '.')) {
                 string decimalPart = parsedValue.Substring(parsedValue.IndexOf('.') + 1);

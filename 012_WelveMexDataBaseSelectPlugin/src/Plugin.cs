@@ -261,13 +261,13 @@ namespace WelveMex.DataBaseSelectPlugin
                                     {
                                         if (rec.IsWriteHeader)
                                         {
-                                            // Column names are separated by plain commas and
-                                            // written without quoting or escaping.
-                                            sw.Write(reader.GetName(0));
+                                            // Column names are separated by commas and quoted
+                                            // as the values are.
+                                            sw.Write(ToCsvField(reader.GetName(0)));
                                             for (var i = 1; i < reader.FieldCount; i++)
                                             {
                                                 sw.Write(",");
-                                                sw.Write(reader.GetName(i));
+                                                sw.Write(ToCsvField(reader.GetName(i)));
                                             }
                                             sw.Write(newLineCode);
                                         }
@@ -276,14 +276,14 @@ namespace WelveMex.DataBaseSelectPlugin
                                         {
                                             // The first column is written without a separator, so
                                             // each later column is preceded by one comma.
-                                            sw.Write(reader.GetValue(0));
+                                            sw.Write(ToCsvField(reader.GetValue(0)));
 
                                             for (var i = 1; i < reader.FieldCount; i++)
                                             {
                                                 sw.Write(",");
-                                                // DBNull becomes an empty field; other values go
-                                                // through the writer's object overload.
-                                                sw.Write(reader[i] == DBNull.Value ? "" : reader.GetValue(i));
+                                                // DBNull becomes an empty field; other values are
+                                                // written as their text in the current culture.
+                                                sw.Write(ToCsvField(reader[i] == DBNull.Value ? "" : reader.GetValue(i)));
                                             }
                                             sw.Write(newLineCode);
 
@@ -304,6 +304,15 @@ namespace WelveMex.DataBaseSelectPlugin
             }
             // Reached only when no exception was thrown, so this method never returns false.
             return true;
+        }
+
+        /// <summary>
+        /// CSVの1項目 (カンマ・ダブルクォート・改行を含む値はダブルクォートで囲み、中のダブルクォートは二重にする)
+        /// </summary>
+        private static string ToCsvField(object value)
+        {
+            var text = Convert.ToString(value);
+            return text.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? text : "\"" + text.Replace("\"", "\"\"") + "\"";
         }
         #endregion
 

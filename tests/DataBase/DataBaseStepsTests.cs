@@ -72,13 +72,13 @@ namespace WelveMex.Tests.DataBase
         private void Query(string sql)
             => Assert.True(Access.Action(new StepParameter(new AccessRecord { DbDefinision = Connection, SqlText = sql, SqlTimeout = 5 }, _variables)));
 
-        private string Output(OutputFormats format, string fileName, bool isWriteHeader = true, int? codePage = null, string newLine = null)
+        private string Output(OutputFormats format, string fileName, bool isWriteHeader = true, int? codePage = null, string newLine = null, string sql = null)
         {
             _variables["dir"] = _directory;
             var record = new SelectRecord
             {
                 DbDefinision = Connection,
-                SqlText = "SELECT id, name, price FROM items ORDER BY id",
+                SqlText = sql ?? "SELECT id, name, price FROM items ORDER BY id",
                 TimeoutUnlimited = true,
                 OutputFilePath = Path.Combine("%dir%", fileName),
                 OutputFormat = format,
@@ -124,6 +124,16 @@ namespace WelveMex.Tests.DataBase
             var bytes = File.ReadAllBytes(path);
             Assert.Equal(preamble, bytes.Take(preamble.Length));
             Assert.Equal(expected, encoding.GetString(bytes, preamble.Length, bytes.Length - preamble.Length));
+        }
+
+        [Fact]
+        public void TheDataOutputStepQuotesCsvFieldsWithACommaAQuoteOrALineBreak()
+        {
+            Query("INSERT INTO items VALUES (3, 'pen, \"red\"' || chr(13) || chr(10) || 'ink', 80)");
+
+            var path = Output(OutputFormats.Csv, "quoted.csv", codePage: 65001, sql: "SELECT id AS \"no, id\", name, price FROM items WHERE id = 3");
+
+            Assert.Equal("\"no, id\",name,price\r\n3,\"pen, \"\"red\"\"\r\nink\",80\r\n", File.ReadAllText(path));
         }
 
         [Fact]

@@ -169,9 +169,9 @@ namespace WelveMex.DataBaseDefinitionPlugin.ViewModels
             }
             if (base.IsNew)
             {
-                // The list always ends with the open-settings entry, so it is never empty and Key
-                // is never null here.
-                SelectedDataSource.Value = DataSourceNames.Value.FirstOrDefault().Key;
+                // The first data source is selected; the open-settings entry is not, so a machine
+                // without data sources starts with none selected rather than opening the tool.
+                SelectedDataSource.Value = DataSourceNames.Value.FirstOrDefault(v => v.Key != OpenOdbcSettingName).Key;
             }
             else
             {

@@ -176,8 +176,7 @@ namespace WelveMex.StartApplicationPlugin
             // anything else falls back to the base text.
             if (e is StartApplicationException realException)
             {
-                Enum type = realException.ErrorType;
-                switch (type)
+                switch (realException.ErrorType)
                 {
                     case ErrorTypes val when val == ErrorTypes.FileNotFound:
                         return "プログラム／スクリプトが見つかりません。";

@@ -204,7 +204,7 @@ namespace WelveMex.StartApplicationPlugin.ViewModels
             {
                 workDirectory = workDirectory.Substring(1, workDirectory.Length - 2);
             }
-            var rec = new StartApplicationRecord()
+            return new StartApplicationRecord()
             {
                 FilePath = filePath,
                 Arguments = Arguments.Value,
@@ -214,7 +214,6 @@ namespace WelveMex.StartApplicationPlugin.ViewModels
                 IsBackGroundProcess = IsBackGroundProcess.Value,
                 WaitTimeoutSeconds = RecWaitTimeoutSeconds.Value,
             };
-            return rec;
         }
 
         #region Event

@@ -66,14 +66,14 @@ namespace WelveMex.ImageIdentificationPlugin.Commons
         private static List<HitTargetInfo> ImageIdentificationImpl(Mat matSource, Mat matTemplate, double matchRate, int targetLimit, CancellationToken? cancellationToken)
         {
             // Drops the alpha channel so both images reach MatchTemplate as three-channel BGR.
-            using (Mat matSourceGray = matSource.CvtColor(ColorConversionCodes.BGRA2BGR))
-            using (Mat matTemplateGray = matTemplate.CvtColor(ColorConversionCodes.BGRA2BGR))
+            using (Mat matSourceBgr = matSource.CvtColor(ColorConversionCodes.BGRA2BGR))
+            using (Mat matTemplateBgr = matTemplate.CvtColor(ColorConversionCodes.BGRA2BGR))
             {
                 var lstHitTargetInfos = new List<HitTargetInfo>();
                 using (Mat resultMat = new Mat())
                 {
                     var stopwatch = Stopwatch.StartNew();
-                    Cv2.MatchTemplate(matSourceGray, matTemplateGray, resultMat, TemplateMatchModes.CCoeffNormed);
+                    Cv2.MatchTemplate(matSourceBgr, matTemplateBgr, resultMat, TemplateMatchModes.CCoeffNormed);
 
                     var i = 0;
                     while (true)

@@ -9,7 +9,7 @@ namespace WelveMex.ImageIdentificationPlugin.Structures
     public class HitTargetInfo : BindableBase
     {
         private double _matchRate;
-        private Rect _rest;
+        private Rect _rect;
         public double MatchRate
         {
             get => _matchRate;
@@ -17,8 +17,8 @@ namespace WelveMex.ImageIdentificationPlugin.Structures
         }
         public Rect Rect
         {
-            get => _rest;
-            set => SetProperty(ref _rest, value);
+            get => _rect;
+            set => SetProperty(ref _rect, value);
         }
         public double X => Rect.X;
         public double Y => Rect.Y;

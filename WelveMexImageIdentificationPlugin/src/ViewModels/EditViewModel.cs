@@ -223,12 +223,12 @@ namespace WelveMex.ImageIdentificationPlugin.ViewModels
             // gives 300. With no image it is just 2 × margin, which is 100.
             ImageWidth = SearchTargetImage
                 .Select(img => img?.Width ?? 0)
-                .CombineLatest(ImageMagin, (d1, d2) => d1 + d2 * 2)
+                .CombineLatest(ImageMagin, (size, margin) => size + margin * 2)
                 .ToReadOnlyReactivePropertySlim(0)
                 .AddTo(ReactiveDisposer);
             ImageHeight = SearchTargetImage
                 .Select(img => img?.Height ?? 0)
-                .CombineLatest(ImageMagin, (d1, d2) => d1 + d2 * 2)
+                .CombineLatest(ImageMagin, (size, margin) => size + margin * 2)
                 .ToReadOnlyReactivePropertySlim(0)
                 .AddTo(ReactiveDisposer);
             //対象座標
@@ -372,7 +372,7 @@ namespace WelveMex.ImageIdentificationPlugin.ViewModels
         /// <summary>
         /// InValidate時に前の設定に戻すためのフラグ保存用
         /// </summary>
-        bool? PreviewSearchUnlimitedValue;
+        bool? PreviousSearchUnlimitedValue;
 
         /// <summary>
         /// 動作区分を変更したときの動作
@@ -387,13 +387,13 @@ namespace WelveMex.ImageIdentificationPlugin.ViewModels
             // when another action replaces Pause; a change between other actions keeps it.
             if (type == ActionTypes.Pause)
             {
-                PreviewSearchUnlimitedValue = IsSearchUnlimited.Value;
+                PreviousSearchUnlimitedValue = IsSearchUnlimited.Value;
                 IsSearchUnlimited.Value = true;
             }
-            else if (PreviewSearchUnlimitedValue is bool preview)
+            else if (PreviousSearchUnlimitedValue is bool previous)
             {
-                IsSearchUnlimited.Value = preview;
-                PreviewSearchUnlimitedValue = null;
+                IsSearchUnlimited.Value = previous;
+                PreviousSearchUnlimitedValue = null;
             }
         }
 
@@ -501,11 +501,11 @@ namespace WelveMex.ImageIdentificationPlugin.ViewModels
                 ScreenImage.Value = IipUtils.GetScreenCapture();
                 var list = await IipUtils.ImageIdentificationAsync(ScreenImage.Value, SearchTargetImage.Value, null, MatchRate.Value / 100d, 50);
                 using (var initial = ScreenImage.Value.ToMat())
-                using (Mat grayMat = new Mat())
+                using (Mat detectionMat = new Mat())
                 {
                     // The rectangles are drawn on a copy, so the captured ScreenImage stays
                     // unmarked.
-                    initial.CopyTo(grayMat);
+                    initial.CopyTo(detectionMat);
 
                     // The list is cleared first, so it holds only hits from this run. If the
                     // search throws, the old list stays.
@@ -514,10 +514,10 @@ namespace WelveMex.ImageIdentificationPlugin.ViewModels
                     {
                         // The hit bounds are truncated to whole pixels. In BGR order,
                         // Scalar(0,0,255) is red, drawn 3 pixels thick.
-                        grayMat.Rectangle(new Rect((int)t.X, (int)t.Y, (int)t.Width, (int)t.Height), new Scalar(0, 0, 255, 255), 3);
+                        detectionMat.Rectangle(new Rect((int)t.X, (int)t.Y, (int)t.Width, (int)t.Height), new Scalar(0, 0, 255, 255), 3);
                         HitTargetList.Add(t);
                     });
-                    DetectionImage.Value = grayMat.ToBitmapSource();
+                    DetectionImage.Value = detectionMat.ToBitmapSource();
                 }
             }
             catch (Exception e)

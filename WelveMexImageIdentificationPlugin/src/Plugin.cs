@@ -106,7 +106,7 @@ namespace WelveMex.ImageIdentificationPlugin
                             {
                                 // ターゲットの座標を格納
                                 if (hit != null)
-                                    parameter.VariableParameters[record.Coordinate.Name] = hit.Point + (Vector)record.AbsolutePoint;
+                                    parameter.VariableParameters[record.Coordinate.Name] = hit.Point + record.AbsolutePoint;
 
                                 // ターゲット未検出の場合はnullを格納
                                 else parameter.VariableParameters[record.Coordinate.Name] = null;
@@ -163,6 +163,6 @@ namespace WelveMex.ImageIdentificationPlugin
         /// <summary>
         /// The category is fixed when the instance is created.
         /// </summary>
-        public override PluginCategory Category { get; } = (PluginCategory)DefinedPluginCatetory.System;
+        public override PluginCategory Category { get; } = DefinedPluginCatetory.System;
     }
 }

@@ -19,9 +19,8 @@ namespace WelveMex.ImageIdentificationPlugin.Views.Converters
             var x = p.X;
             var y = p.Y;
 
-            // The 10 here is written directly and does not use the length constant. A point
-            // (50,20) gives "M50,10 50,30 M40,20 60,20".
-            return Geometry.Parse($"M{x},{y - 10} {x},{y + 10} M{x - 10},{y} {x + 10},{y}");
+            // A point (50,20) gives "M50,10 50,30 M40,20 60,20".
+            return Geometry.Parse($"M{x},{y - length} {x},{y + length} M{x - length},{y} {x + length},{y}");
         }
 
         public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)

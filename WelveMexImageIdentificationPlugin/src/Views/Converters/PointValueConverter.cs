@@ -13,8 +13,7 @@ namespace WelveMex.ImageIdentificationPlugin.Views.Converters
         {
             if (!(value is Point p)) return string.Empty;
 
-            var msg = string.Format("(X={0:0}, Y={1:0})", p.X, p.Y);
-            return msg;
+            return string.Format("(X={0:0}, Y={1:0})", p.X, p.Y);
         }
 
         public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)

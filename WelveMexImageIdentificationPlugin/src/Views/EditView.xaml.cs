@@ -22,8 +22,7 @@ namespace WelveMex.ImageIdentificationPlugin.Views
             InitializeComponent(); // 初始化XAML中定义的组件和控件
         }
 
-        // ReactiveProperty.WPF's EventToReactiveCommand is not served, so the click on the
-        // search image is handed to the command here.
+        // The click on the search image is handed to the command as a position on the canvas.
         private void TargetCanvas_MouseDown(object sender, MouseButtonEventArgs e)
         {
             ((EditViewModel)DataContext).PositionClickCommand.Execute(e.GetPosition((Canvas)sender));

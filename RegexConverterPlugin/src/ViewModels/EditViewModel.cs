@@ -201,8 +201,8 @@ namespace RegexConverterPlugin.ViewModels
 			base.OnDialogOpened(parameters);
 			// Only variables whose ValueType is null are offered.
 			if(parameters != null && parameters.ContainsKey(nameof(VariableList))) {
-				var tmp = (parameters.GetValue<IVariableParameter[]>(nameof(VariableList))).ToArray();
-				VariableList.Value = (from v in tmp where v.ValueType == null select v).ToArray();
+				var variables = parameters.GetValue<IVariableParameter[]>(nameof(VariableList)).ToArray();
+				VariableList.Value = (from v in variables where v.ValueType == null select v).ToArray();
 			}
 			// When editing, the stored record is copied into the form; a new record keeps the
 			// defaults, including the variable name "テキスト変換結果".

@@ -583,7 +583,7 @@ namespace WelveMex.Common
     /// <returns>直列化した文字列</returns>
     public static string Serialize<T>(this T serializeObject, Encoding encoding = null)
     {
-      return Serialize(typeof(T), serializeObject, (XmlWriterSettings)null, encoding);
+      return Serialize(typeof(T), serializeObject, null, encoding);
     }
     /// <summary>
     /// 直列化を行う

@@ -563,7 +563,6 @@ namespace WelveMex.Common
       try
       {
         encoding = encoding ?? OsSettings.Encoding;
-        var serializer = new DataContractSerializer(typeof(T));
         using (MemoryStream stream = new MemoryStream(encoding.GetBytes(serializedString)))
         {
           return deserializeFunction(stream);

@@ -728,15 +728,15 @@ namespace WelveMex.Common
       if (check == null)
         throw new NullReferenceException("Check function was null.");
       bool result = false;
-      int profile = 0;
+      int count = 0;
       // check runs before each action, so an already-satisfied check does no work. With limit N,
       // at most N actions run; -1 means no limit other than
       // InfinityLoopException.InfinityLoopCount.
-      while (!(result = check()) && (limit == -1 || limit > profile))
+      while (!(result = check()) && (limit == -1 || limit > count))
       {
         // Guards even the -1 case. Reaching InfinityLoopException.InfinityLoopCount iterations
         // throws instead of returning false.
-        if((profile += 1) >= InfinityLoopException.InfinityLoopCount)
+        if((count += 1) >= InfinityLoopException.InfinityLoopCount)
           throw new InfinityLoopException();
         action();
       }
@@ -753,12 +753,12 @@ namespace WelveMex.Common
       if (func == null)
         throw new NullReferenceException("Function was null.");
       bool result = false;
-      int profile = 0;
-      // func is both the work and the check. The profile + 1 makes limit the total number of
+      int count = 0;
+      // func is both the work and the check. The count + 1 makes limit the total number of
       // calls. For example, limit 3 calls func at most 3 times.
-      while (!(result = func()) && (limit == -1 || limit > profile + 1))
+      while (!(result = func()) && (limit == -1 || limit > count + 1))
       {
-        if ((profile += 1) >= InfinityLoopException.InfinityLoopCount)
+        if ((count += 1) >= InfinityLoopException.InfinityLoopCount)
           throw new InfinityLoopException();
 
       }

@@ -17,7 +17,7 @@ public class MultiSelectableListView : ListView
 		=> DefaultStyleKeyProperty.OverrideMetadata(typeof(MultiSelectableListView),
 			new FrameworkPropertyMetadata(typeof(MultiSelectableListView)));
 
-	public MultiSelectableListView() => this.SelectionChanged += OperationListView_SelectionChanged;
+	public MultiSelectableListView() => this.SelectionChanged += MultiSelectableListView_SelectionChanged;
 
 	public IList? BindableSelectedItems
 	{
@@ -29,7 +29,7 @@ public class MultiSelectableListView : ListView
 	/// The bound list is updated only by selection deltas. It is not refilled when a new list is
 	/// assigned.
 	/// </summary>
-	private void OperationListView_SelectionChanged(object sender, SelectionChangedEventArgs e)
+	private void MultiSelectableListView_SelectionChanged(object sender, SelectionChangedEventArgs e)
 	{
 		if (this.BindableSelectedItems != null)
 		{

@@ -48,15 +48,15 @@ public class ImageViewer : Control
 				{
 					// The scroll viewer is only known after OnApplyTemplate, so a value set before
 					// the template is applied scrolls nothing.
-					if (e.OldValue != e.NewValue && e.NewValue is Point vec && sender is ImageViewer self && self.scrollViewer != null)
+					if (e.OldValue != e.NewValue && e.NewValue is Point center && sender is ImageViewer self && self.scrollViewer != null)
 					{
 						// CurrentScale is a percentage, so 100 means 1:1.
 						var scale = self.CurrentScale / 100;
 						// The center point is in unscaled image coordinates. At CurrentScale 200,
 						// point (100, 50) and a 400 x 300 viewport, the offsets become 200 - 200 =
 						// 0 and 100 - 150 = -50, which ScrollViewer clamps to 0.
-						self.scrollViewer!.ScrollToHorizontalOffset((vec.X * scale) - (self.scrollViewer.ViewportWidth / 2));
-						self.scrollViewer.ScrollToVerticalOffset((vec.Y * scale) - (self.scrollViewer.ViewportHeight / 2));
+						self.scrollViewer!.ScrollToHorizontalOffset((center.X * scale) - (self.scrollViewer.ViewportWidth / 2));
+						self.scrollViewer.ScrollToVerticalOffset((center.Y * scale) - (self.scrollViewer.ViewportHeight / 2));
 					}
 				}));
 
@@ -233,12 +233,12 @@ public class ImageViewer : Control
 		var scrollViewer = sender as ScrollViewer;
 		// A press on a scroll bar or inside one is left to the bar, so dragging the bar still
 		// works.
-		var dd = e.OriginalSource as DependencyObject;
-		while (dd != null && dd != scrollViewer)
+		var element = e.OriginalSource as DependencyObject;
+		while (element != null && element != scrollViewer)
 		{
-			if (dd is ScrollBar)
+			if (element is ScrollBar)
 				return;
-			dd = VisualTreeHelper.GetParent(dd);
+			element = VisualTreeHelper.GetParent(element);
 		}
 
 		//スクロールバーをクリックしていない

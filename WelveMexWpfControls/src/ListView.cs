@@ -113,9 +113,9 @@ public class ListView : System.Windows.Controls.ListView
 			for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
 			{
 				var child = VisualTreeHelper.GetChild(parent, i);
-				if (child is T childViewer)
+				if (child is T typedChild)
 				{
-					return childViewer;
+					return typedChild;
 				}
 				else
 				{

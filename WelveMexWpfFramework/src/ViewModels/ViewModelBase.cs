@@ -95,7 +95,7 @@ public abstract class ViewModelBase : BindableBase, IRegionMemberLifetime, IDisp
         // and shown as a generic stop message under an error title.
         this.ErrorHandlerAction = (e, title) =>
         {
-            var reqNavigateSameView = false;
+            var requireExit = false;
 
             var dtitle = title ?? "";
             var cTitle = $"[エラー]{dtitle}";
@@ -111,7 +111,7 @@ public abstract class ViewModelBase : BindableBase, IRegionMemberLifetime, IDisp
                     case MessageException.MessageLevel.Error: cTitle = $"[エラー]{dtitle}"; break;
                 }
                 // With RequireExit set, the app exits with code 1 after the message is shown.
-                reqNavigateSameView = me.RequireExit;
+                requireExit = me.RequireExit;
             }
             else
             {
@@ -120,7 +120,7 @@ public abstract class ViewModelBase : BindableBase, IRegionMemberLifetime, IDisp
             }
             DialogService.ShowMessageDialog(message, cTitle);
 
-            if (reqNavigateSameView)
+            if (requireExit)
             {
                 // Published before Shutdown so subscribers can react while the app is still
                 // running.

@@ -22,10 +22,10 @@ internal class FileDialogService : ICommonDialogService
     public bool ShowDialog(ICommonDialogSettings settings)
     {
         // OpenFileDialogSettings also matches here because it derives from SaveFileDialogSettings.
-        // CreateDialogService then picks the open or save dialog.
+        // CreateFileDialog then picks the open or save dialog.
         if(settings is SaveFileDialogSettings s)
         {
-            var dialog = CreateDialogService(s);
+            var dialog = CreateFileDialog(s);
 
             // Settings are written back only when the user confirms with OK. On cancel they keep
             // their input values.
@@ -66,7 +66,7 @@ internal class FileDialogService : ICommonDialogService
     /// </summary>
     /// <param name="settings">ダイアログボックスに対する情報を含むオブジェクト</param>
     /// <returns><see cref="UWF.FileDialog"/> の実装インスタンス</returns>
-    private UWF.FileDialog CreateDialogService(SaveFileDialogSettings settings)
+    private UWF.FileDialog CreateFileDialog(SaveFileDialogSettings settings)
     {
         if(settings is null)
         {

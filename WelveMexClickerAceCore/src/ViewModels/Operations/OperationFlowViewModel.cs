@@ -220,7 +220,7 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Operations
                 var result = DialogService.ShowCustomDialog(editPlugin.EditControlName,
                     new DialogParameters
                     {
-                        {"Caption", $"{((IPlugin)editPlugin).Title} - ClickerAce"},
+                        {"Caption", $"{editPlugin.Title} - ClickerAce"},
                         {"Value", editInfo.RecordData},
                         {"VariableList", PlanManager.GetVariableCandidate()},
                         {"ParentVariableList", PlanManager.GetVariableCandidate((editInfo?.Owner ?? editInfo)?.Parent)},
@@ -249,7 +249,7 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Operations
                 // A group section stands for its owning group. Distinct collapses several sections
                 // of the same group into one entry.
                 var dragList = dragData.DragDatas?
-                    .Select(o => o is OperateGroupSectionInfo ? (OperateInfo)o.Owner : o)
+                    .Select(o => o is OperateGroupSectionInfo ? o.Owner : o)
                     .Distinct().ToList();
 
                 // Drag self error

@@ -921,8 +921,6 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Operations
 				{
 					if (OsUtils.IsNotEmpty(dialogSettings.FileName))
 					{
-						var isExist = File.Exists(dialogSettings.FileName);
-
 						// If the file is already open in a tab, that plan is reused instead of
 						// loaded again, so navigation switches to the existing tab.
 						var planInfo = PlanManagers.Plans

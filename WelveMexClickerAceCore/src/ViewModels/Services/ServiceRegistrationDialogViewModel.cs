@@ -208,7 +208,6 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Services
 
         protected override bool CanCloseDialog()
         {
-            var sw = Stopwatch.StartNew();
             // Closing is refused outright while an install or uninstall is running.
             if (IsBussy.Value) return false;
             // Without pending changes the dialog closes silently; otherwise closing needs OK in

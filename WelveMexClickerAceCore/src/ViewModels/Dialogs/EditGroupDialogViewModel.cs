@@ -167,13 +167,13 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Dialogs
 
                 var bitmap = new BitmapImage();
                 // Opened with the validator's share flags, so a file it could read loads here too.
-                using (var ms = new FileStream(ImageFilePath.Value, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (var stream = new FileStream(ImageFilePath.Value, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 {
                     bitmap.BeginInit();
                     // OnLoad decodes the whole image during EndInit, so the stream can be disposed
                     // right after and the file is not kept locked.
                     bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                    bitmap.StreamSource = ms;
+                    bitmap.StreamSource = stream;
                     bitmap.EndInit();
                     bitmap.Freeze();
                 }
@@ -261,11 +261,11 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Dialogs
             {
                 // Only records that are both ICustomViewRecord and ICloneable can be edited;
                 // anything else throws and is passed to the error handler.
-                var obj = (ICloneable)(ArgumentValue as ICustomViewRecord);
-                if (obj == null) throw new NotSupportedException();
+                var cloneable = (ICloneable)(ArgumentValue as ICustomViewRecord);
+                if (cloneable == null) throw new NotSupportedException();
                 // The edit goes to a clone, so the caller's record is unchanged until it takes the
                 // result.
-                var record = obj.Clone() as ICustomViewRecord;
+                var record = cloneable.Clone() as ICustomViewRecord;
 
                 record.CustomTitle = GroupTitle.Value;
 

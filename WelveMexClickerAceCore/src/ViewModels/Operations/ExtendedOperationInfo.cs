@@ -35,15 +35,15 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Operations
                 {
                     if (!CacheInfo.ContainsKey(op))
                     {
-                        var ex = new ExtendedOperationInfo(op);
+                        var info = new ExtendedOperationInfo(op);
 
                         // The instance is cached before Initialize runs, so GetInstance calls made
                         // during Initialize for previews, children and the parent find this
                         // instance instead of building it again.
-                        CacheInfo.Add(op, ex);
+                        CacheInfo.Add(op, info);
 
                         // 初期化
-                        ex.Initialize();
+                        info.Initialize();
                     }
                 }
             }

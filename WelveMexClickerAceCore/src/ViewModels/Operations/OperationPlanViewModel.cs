@@ -1322,7 +1322,7 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Operations
 						return;
 					}
 
-					var r = this.DialogService.ShowCustomDialog(loopPlugin.EditControlName,
+					var result = this.DialogService.ShowCustomDialog(loopPlugin.EditControlName,
 						new DialogParameters
 						{
 							{ "Caption", $"{loopPlugin.Title} - ClickerAce" },
@@ -1337,7 +1337,7 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Operations
 							{ "IsServiceMode", this.PlanManager.Plan.Value.IsServicePlan },
 						}, DialogButtons.OKCancel, ButtonResult.OK);
 					// A cancelled dialog leaves no "Value", so nothing is inserted.
-					if (!r.Parameters.TryGetValue("Value", out IPluginRecord loopRecord))
+					if (!result.Parameters.TryGetValue("Value", out IPluginRecord loopRecord))
 					{
 						return;
 					}
@@ -1631,13 +1631,13 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Operations
 		{
 			try
 			{
-				var obj = Clipboard.GetDataObject();
-				if (obj.GetDataPresent(CopyFormatName) == false)
+				var dataObject = Clipboard.GetDataObject();
+				if (dataObject.GetDataPresent(CopyFormatName) == false)
 				{
 					return;
 				}
 
-				var copyData = ((string)obj.GetData(CopyFormatName)).Deserialize<CopyDataObject>();
+				var copyData = ((string)dataObject.GetData(CopyFormatName)).Deserialize<CopyDataObject>();
 				if (copyData.CopyData?.Any() != true)
 				{
 					return;
@@ -2081,8 +2081,8 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Operations
 				}
 
 				// 操作に対応した編集画面を取得
-				var editControl = editInfo.Plugin as IEditablePlugin;
-				if (editControl == null)
+				var editPlugin = editInfo.Plugin as IEditablePlugin;
+				if (editPlugin == null)
 				{
 					return;
 				}
@@ -2095,10 +2095,10 @@ namespace WelveMex.ClickerAce.Core.ViewModels.Operations
 				{
 					failureRecord.FailureTo = editInfo.Failure;
 				}
-				var result = this.DialogService.ShowCustomDialog(editControl.EditControlName,
+				var result = this.DialogService.ShowCustomDialog(editPlugin.EditControlName,
 					new DialogParameters
 					{
-						{ "Caption", $"{editControl.Title} - ClickerAce" },
+						{ "Caption", $"{editPlugin.Title} - ClickerAce" },
 						{ "Value", editInfo.RecordData },
 						{ "VariableList", this.PlanManager.GetVariableCandidate() },
 						{ "ParentVariableList", this.PlanManager.GetVariableCandidate(editInfo?.Owner ?? editInfo?.Parent) },

@@ -26,7 +26,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.LoopGroup.Models
                     }
                     else
                     {
-                        throw new BuiltinPluginException( 2, LoopRecord.VarLoopCount.Name );
+                        throw new BuiltinPluginException( (int)OperateErrors.VariableNameWasNotFound, LoopRecord.VarLoopCount.Name );
                     }
                     break;
                 case LoopTypes.Unlimited:
@@ -41,7 +41,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.LoopGroup.Models
             {
                 if( !int.TryParse( sLoopCount, out int loopCount ) )
                 {
-                    throw new BuiltinPluginException( 1 );
+                    throw new BuiltinPluginException( (int)OperateErrors.NumberFormatException );
                 }
                 LoopCount = loopCount;
             }

@@ -43,7 +43,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.Sleep.ViewModels
                 // Drops the sub-second part, since 10,000,000 ticks make one second. The
                 // milliseconds go in their own field instead. For example, 1:02:03.450 becomes
                 // 01:02:03 here and 450 below.
-                Time.Value = new DateTime().AddTicks(Value.WaitTime.Ticks - (Value.WaitTime.Ticks % 10000000L));
+                Time.Value = new DateTime().AddTicks(Value.WaitTime.Ticks - (Value.WaitTime.Ticks % TimeSpan.TicksPerSecond));
                 MilliSeconds.Value = Value.WaitTime.Milliseconds;
             }
         }

@@ -47,7 +47,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.PlanInclude
                 rec.UseRelativePath,
                 parameter.CancelToken,
                 rec.IsFailEvenContinue,
-                (System.Collections.Generic.IDictionary<string, object>)parameter.VariableParameters,
+                parameter.VariableParameters,
                 null);
             // The result is written back only when failures are allowed to continue and a variable
             // name is set; otherwise SetResultAction stays null.
@@ -57,7 +57,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.PlanInclude
                 // variable with that name.
                 data.SetResultAction = b =>
                 {
-                    ((System.Collections.Generic.IDictionary<string, object>)parameter.VariableParameters)[
+                    parameter.VariableParameters[
                         rec.PlanExecuteResult.Name] = b;
                 };
             }
@@ -66,7 +66,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.PlanInclude
             return true;
         }
 
-        public override PluginCategory Category { get; } = (PluginCategory)DefinedPluginCatetory.PlanExecution;
+        public override PluginCategory Category { get; } = DefinedPluginCatetory.PlanExecution;
 
         public override PluginVersion Version { get; } =
             new PluginVersion(CAPluginUtils.GetModuleVersion());

@@ -64,7 +64,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.Variable
         /// <summary>
         /// このプラグイン機能のカテゴリを返します
         /// </summary>
-        public override PluginCategory Category { get; } = (PluginCategory)DefinedPluginCatetory.Builtin;
+        public override PluginCategory Category { get; } = DefinedPluginCatetory.Builtin;
 
         #endregion IPlugin implements
 

@@ -104,7 +104,6 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch
                 return OperationResult.Next;
             }
 
-            var stringValue = null as string;
             // A missing variable throws rather than failing the branch, so a misnamed variable is
             // not mistaken for a condition that did not match.
             if (!parameter.VariableParameters.ContainsKey(record.VarConditionValue.Name))
@@ -161,7 +160,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch
                 }
             }
 
-            stringValue = val != null ? val.ToString() : null;
+            var stringValue = val != null ? val.ToString() : null;
             // Variable references in the target are expanded first. A null result becomes an empty
             // string, so a plain Equal against a null value fails.
             if (!this.IsConditionMatch(stringValue, record.ConditionTargetValue.GetVarExpansionString(parameter?.VariableParameters) ?? string.Empty, record.ConditionType, record.IsUseRegex))

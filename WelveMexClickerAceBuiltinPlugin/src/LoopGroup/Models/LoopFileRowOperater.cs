@@ -165,12 +165,10 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.LoopGroup.Models
             try
             {
                 var rec = Record as LoopGroupRecord;
-                string temp;
                 do
                 {
-                    temp = Reader?.ReadLine();
-                    ret = temp;
-                } while (temp != null && (rec.IsIgnoreEmptyLine && string.Empty.Equals(ret)));
+                    ret = Reader?.ReadLine();
+                } while (ret != null && (rec.IsIgnoreEmptyLine && string.Empty.Equals(ret)));
                 return ret;
             }
             finally

@@ -105,8 +105,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.LoopGroup.ViewModels
       if (!ev.Result)
         return null;
 
-      var rec = LDModel.CreateRecord(this.SelectedLoopType.Value);
-      return rec;
+      return LDModel.CreateRecord(this.SelectedLoopType.Value);
     }
   }
 }

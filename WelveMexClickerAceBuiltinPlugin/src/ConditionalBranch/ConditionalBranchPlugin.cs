@@ -353,19 +353,19 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch
         /// </summary>
         internal bool CheckBitmapCondition(Bitmap source, Bitmap target, ConditionTypes conditionType, int rate)
         {
-            var value = this.CalcBitmapDiff(source, target);
+            var diff = this.CalcBitmapDiff(source, target);
             switch (conditionType)
             {
                 case ConditionTypes.SameMatch:
-                    return value == 0;
+                    return diff == 0;
                 case ConditionTypes.NotSameMatch:
-                    return value != 0;
+                    return diff != 0;
                 case ConditionTypes.RateMatch:
                     // The difference share is rounded up before subtracting from 100. For example,
                     // 150 differing pixels out of 100x100 is 1.5%, rounded to 2, giving 98, so a
                     // rate of 99 fails.
-                    var textValue = 100 - Math.Ceiling((double)value / (source.Size.Width * source.Size.Height) * 100);
-                    return textValue >= rate;
+                    var matchRate = 100 - Math.Ceiling((double)diff / (source.Size.Width * source.Size.Height) * 100);
+                    return matchRate >= rate;
 
                 default:
                     return false;

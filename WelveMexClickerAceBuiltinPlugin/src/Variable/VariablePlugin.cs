@@ -139,8 +139,8 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.Variable
                                                 // Captures whichever window is in the foreground at
                                                 // run time, which may be this application's own
                                                 // window.
-                                                var w = Window32.GetForeground();
-                                                parameter.VariableParameters[targetRecord.VarCaptureTarget.Name] = Window32.GetWindowCapture(w);
+                                                var foregroundWindow = Window32.GetForeground();
+                                                parameter.VariableParameters[targetRecord.VarCaptureTarget.Name] = Window32.GetWindowCapture(foregroundWindow);
                                             }
                                             break;
                                         case Variables.CaptureTargets.MainDisplay:

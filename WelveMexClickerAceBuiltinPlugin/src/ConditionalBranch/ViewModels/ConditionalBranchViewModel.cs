@@ -36,12 +36,12 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch.ViewModels
             /// Title and TargetType come from attributes on the enum value; a value without them
             /// gets an empty title and a null target type.
             /// </summary>
-            public ConditionTypeHolder(ConditionTypes condition, bool isEnabled = true)
+            public ConditionTypeHolder(ConditionTypes condition, bool isVisible = true)
             {
                 var condAtt = condition.GetEnumValueAttribute<ConditionsAttribute>(true);
                 Title = condAtt?.Name ?? string.Empty;
                 CondType = condition;
-                IsVisible = isEnabled;
+                IsVisible = isVisible;
 
                 var targetAtt = condition.GetEnumValueAttribute<TargetTypeAttribute>(true);
                 TargetType = targetAtt?.TargetType;
@@ -178,9 +178,9 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch.ViewModels
             // Any OK dialog result carrying a "Value" operation becomes the branch target.
             eventAggregator.GetEvent<PubSubEvent<IDialogResult>>().Subscribe(res =>
             {
-                if (res?.Result == ButtonResult.OK && res.Parameters.TryGetValue("Value", out IOperateInfo se))
+                if (res?.Result == ButtonResult.OK && res.Parameters.TryGetValue("Value", out IOperateInfo operation))
                 {
-                    SelectedBranchOperation.Value = se;
+                    SelectedBranchOperation.Value = operation;
                 }
             }).AddTo(ReactiveDisposer);
 

@@ -23,7 +23,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.LoopGroup.ViewModels
   /// </summary>
   public abstract class TabViewModel : ViewModelBase
   {
-    private CancellationTokenSource _cancellationToken;
+    private CancellationTokenSource _cancellationTokenSource;
     public TabViewModel(IEventAggregator eventAggregator)
     {
       base.EventAggregator = eventAggregator;
@@ -38,7 +38,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.LoopGroup.ViewModels
     private void LDModel_Disposed(object sender, EventArgs e)
     {
       this.Dispose();
-      CancellationToken.Cancel();
+      CancellationTokenSource.Cancel();
 
       this.EventAggregator.GetEvent<PubSubEvent<ValidateResult>>().Unsubscribe(Validate);
     }
@@ -46,14 +46,14 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.LoopGroup.ViewModels
     internal LoopDataModel LDModel => LoopDataModel.Instance;
     protected abstract LoopGroupTypes UseType { get; }
 
-    protected CancellationTokenSource CancellationToken
+    protected CancellationTokenSource CancellationTokenSource
     {
       get
       {
-        if (_cancellationToken == null)
-          _cancellationToken = new CancellationTokenSource();
+        if (_cancellationTokenSource == null)
+          _cancellationTokenSource = new CancellationTokenSource();
 
-        return _cancellationToken;
+        return _cancellationTokenSource;
       }
     }
 

@@ -150,10 +150,10 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.LowLevelMouse.ViewModels
                     // the image is loaded.
                     using (var bitmap = new Bitmap(f))
                     {
-                        using var bitmap2 = new Bitmap(bitmap.Width, bitmap.Height);
-                        using (var graphics = Graphics.FromImage(bitmap2))
+                        using var copy = new Bitmap(bitmap.Width, bitmap.Height);
+                        using (var graphics = Graphics.FromImage(copy))
                             graphics.DrawImage(bitmap, 0, 0, bitmap.Width, bitmap.Height);
-                        var hBitmap = bitmap2.GetHbitmap();
+                        var hBitmap = copy.GetHbitmap();
                         try
                         {
                             bitmapSource = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromWidthAndHeight(bitmap.Width, bitmap.Height));
@@ -302,51 +302,51 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.LowLevelMouse.ViewModels
                 return null;
             }
 
-            LowLevelMouseRecord value;
+            LowLevelMouseRecord record;
             if (IsNew)
             {
-                value = new LowLevelMouseRecord();
+                record = new LowLevelMouseRecord();
             }
             else
             {
                 // Editing works on a clone, so a cancelled dialog leaves the stored record
                 // unchanged; fields of actions that don't apply keep their old values.
-                value = (LowLevelMouseRecord)Value.Clone();
+                record = (LowLevelMouseRecord)Value.Clone();
             }
 
-            value.Flags = SelectedAction.Value;
+            record.Flags = SelectedAction.Value;
             if (EnabledPoint.Value)
             {
-                value.PosVariableName = PosVariableName.Value;
-                value.Pt = new Point(RecPosX.Value.Value, RecPosY.Value.Value);
+                record.PosVariableName = PosVariableName.Value;
+                record.Pt = new Point(RecPosX.Value.Value, RecPosY.Value.Value);
             }
 
             // Scroll amount and X button share MouseData. Only one of the two conditions can hold
             // for a given action, so they never overwrite each other.
             if (EnabledScrollWeights.Value)
             {
-                value.MouseData = RecScrollWeight.Value.Value;
+                record.MouseData = RecScrollWeight.Value.Value;
             }
 
             if (EnabledXButton.Value)
             {
-                value.MouseData = RecXButton.Value.Value;
+                record.MouseData = RecXButton.Value.Value;
             }
 
             // For a move, WaitTime is forced to zero so the wait happens only once, through
             // MoveWaitTime.
-            if (value.Flags == Mouse32.MOUSEEVENTF.MOVE)
+            if (record.Flags == Mouse32.MOUSEEVENTF.MOVE)
             {
-                value.WaitTime = TimeSpan.Zero;
-                value.MoveWaitTime = WaitTime.Value;
+                record.WaitTime = TimeSpan.Zero;
+                record.MoveWaitTime = WaitTime.Value;
             }
             else
             {
-                value.WaitTime = WaitTime.Value;
+                record.WaitTime = WaitTime.Value;
             }
 
-            value.IsCaptureWindow = IsCaptureWindow.Value;
-            if (value.IsCaptureWindow)
+            record.IsCaptureWindow = IsCaptureWindow.Value;
+            if (record.IsCaptureWindow)
             {
                 var path = ImageFilePath.Value;
                 // A captured image is kept only if it already lies in the temp data folder.
@@ -356,10 +356,10 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.LowLevelMouse.ViewModels
                     path = OsFile.GetRandomFileNameWithExtension(CAPluginUtils.TempData, ".bmp");
                 }
 
-                value.ImageFilePath = path;
+                record.ImageFilePath = path;
             }
 
-            return value;
+            return record;
         }
         /// <summary>
         /// Null or empty input gives default(T), which is null for int?; unparsable text also falls

@@ -176,22 +176,22 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.PlanInclude.ViewModels
                 CreateNoWindow = true,
                 UseShellExecute = false,
             };
-            var p = Process.Start(psi);
+            var process = Process.Start(psi);
 
             // Waits off the UI thread until the new instance responds, polling every 10 ms, so the
             // command stays busy until then.
             return Task.Run(() =>
             {
                 // 完全にアイドル状態になるまで待機
-                p.WaitForInputIdle();
+                process.WaitForInputIdle();
                 
                 // 応答可能状態になるまでタスクを待機させる
-                while (!p.Responding)
+                while (!process.Responding)
                 {
                     // 10ms待機
                     Task.Delay(TimeSpan.FromMilliseconds(10)).Wait();
                     // Responding keeps the value first read until the process is refreshed.
-                    p.Refresh();
+                    process.Refresh();
                 }   
             });
 

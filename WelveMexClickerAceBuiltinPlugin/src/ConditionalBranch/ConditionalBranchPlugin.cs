@@ -468,7 +468,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch
                     var pos = (x * bpp) + (data.Stride * y);
                     var b = bytes[pos];
                     var g = bytes[pos + 1];
-                    // The red byte is read straight from the buffer before line 404 overwrites it.
+                    // The red byte is read straight from the buffer before it is overwritten below.
                     var c = (byte)(((bytes[pos + 2] * redFactor) + (g * greenFactor) + (b * blueFactor)) >> 10);
 
                     bytes[pos + 2] = c;

@@ -104,7 +104,6 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch
                 return OperationResult.Next;
             }
 
-            var stringValue = null as string;
             // A missing variable throws rather than failing the branch, so a misnamed variable is
             // not mistaken for a condition that did not match.
             if (!parameter.VariableParameters.ContainsKey(record.VarConditionValue.Name))
@@ -161,7 +160,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch
                 }
             }
 
-            stringValue = val != null ? val.ToString() : null;
+            var stringValue = val != null ? val.ToString() : null;
             // Variable references in the target are expanded first. A null result becomes an empty
             // string, so a plain Equal against a null value fails.
             if (!this.IsConditionMatch(stringValue, record.ConditionTargetValue.GetVarExpansionString(parameter?.VariableParameters) ?? string.Empty, record.ConditionType, record.IsUseRegex))
@@ -354,19 +353,19 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch
         /// </summary>
         internal bool CheckBitmapCondition(Bitmap source, Bitmap target, ConditionTypes conditionType, int rate)
         {
-            var value = this.CalcBitmapDiff(source, target);
+            var diff = this.CalcBitmapDiff(source, target);
             switch (conditionType)
             {
                 case ConditionTypes.SameMatch:
-                    return value == 0;
+                    return diff == 0;
                 case ConditionTypes.NotSameMatch:
-                    return value != 0;
+                    return diff != 0;
                 case ConditionTypes.RateMatch:
                     // The difference share is rounded up before subtracting from 100. For example,
                     // 150 differing pixels out of 100x100 is 1.5%, rounded to 2, giving 98, so a
                     // rate of 99 fails.
-                    var textValue = 100 - Math.Ceiling((double)value / (source.Size.Width * source.Size.Height) * 100);
-                    return textValue >= rate;
+                    var matchRate = 100 - Math.Ceiling((double)diff / (source.Size.Width * source.Size.Height) * 100);
+                    return matchRate >= rate;
 
                 default:
                     return false;
@@ -469,7 +468,7 @@ namespace WelveMex.ClickerAce.Builtin.Plugin.ConditionalBranch
                     var pos = (x * bpp) + (data.Stride * y);
                     var b = bytes[pos];
                     var g = bytes[pos + 1];
-                    // The red byte is read straight from the buffer before line 404 overwrites it.
+                    // The red byte is read straight from the buffer before it is overwritten below.
                     var c = (byte)(((bytes[pos + 2] * redFactor) + (g * greenFactor) + (b * blueFactor)) >> 10);
 
                     bytes[pos + 2] = c;

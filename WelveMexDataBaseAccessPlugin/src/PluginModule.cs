@@ -16,8 +16,8 @@ namespace WelveMex.DataBaseAccessPlugin
 
         public void RegisterTypes(IContainerRegistry containerRegistry)
         {
-            var p  = new Regex(GetType().Namespace + @"(\..+)*\.Views(\..*)?", RegexOptions.Compiled);
-            foreach (TypeInfo type in GetType().GetTypeInfo().Assembly.DefinedTypes.Where(t => t.Namespace != null).Where(t => p.IsMatch(t.Namespace)))
+            var pattern = new Regex(GetType().Namespace + @"(\..+)*\.Views(\..*)?", RegexOptions.Compiled);
+            foreach (TypeInfo type in GetType().GetTypeInfo().Assembly.DefinedTypes.Where(t => t.Namespace != null).Where(t => pattern.IsMatch(t.Namespace)))
                 containerRegistry.RegisterForNavigation(type.AsType(), type.FullName);
         }
     }

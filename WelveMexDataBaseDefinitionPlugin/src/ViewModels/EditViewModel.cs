@@ -272,15 +272,15 @@ namespace WelveMex.DataBaseDefinitionPlugin.ViewModels
                         // tool is still open after that, the list is not refreshed.
                         if (process.WaitForExit(300000))
                         {
-                            var source = DataSourceNames.Value;
-                            var source2 = GetDataSourceNames();
-                            DataSourceNames.Value = source2;
+                            var oldNames = DataSourceNames.Value;
+                            var newNames = GetDataSourceNames();
+                            DataSourceNames.Value = newNames;
                             // The selection prefers a DSN that the settings tool just added.
                             // Otherwise it falls back to the previous selection if that still
                             // exists, and finally to the first entry. This keeps the selection
                             // from staying on the open-settings entry. Entries compare by both
                             // name and the machine/user flag.
-                            SelectedDataSource.Value = source2.Except(source).FirstOrDefault().Key ?? (source2.Any((KeyValuePair<string, bool> v) => v.Key == dataSourceName.OldItem) ? dataSourceName.OldItem : source2.FirstOrDefault().Key);
+                            SelectedDataSource.Value = newNames.Except(oldNames).FirstOrDefault().Key ?? (newNames.Any((KeyValuePair<string, bool> v) => v.Key == dataSourceName.OldItem) ? dataSourceName.OldItem : newNames.FirstOrDefault().Key);
                         }
                     }
                 });
@@ -336,20 +336,20 @@ namespace WelveMex.DataBaseDefinitionPlugin.ViewModels
                 }
                 foreach (object key in orderedDictionary.Keys)
                 {
-                    if (key is string text)
+                    if (key is string keyName)
                     {
                         // Key names compare case-insensitively, so "dsn" and "Uid" are recognised.
-                        if (text.Equals("DSN", StringComparison.OrdinalIgnoreCase))
+                        if (keyName.Equals("DSN", StringComparison.OrdinalIgnoreCase))
                         {
                             SelectedDataSource.Value = orderedDictionary[key]?.ToString();
                             continue;
                         }
-                        if (text.Equals("UID", StringComparison.OrdinalIgnoreCase))
+                        if (keyName.Equals("UID", StringComparison.OrdinalIgnoreCase))
                         {
                             UserName.Value = orderedDictionary[key]?.ToString();
                             continue;
                         }
-                        if (text.Equals("PWD", StringComparison.OrdinalIgnoreCase))
+                        if (keyName.Equals("PWD", StringComparison.OrdinalIgnoreCase))
                         {
                             continue;
                         }
@@ -442,41 +442,41 @@ namespace WelveMex.DataBaseDefinitionPlugin.ViewModels
         private List<KeyValuePair<string, bool>> GetDataSourceNames()
         {
             List<KeyValuePair<string, bool>> list = new List<KeyValuePair<string, bool>>();
-            using (RegistryKey registryKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, CurrentRegView))
+            using (RegistryKey userKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, CurrentRegView))
             {
-                using (RegistryKey registryKey2 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, CurrentRegView))
+                using (RegistryKey machineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, CurrentRegView))
                 {
                     // Machine DSNs are listed first and flagged true; user DSNs follow and are
                     // flagged false.
                     foreach (var item in new KeyValuePair<RegistryKey, bool>[2]
                     {
-                        new KeyValuePair<RegistryKey, bool>(registryKey2, true),
-                        new KeyValuePair<RegistryKey, bool>(registryKey, false)
+                        new KeyValuePair<RegistryKey, bool>(machineKey, true),
+                        new KeyValuePair<RegistryKey, bool>(userKey, false)
                     })
                     {
                         // A hive without an ODBC data sources key is skipped, not treated as an
                         // error.
-                        using (RegistryKey registryKey3 = item.Key.OpenSubKey("SOFTWARE\\ODBC\\ODBC.INI\\ODBC Data Sources"))
+                        using (RegistryKey dataSourcesKey = item.Key.OpenSubKey("SOFTWARE\\ODBC\\ODBC.INI\\ODBC Data Sources"))
                         {
-                            if (registryKey3 == null)
+                            if (dataSourcesKey == null)
                             {
                                 continue;
                             }
-                            foreach (string valueName in registryKey3.GetValueNames())
+                            foreach (string valueName in dataSourcesKey.GetValueNames())
                             {
                                 if (valueName == null)
                                 {
                                     continue;
                                 }
                                 // The value of each DSN entry is a driver name.
-                                string text = registryKey3.GetValue(valueName)?.ToString();
-                                if (!string.IsNullOrEmpty(text))
+                                string driverName = dataSourcesKey.GetValue(valueName)?.ToString();
+                                if (!string.IsNullOrEmpty(driverName))
                                 {
                                     // The driver is always looked up under the machine hive. A DSN
                                     // is listed only when its driver is registered there.
-                                    using (RegistryKey registryKey4 = registryKey2.OpenSubKey("SOFTWARE\\ODBC\\ODBCINST.INI\\" + text))
+                                    using (RegistryKey driverKey = machineKey.OpenSubKey("SOFTWARE\\ODBC\\ODBCINST.INI\\" + driverName))
                                     {
-                                        if (registryKey4 != null)
+                                        if (driverKey != null)
                                         {
                                             list.Add(new KeyValuePair<string, bool>(valueName, item.Value));
                                         }

@@ -254,7 +254,7 @@ namespace WelveMex.DataBaseDefinitionPlugin.ViewModels
         {
             // Only the open-settings entry triggers this handler. Picking a real DSN does nothing
             // here.
-            if (dataSourceName.NewItem == null || !dataSourceName.NewItem.Equals("<ODBC設定を開く>"))
+            if (dataSourceName.NewItem == null || !dataSourceName.NewItem.Equals(OpenOdbcSettingName))
             {
                 return;
             }
@@ -489,7 +489,7 @@ namespace WelveMex.DataBaseDefinitionPlugin.ViewModels
             }
             // The open-settings entry is always last and always present, so callers can rely on
             // the list never being empty.
-            list.Add(new KeyValuePair<string, bool>("<ODBC設定を開く>", true));
+            list.Add(new KeyValuePair<string, bool>(OpenOdbcSettingName, true));
             return list;
         }
     }

@@ -128,15 +128,15 @@ namespace WelveMex.DataBaseSelectPlugin
             }
 
             // ディレクトリが存在しない場合の判定
-            var outDir = new FileInfo(outputPath);
+            var outputFile = new FileInfo(outputPath);
             // Directory is null only when the path is a root, which has no parent folder.
-            if (outDir.Directory == null)
+            if (outputFile.Directory == null)
             {
                 throw new ArgumentException("フォルダ(" + outputPath + ")が存在しません。");
             }
-            if (!outDir.Directory.Exists)
+            if (!outputFile.Directory.Exists)
             {
-                throw new ArgumentException("フォルダ(" + outDir.DirectoryName + ")が存在しません。");
+                throw new ArgumentException("フォルダ(" + outputFile.DirectoryName + ")が存在しません。");
             }
             #endregion
 

@@ -193,10 +193,10 @@ namespace WelveMex.DataBaseSelectPlugin.ViewModels
             public OutputFormatHolder(OutputFormats format)
             {
                 Format = format;
-                if (OsAttribute.GetEnumValueAttribute<FormatAttribute>(format, true) is FormatAttribute a)
+                if (OsAttribute.GetEnumValueAttribute<FormatAttribute>(format, true) is FormatAttribute attribute)
                 {
-                    Extension = a.Extension;
-                    Name = a.Name;
+                    Extension = attribute.Extension;
+                    Name = attribute.Name;
                 }
             }
 
@@ -215,10 +215,10 @@ namespace WelveMex.DataBaseSelectPlugin.ViewModels
             var paramName = "VariableList";
             if (parameters.ContainsKey(paramName))
             {
-                var temp = parameters.GetValue<IVariableParameter[]>(paramName);
+                var variables = parameters.GetValue<IVariableParameter[]>(paramName);
                 // Only untyped variables are offered as candidates. A missing parameter leaves
                 // VariableList null.
-                VariableList.Value = temp.Where(v => v.ValueType == null).ToArray();
+                VariableList.Value = variables.Where(v => v.ValueType == null).ToArray();
             }
 
             paramName = "ParentVariableList";

@@ -231,8 +231,7 @@ namespace WelveMex.DataBaseSelectPlugin.ViewModels
             }
             if(!VariableCandidateList.Any())
             {
-                var message = $"ODBC接続設定がありません。\nこの操作は[ODBC接続設定]操作グループの中に追加してください。";
-                throw new MessageException(MessageLevel.Warn, message, false);
+                throw new MessageException(MessageLevel.Warn, $"ODBC接続設定がありません。\nこの操作は[ODBC接続設定]操作グループの中に追加してください。", false);
             }
             if (!IsNew)
             {

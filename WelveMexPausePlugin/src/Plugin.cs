@@ -43,7 +43,7 @@ namespace WelveMex.PausePlugin
         /// <summary>
         /// プラグインカテゴリ
         /// </summary>
-        public override PluginCategory Category => (PluginCategory)DefinedPluginCatetory.Behavior;
+        public override PluginCategory Category => DefinedPluginCatetory.Behavior;
 
         /// <summary>
         /// Plugin内容のバージョンを返す

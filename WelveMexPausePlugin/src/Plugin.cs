@@ -119,28 +119,28 @@ namespace WelveMex.PausePlugin
                     DateTime checkTime = GetTime(record);
                     //規定時間よりギリギリまで規定時間ごとチェックを繰り返すわ
                     _ = TickList
-                        .Zip(TickList.Skip(1), (p, n) =>
+                        .Zip(TickList.Skip(1), (checkTicks, sleepTicks) =>
                         {
                             // Each pass waits in steps of the next smaller unit until the target
                             // is within the current unit. For a target 3 days away: day-sized
                             // checks sleep an hour at a time until under a day remains, then hour
                             // checks sleep a minute at a time, then minute checks sleep a second
                             // at a time.
-                            while (checkTime.AddTicks(p * -1L) > DateTime.Now)
+                            while (checkTime.AddTicks(checkTicks * -1L) > DateTime.Now)
                             {
                                 if (parameter.CancelToken.IsCancellationRequested)
                                 {
                                     // Returning here only ends the current unit; the following
                                     // pairs still run but exit at once because the token stays
                                     // cancelled.
-                                    return n;
+                                    return sleepTicks;
                                 }
                                 // Wait with the token throws once cancelled, so cancellation can
                                 // also leave the action through an exception instead of the check
                                 // above.
-                                Task.Delay(TimeSpan.FromTicks(n)).Wait(parameter.CancelToken);
+                                Task.Delay(TimeSpan.FromTicks(sleepTicks)).Wait(parameter.CancelToken);
                             }
-                            return n;
+                            return sleepTicks;
                         })
                         .ToArray();
                     //微調整

@@ -61,8 +61,8 @@ namespace SendMailPlugin.SendMail
                 // record, otherwise the step fails.
                 if (rec.SmtpVariableName != null)
                 {
-                    if (parameter.VariableParameters.TryGetValue(rec.SmtpVariableName, out object value) && value is SmtpDefinisions.SmtpDefinisionsPluginRecord var)
-                        smtpSettings = var;
+                    if (parameter.VariableParameters.TryGetValue(rec.SmtpVariableName, out object value) && value is SmtpDefinisions.SmtpDefinisionsPluginRecord variableSettings)
+                        smtpSettings = variableSettings;
                     else
                         throw new MessageException(MessageException.MessageLevel.Warn, $"変数[{rec.SmtpVariableName}]が正しく設定されていません。");
                 }
@@ -73,8 +73,8 @@ namespace SendMailPlugin.SendMail
                 using (MimeMessage message = new MimeMessage())
                 {
                     // Only To is required. Empty Cc and Bcc lists are allowed.
-                    var flg = this.AddMailTo(message, cList: rec.SendTo, bList: null, propName: "To", variableParmeters: parameter.VariableParameters);
-                    if (!flg)
+                    var hasRecipient = this.AddMailTo(message, cList: rec.SendTo, bList: null, propName: "To", variableParmeters: parameter.VariableParameters);
+                    if (!hasRecipient)
                         throw new MessageException(MessageException.MessageLevel.Warn, "宛先が設定されていません.");
                     this.AddMailTo(message, cList: rec.SendCc, bList: null, propName: "Cc", variableParmeters: parameter.VariableParameters);
                     this.AddMailTo(message, cList: rec.SendBcc, bList: null, propName: "Bcc", variableParmeters: parameter.VariableParameters);
@@ -264,7 +264,7 @@ namespace SendMailPlugin.SendMail
             if (prop == null)
                 return false;
 
-            var flg = false;
+            var added = false;
             foreach (var data in param)
             {
                 // A blank literal entry is skipped. An unparsable literal address throws.
@@ -276,7 +276,7 @@ namespace SendMailPlugin.SendMail
                     if (address == null)
                         throw new Exception();
                     (prop.GetValue(message) as InternetAddressList)?.Add(address);
-                    flg = true;
+                    added = true;
                 }
                 else
                 {
@@ -288,12 +288,12 @@ namespace SendMailPlugin.SendMail
                     if (address == null)
                         throw new MessageException(MessageException.MessageLevel.Warn, $"メールアドレスの形式に誤りがあります。[{text}]");
                     (prop.GetValue(message) as InternetAddressList)?.Add(address);
-                    flg = true;
+                    added = true;
                 }
 
             }
             // This is true only when at least one address was added.
-            return flg;
+            return added;
         }
 
     }

@@ -32,7 +32,7 @@ namespace SendMailPlugin.SmtpDefinisions.Providers
         // ユーザー承認画面に表示されるアプリケーション名
         private const string ApplicationName = "ClickerAce SendMailPlugin";
 
-        System.Threading.CancellationTokenSource ceSource { get; set; }
+        System.Threading.CancellationTokenSource CancellationSource { get; set; }
 
         public GoogleOAuthSendMail(SmtpDefinisionsPluginRecord settings) { }
 
@@ -83,7 +83,7 @@ namespace SendMailPlugin.SmtpDefinisions.Providers
         }
 
         public void Cancel()
-            => this.ceSource?.Cancel();
+            => this.CancellationSource?.Cancel();
 
         public bool Deauthorize()
         {
@@ -101,10 +101,10 @@ namespace SendMailPlugin.SmtpDefinisions.Providers
         {
             // A new source is made on every call, so Cancel() reaches only the latest attempt. The
             // caller's token is linked to it through Register.
-            this.ceSource = new System.Threading.CancellationTokenSource();
-            cancellationToken?.Register(() => this.ceSource.Cancel());
+            this.CancellationSource = new System.Threading.CancellationTokenSource();
+            cancellationToken?.Register(() => this.CancellationSource.Cancel());
 
-            var timeoutTask = Task.Delay(TimeSpan.FromMinutes(5), ceSource.Token);
+            var timeoutTask = Task.Delay(TimeSpan.FromMinutes(5), CancellationSource.Token);
 
             // The window in front before sign-in is captured here so it can be restored
             // afterwards.
@@ -117,7 +117,7 @@ namespace SendMailPlugin.SmtpDefinisions.Providers
                 },
                 new[] { GmailService.Scope.GmailSend },
                 "user",
-                this.ceSource.Token,
+                this.CancellationSource.Token,
                 new FileDataStore(AuthFolderPath, fullPath: false)
             );
 
@@ -126,7 +126,7 @@ namespace SendMailPlugin.SmtpDefinisions.Providers
             // failure or cancellation, and that is turned into null.
             return Task.WhenAny(timeoutTask, authTask).ContinueWith(_ =>
             {
-                this.ceSource.Cancel();
+                this.CancellationSource.Cancel();
                 try
                 {
                     // The browser sign-in can take the foreground, so focus goes back to the

@@ -15,7 +15,7 @@ namespace SendMailPlugin.SmtpDefinisions.Providers
     {
         private SmtpDefinisionsPluginRecord Settings { get; }
 
-        private CancellationTokenSource CancellationToken { get; set; }
+        private CancellationTokenSource CancellationSource { get; set; }
 
         public SmtpSendMail(SmtpDefinisionsPluginRecord settings)
         {
@@ -33,7 +33,7 @@ namespace SendMailPlugin.SmtpDefinisions.Providers
                 message.From.Add(new MailboxAddress("", this.Settings.SmtpMailaddress));
                 try
                 {
-                    await smtp.SendAsync(message, this.CancellationToken.Token);
+                    await smtp.SendAsync(message, this.CancellationSource.Token);
                 }
                 catch (Exception e)
                 {
@@ -53,7 +53,7 @@ namespace SendMailPlugin.SmtpDefinisions.Providers
         }
 
         public void Cancel()
-            => this.CancellationToken?.Cancel();
+            => this.CancellationSource?.Cancel();
 
         public bool Deauthorize() => true;
 
@@ -62,7 +62,7 @@ namespace SendMailPlugin.SmtpDefinisions.Providers
         {
             // A fresh source is made per connection, so Cancel() affects only the current connect,
             // authenticate or send. It is linked to the caller's token, if any.
-            this.CancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            this.CancellationSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             using (SmtpClient smtp = new SmtpClient())
             {
                 try
@@ -71,7 +71,7 @@ namespace SendMailPlugin.SmtpDefinisions.Providers
                     smtp.ServerCertificateValidationCallback = (s, c, h, e) => e == SslPolicyErrors.None;
                     try
                     {
-                        await smtp.ConnectAsync(Settings.SmtpHost, Settings.SmtpPort, Settings.SmtpSecureSocketOptions, this.CancellationToken.Token);
+                        await smtp.ConnectAsync(Settings.SmtpHost, Settings.SmtpPort, Settings.SmtpSecureSocketOptions, this.CancellationSource.Token);
                     }
                     catch (Exception e)
                     {
@@ -81,7 +81,7 @@ namespace SendMailPlugin.SmtpDefinisions.Providers
                     }
                     try
                     {
-                        await smtp.AuthenticateAsync(Settings.SmtpUser, Settings.SmtpPassword, this.CancellationToken.Token);
+                        await smtp.AuthenticateAsync(Settings.SmtpUser, Settings.SmtpPassword, this.CancellationSource.Token);
                     }
                     catch (Exception e)
                     {

@@ -283,9 +283,9 @@ namespace SendMailPlugin.SmtpDefinisions.ViewModels
 			{
 				if(parameters.ContainsKey("EnableVariable"))
 				{
-					if(parameters.TryGetValue<bool>("EnableVariable", out var ret))
+					if(parameters.TryGetValue<bool>("EnableVariable", out var isEnabled))
 					{
-						EnableVariable.Value = ret;
+						EnableVariable.Value = isEnabled;
 					}
 				}
 			}
@@ -409,14 +409,14 @@ namespace SendMailPlugin.SmtpDefinisions.ViewModels
 			{
 				// Each test builds a new record from the current fields, kept in TestRecord so
 				// that Cancel can abort the connection while it runs.
-				var b = await(TestRecord = SetRecordValue()).MailSender.ConnectionTest();
+				var isConnected = await(TestRecord = SetRecordValue()).MailSender.ConnectionTest();
 				// The dialog may close during the await. Once ReactiveDisposer is disposed, the
 				// properties must not be set and no message is shown.
 				if(!ReactiveDisposer.IsDisposed)
 				{
-					TestResult.Value = b;
+					TestResult.Value = isConnected;
 
-					DialogService.ShowMessageDialog(b ? "接続が確認出来ました。" : "接続に失敗しました。", "接続テスト");
+					DialogService.ShowMessageDialog(isConnected ? "接続が確認出来ました。" : "接続に失敗しました。", "接続テスト");
 				}
 				// A completed test returns here so that only the exception path reaches the forced
 				// failure below.

@@ -221,7 +221,7 @@ namespace SendMailPlugin.SmtpDefinisions.ViewModels
 
 			// Test and OK are blocked while a test runs or the variable name is invalid. Server
 			// fields only block them for plain sign-in; for Google sign-in they are ignored.
-			_ = HasErrors = new[] {
+			HasErrors = new[] {
 
 				SelectedAuthType.ToUnit(),
 				SmtpHasErrors.ToUnit(),

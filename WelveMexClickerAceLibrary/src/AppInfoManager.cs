@@ -39,10 +39,10 @@ namespace WelveMex.ClickerAce.Library
         private string GetCopyright()
         {
             var copyright = "-";
-            var obj = CurrentAssembly.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), false);
-            if (obj is not null && obj.Length > 0)
+            var attributes = CurrentAssembly.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), false);
+            if (attributes is not null && attributes.Length > 0)
             {
-                copyright = ((AssemblyCopyrightAttribute)obj[0]).Copyright;
+                copyright = ((AssemblyCopyrightAttribute)attributes[0]).Copyright;
             }
             return copyright;
         }

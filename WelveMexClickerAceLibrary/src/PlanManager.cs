@@ -1964,7 +1964,7 @@ namespace WelveMex.ClickerAce.Library
         /// </summary>
         public void SetRunSpeed(int runSpeed, int runMoveSpeed)
         {
-            var test = new List<(int speed, StartupStateTypes state)>
+            var speedSettings = new List<(int speed, StartupStateTypes state)>
             {
                 (runSpeed, StartupStateTypes.RunSpeed),
                 (runMoveSpeed, StartupStateTypes.RunMoveSpeed),
@@ -1972,7 +1972,7 @@ namespace WelveMex.ClickerAce.Library
 
             using (PlanHistories.CreateTransaction)
             {
-                foreach (var (speed, state) in test)
+                foreach (var (speed, state) in speedSettings)
                 {
                     var record = Operations.Where(o => o.RecordData is IStartupStateRecord r && r.State == state)
                         .FirstOrDefault();

@@ -451,13 +451,13 @@ namespace WelveMex.ClickerAce.Library.Operations {
 				}
 
 				if (playParameter.PlayMoveSpeed != -1) {
-					if (RecordData is IMouseMovePluginRecord record2) {
-						if (record2.MoveWaitTime.Ticks > 0) {
+					if (RecordData is IMouseMovePluginRecord moveRecord) {
+						if (moveRecord.MoveWaitTime.Ticks > 0) {
 							try {
 								// Same scaling for the mouse-move wait, using PlayMoveSpeed; -1
 								// skips it, and a cancelled delay falls through to the token
 								// check.
-								await Task.Delay(new TimeSpan((long)(record2.MoveWaitTime.Ticks * playParameter.PlayMoveSpeed)), playParameter.CancellationToken);
+								await Task.Delay(new TimeSpan((long)(moveRecord.MoveWaitTime.Ticks * playParameter.PlayMoveSpeed)), playParameter.CancellationToken);
 							} catch { }
 						}
 					}

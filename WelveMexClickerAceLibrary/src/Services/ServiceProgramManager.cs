@@ -153,19 +153,19 @@ namespace WelveMex.ClickerAce.Library.Services
         /// Replace cancels and waits for the old run of the same UniqueId before starting the new
         /// one, so two runs of one entry never overlap through this path.
         /// </summary>
-        private void TaskCollectionChanged(CollectionChanged<ServiceData> obj)
+        private void TaskCollectionChanged(CollectionChanged<ServiceData> change)
         {
-            switch (obj.Action)
+            switch (change.Action)
             {
                 case NotifyCollectionChangedAction.Add:
-                    foreach (ServiceData v in obj.Values)
+                    foreach (ServiceData v in change.Values)
                     {
                         AddTask(v);
                     }
                     break;
 
                 case NotifyCollectionChangedAction.Replace:
-                    foreach (ServiceData v in obj.Values)
+                    foreach (ServiceData v in change.Values)
                     {
                         KillServiceProcess(v);
                         AddTask(v);
@@ -173,14 +173,14 @@ namespace WelveMex.ClickerAce.Library.Services
                     break;
 
                 case NotifyCollectionChangedAction.Remove:
-                    foreach (ServiceData v in obj.Values)
+                    foreach (ServiceData v in change.Values)
                     {
                         KillServiceProcess(v);
                     }
                     break;
 
                 default:
-                    OsLogger.Info($"{obj.Action}");
+                    OsLogger.Info($"{change.Action}");
                     break;
             }
         }
@@ -252,15 +252,15 @@ namespace WelveMex.ClickerAce.Library.Services
 
                 // The running tasks are taken once under EditTaskLock, since cancelled runs remove
                 // themselves from the table; a run that ends before its cancel has cleared its token.
-                List<KeyValuePair<ServiceTask, Task>> q;
+                List<KeyValuePair<ServiceTask, Task>> runningTasks;
                 lock (EditTaskLock)
                 {
-                    q = (from t in DicServiceTask
-                         where !t.Value.Status.Exists(TaskStatus.RanToCompletion, TaskStatus.Canceled, TaskStatus.Faulted)
-                         select t).ToList();
+                    runningTasks = (from t in DicServiceTask
+                                    where !t.Value.Status.Exists(TaskStatus.RanToCompletion, TaskStatus.Canceled, TaskStatus.Faulted)
+                                    select t).ToList();
                 }
-                q.Select(t => t.Key).ToList().ForEach(t => t.CancellationToken?.Cancel()); // キャンセル
-                Task.WaitAll(q.Select(t => t.Value).ToArray());
+                runningTasks.Select(t => t.Key).ToList().ForEach(t => t.CancellationToken?.Cancel()); // キャンセル
+                Task.WaitAll(runningTasks.Select(t => t.Value).ToArray());
 
                 SaveServiceData(null);
             }

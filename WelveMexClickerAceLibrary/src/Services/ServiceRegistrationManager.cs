@@ -23,7 +23,7 @@ namespace WelveMex.ClickerAce.Library.Services
         private ServiceRegistrationManager() : base()
         {
             // The initial installed state is read once here. After that it changes only through
-            // Register.
+            // UpdateIsServiceInstalled.
             IsServiceInstalled = new ReactivePropertySlim<bool>(ExistService());
         }
 
@@ -93,7 +93,7 @@ namespace WelveMex.ClickerAce.Library.Services
             return true;
         }
 
-        private void Register()
+        private void UpdateIsServiceInstalled()
         {
             IsServiceInstalled.Value = ExistService();
         }
@@ -260,7 +260,7 @@ namespace WelveMex.ClickerAce.Library.Services
                 // Installed state is refreshed after every attempt, success or failure.
                 // Dispatcher.CurrentDispatcher belongs to whatever thread resumes here after the
                 // awaits, which is not necessarily the UI thread.
-                Dispatcher.CurrentDispatcher.Invoke(Register);
+                Dispatcher.CurrentDispatcher.Invoke(UpdateIsServiceInstalled);
             }
         }
     }

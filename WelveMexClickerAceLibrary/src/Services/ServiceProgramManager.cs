@@ -44,7 +44,7 @@ namespace WelveMex.ClickerAce.Library.Services
 
             public ServiceData Data { get; }
 
-            public CancellationTokenSource CancellationToken { get; private set; }
+            public CancellationTokenSource CancellationTokenSource { get; private set; }
 
             /// <summary>
             /// Returns false only when an exception escapes the run. A plan that finishes with a
@@ -58,7 +58,7 @@ namespace WelveMex.ClickerAce.Library.Services
 
                     // A new token source is made for every run. Stop and KillServiceProcess cancel
                     // through this property, which is null once the run has ended.
-                    CancellationToken = new CancellationTokenSource();
+                    CancellationTokenSource = new CancellationTokenSource();
                     Data.Status = ServiceStatus.Running;
                     Data.LastStartDateTime = DateTime.Now;
                     Data.LastStopDateTime = null;
@@ -73,7 +73,7 @@ namespace WelveMex.ClickerAce.Library.Services
                             throw new NotSupportedServiceException();
                         }
 
-                        await pm.PlayPlanFromService(DialogService, EventAggregator, CancellationToken);
+                        await pm.PlayPlanFromService(DialogService, EventAggregator, CancellationTokenSource);
                         Data.ErrorMessage = pm.Plan.Value.Route.PlayFailureMessage;
                         if (pm.Plan.Value.Route.PlayFailureException != null)
                         {
@@ -101,7 +101,7 @@ namespace WelveMex.ClickerAce.Library.Services
 
             public void Dispose()
             {
-                CancellationToken = null;
+                CancellationTokenSource = null;
                 Disposed?.Invoke(this, new EventArgs());
             }
         }
@@ -121,7 +121,7 @@ namespace WelveMex.ClickerAce.Library.Services
         private Dictionary<ServiceTask, Task> DicServiceTask { get; } = new Dictionary<ServiceTask, Task>();
 
         // インスタンス フィールド
-        private CancellationTokenSource SendTaskCancellationToken { get; } = new CancellationTokenSource();
+        private CancellationTokenSource SendTaskCancellationTokenSource { get; } = new CancellationTokenSource();
 
         private ServiceProgramManager()
         {
@@ -239,7 +239,7 @@ namespace WelveMex.ClickerAce.Library.Services
             try
             {
                 // 転送用に実行中のパイプをキャンセルする
-                SendTaskCancellationToken.Cancel();
+                SendTaskCancellationTokenSource.Cancel();
                 // Polls once a second until the pipe loop's task has ended: cancelled while it
                 // waits for a client, or ended through its loop condition or break.
                 while (!SendServiceServerTask.IsCompleted)
@@ -259,7 +259,7 @@ namespace WelveMex.ClickerAce.Library.Services
                                     where !t.Value.Status.Exists(TaskStatus.RanToCompletion, TaskStatus.Canceled, TaskStatus.Faulted)
                                     select t).ToList();
                 }
-                runningTasks.Select(t => t.Key).ToList().ForEach(t => t.CancellationToken?.Cancel()); // キャンセル
+                runningTasks.Select(t => t.Key).ToList().ForEach(t => t.CancellationTokenSource?.Cancel()); // キャンセル
                 Task.WaitAll(runningTasks.Select(t => t.Value).ToArray());
 
                 SaveServiceData(null);
@@ -280,7 +280,7 @@ namespace WelveMex.ClickerAce.Library.Services
                 // Usersに読み書きを許可
                 pipeSecurity.AddAccessRule(new PipeAccessRule("Users", PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
 
-                while (!SendTaskCancellationToken.IsCancellationRequested)
+                while (!SendTaskCancellationTokenSource.IsCancellationRequested)
                 {
                     try
                     {
@@ -289,8 +289,8 @@ namespace WelveMex.ClickerAce.Library.Services
                             NamedPipeServerStream.MaxAllowedServerInstances,
                             PipeTransmissionMode.Message, PipeOptions.Asynchronous, 4096, 4096, pipeSecurity))
                         {
-                            await pipeServer.WaitForConnectionAsync(SendTaskCancellationToken.Token);
-                            if (SendTaskCancellationToken.IsCancellationRequested)
+                            await pipeServer.WaitForConnectionAsync(SendTaskCancellationTokenSource.Token);
+                            if (SendTaskCancellationTokenSource.IsCancellationRequested)
                             {
                                 break;
                             }
@@ -453,7 +453,7 @@ namespace WelveMex.ClickerAce.Library.Services
             }
             if (st != null)
             {
-                st.CancellationToken?.Cancel();
+                st.CancellationTokenSource?.Cancel();
                 task.Wait();
 
                 RemoveTask(st);

@@ -234,7 +234,7 @@ namespace WelveMex.ClickerAce.Library
             // Readable properties of the target operations are scanned by reflection for single
             // parameters and parameter lists.
             var vars = targetOperations.Select(o => o.RecordData).OfType<IVariableParameterPluginRecord>()
-                .SelectMany(r => ((object)r).GetType().GetProperties().Where(p => p.CanRead)
+                .SelectMany(r => r.GetType().GetProperties().Where(p => p.CanRead)
                     .Select(p => p.GetValue(r)));
             return vars.OfType<IVariableParameter>()
                 .Concat(vars.OfType<IEnumerable<IVariableParameter>>().SelectMany(l => l.ToArray()))

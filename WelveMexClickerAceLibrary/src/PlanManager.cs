@@ -1860,8 +1860,7 @@ namespace WelveMex.ClickerAce.Library
                 case NotifyCollectionChangedAction.Reset:
                     if (e.IsSingleItem)
                     {
-                        var item = e.OldItem;
-                        (item.Value as IDisposable)?.Dispose();
+                        (e.OldItem.Value as IDisposable)?.Dispose();
                     }
                     else
                     {
@@ -2169,9 +2168,7 @@ namespace WelveMex.ClickerAce.Library
 
         public override string ToString()
         {
-            var name = GetType().Name;
-            var title = Plan.Value.Title;
-            return $"{name}({title},{Plan.GetHashCode()})";
+            return $"{GetType().Name}({Plan.Value.Title},{Plan.GetHashCode()})";
         }
 
         public ReadOnlyReactivePropertySlim<ReadOnlyObservableCollection<OperateInfo>> SelectedItemChildren;

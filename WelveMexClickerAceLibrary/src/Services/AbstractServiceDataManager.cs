@@ -223,8 +223,7 @@ namespace WelveMex.ClickerAce.Library.Services
 		/// <returns></returns>
 		protected static bool ExistService()
 		{
-			var service = ServiceController.GetServices();
-			return service.Any(s => s.ServiceName == ServiceName);
+			return ServiceController.GetServices().Any(s => s.ServiceName == ServiceName);
 		}
 
 		/// <summary>

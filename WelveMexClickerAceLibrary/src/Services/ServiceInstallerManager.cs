@@ -51,8 +51,7 @@ namespace WelveMex.ClickerAce.Library.Services
 
 				try
 				{
-					var isExist = CheckServiceInstalled();
-					if (!isExist)
+					if (!CheckServiceInstalled())
 					{
 						if (!IsRunAsAdmin())
 						{

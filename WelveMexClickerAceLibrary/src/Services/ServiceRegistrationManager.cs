@@ -132,13 +132,12 @@ namespace WelveMex.ClickerAce.Library.Services
                                     a.AttributeType == typeof(RelativePathAttribute)))))
                             {
                                 string value = p.GetValue(op.RecordData) as string ?? string.Empty;
-                                Uri valueUri = null;
                                 // Values starting with "%" are kept as written, and so are values
                                 // that already parse as absolute URIs. Everything else is resolved
                                 // against the plan file's own location, e.g. "img\a.png" next to
                                 // C:\plans\p.json becomes C:\plans\img\a.png.
                                 if (!value.StartsWith("%") &&
-                                    !Uri.TryCreate(value, UriKind.Absolute, out valueUri))
+                                    !Uri.TryCreate(value, UriKind.Absolute, out _))
                                 {
                                     // Throws if PlanFilePath is not an absolute path. Only the
                                     // catch in the installer call does not cover this, so the

@@ -342,7 +342,7 @@ namespace WelveMex.ClickerAce.Library.Operations
                     return OperationResult.Cancel;
                 }
                 IGroupPlugin gpPlugin = Plugin as IGroupPlugin;
-                OperationResult gpResult = 0;
+                OperationResult gpResult = OperationResult.Success;
                 IOperateParameter opParam = new OperateParameter(this.Plan.PlanFilePath, this.RecordData, playParameter.IsTestPlay, playParameter.CancellationToken, playParameter.VariableParameters)
                 {
                     DialogService = playParameter.DialogService

@@ -234,7 +234,7 @@ namespace WelveMex.ClickerAce.Library
             // Readable properties of the target operations are scanned by reflection for single
             // parameters and parameter lists.
             var vars = targetOperations.Select(o => o.RecordData).OfType<IVariableParameterPluginRecord>()
-                .SelectMany(r => ((object)r).GetType().GetProperties().Where(p => p.CanRead)
+                .SelectMany(r => r.GetType().GetProperties().Where(p => p.CanRead)
                     .Select(p => p.GetValue(r)));
             return vars.OfType<IVariableParameter>()
                 .Concat(vars.OfType<IEnumerable<IVariableParameter>>().SelectMany(l => l.ToArray()))
@@ -1860,8 +1860,7 @@ namespace WelveMex.ClickerAce.Library
                 case NotifyCollectionChangedAction.Reset:
                     if (e.IsSingleItem)
                     {
-                        var item = e.OldItem;
-                        (item.Value as IDisposable)?.Dispose();
+                        (e.OldItem.Value as IDisposable)?.Dispose();
                     }
                     else
                     {
@@ -1964,7 +1963,7 @@ namespace WelveMex.ClickerAce.Library
         /// </summary>
         public void SetRunSpeed(int runSpeed, int runMoveSpeed)
         {
-            var test = new List<(int speed, StartupStateTypes state)>
+            var speedSettings = new List<(int speed, StartupStateTypes state)>
             {
                 (runSpeed, StartupStateTypes.RunSpeed),
                 (runMoveSpeed, StartupStateTypes.RunMoveSpeed),
@@ -1972,7 +1971,7 @@ namespace WelveMex.ClickerAce.Library
 
             using (PlanHistories.CreateTransaction)
             {
-                foreach (var (speed, state) in test)
+                foreach (var (speed, state) in speedSettings)
                 {
                     var record = Operations.Where(o => o.RecordData is IStartupStateRecord r && r.State == state)
                         .FirstOrDefault();
@@ -2169,9 +2168,7 @@ namespace WelveMex.ClickerAce.Library
 
         public override string ToString()
         {
-            var name = GetType().Name;
-            var title = Plan.Value.Title;
-            return $"{name}({title},{Plan.GetHashCode()})";
+            return $"{GetType().Name}({Plan.Value.Title},{Plan.GetHashCode()})";
         }
 
         public ReadOnlyReactivePropertySlim<ReadOnlyObservableCollection<OperateInfo>> SelectedItemChildren;

@@ -23,7 +23,7 @@ namespace WelveMex.ClickerAce.Library.Services
         private ServiceRegistrationManager() : base()
         {
             // The initial installed state is read once here. After that it changes only through
-            // Register.
+            // UpdateIsServiceInstalled.
             IsServiceInstalled = new ReactivePropertySlim<bool>(ExistService());
         }
 
@@ -93,7 +93,7 @@ namespace WelveMex.ClickerAce.Library.Services
             return true;
         }
 
-        private void Register()
+        private void UpdateIsServiceInstalled()
         {
             IsServiceInstalled.Value = ExistService();
         }
@@ -132,13 +132,12 @@ namespace WelveMex.ClickerAce.Library.Services
                                     a.AttributeType == typeof(RelativePathAttribute)))))
                             {
                                 string value = p.GetValue(op.RecordData) as string ?? string.Empty;
-                                Uri valueUri = null;
                                 // Values starting with "%" are kept as written, and so are values
                                 // that already parse as absolute URIs. Everything else is resolved
                                 // against the plan file's own location, e.g. "img\a.png" next to
                                 // C:\plans\p.json becomes C:\plans\img\a.png.
                                 if (!value.StartsWith("%") &&
-                                    !Uri.TryCreate(value, UriKind.Absolute, out valueUri))
+                                    !Uri.TryCreate(value, UriKind.Absolute, out _))
                                 {
                                     // Throws if PlanFilePath is not an absolute path. Only the
                                     // catch in the installer call does not cover this, so the
@@ -260,7 +259,7 @@ namespace WelveMex.ClickerAce.Library.Services
                 // Installed state is refreshed after every attempt, success or failure.
                 // Dispatcher.CurrentDispatcher belongs to whatever thread resumes here after the
                 // awaits, which is not necessarily the UI thread.
-                Dispatcher.CurrentDispatcher.Invoke(Register);
+                Dispatcher.CurrentDispatcher.Invoke(UpdateIsServiceInstalled);
             }
         }
     }
